@@ -162,6 +162,7 @@ static class Language
 
     public static string BtnCreate => Get("BtnCreate");
     public static string BtnSave => Get("BtnSave");
+    public static string BtnSaveCtrlS => Get("BtnSaveCtrlS");
     public static string BtnCancel => Get("BtnCancel");
     public static string BtnClose => Get("BtnClose");
     public static string BtnRestore => Get("BtnRestore");
@@ -192,6 +193,9 @@ static class Language
     public static string NoteHistorySelectVersionPrompt => Get("NoteHistorySelectVersionPrompt");
     public static string NoteEditorSavedManually(string desc) => string.Format(Get("NoteEditorSavedManually"), desc);
     public static string NoteEditorAutoSaved(string desc) => string.Format(Get("NoteEditorAutoSaved"), desc);
+    public static string NoteEditorFullscreenAutoSaved => Get("NoteEditorFullscreenAutoSaved");
+    public static string NoteEditorFullscreenManuallySaved(string desc) => string.Format(Get("NoteEditorFullscreenManuallySaved"), desc);
+    public static string NoteEditorFullscreenHint => Get("NoteEditorFullscreenHint");
     public static string NoteChangeInitial => Get("NoteChangeInitial");
     public static string NoteChangeLargeAddition => Get("NoteChangeLargeAddition");
     public static string NoteChangeLargeDeletion => Get("NoteChangeLargeDeletion");
@@ -482,6 +486,15 @@ static class Language
     public static string StateNtr => Get("StateNtr");
     public static string StateBlocked => Get("StateBlocked");
     public static string StateCalledOff => Get("StateCalledOff");
+    public static string SetStatus => Get("SetStatus");
+    public static string StatusWhiteTitle => Get("StatusWhiteTitle");
+    public static string StatusWhiteDesc => Get("StatusWhiteDesc");
+    public static string StatusGreenTitle => Get("StatusGreenTitle");
+    public static string StatusGreenDesc => Get("StatusGreenDesc");
+    public static string StatusOrangeTitle => Get("StatusOrangeTitle");
+    public static string StatusOrangeDesc => Get("StatusOrangeDesc");
+    public static string StatusRedTitle => Get("StatusRedTitle");
+    public static string StatusRedDesc => Get("StatusRedDesc");
     /// <summary>
     /// Same mapping as NorrebexStatusLabel but with the State* keys. Unlisted statuses read as
     /// initialized, so the two switches have to be kept in step when the enum grows.

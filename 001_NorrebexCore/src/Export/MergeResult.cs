@@ -1,5 +1,3 @@
-using Norrebex.Core.Persistence.Entities;
-
 namespace Norrebex.Core.Export;
 
 /// <summary>

@@ -535,7 +535,7 @@ public sealed class ProjectImporter
 			// package's inlined notes, so an unchanged note adds no history.
 			if (task.Uid is { } uid && local.TryGetValue(uid, out var current) &&
 				!string.IsNullOrEmpty(current.Notes) && current.Notes != NoteOf(task, blobs))
-				NoteHistory.SaveSnapshot(TaskParentType, current.Id, current.Notes, isManual: true, changeDescription: "Before import");
+				NoteHistory.SaveSnapshot(TaskParentType, current.Id, current.Notes, isManualSave: true, changeDescription: "Before import");
 		}
 	}
 

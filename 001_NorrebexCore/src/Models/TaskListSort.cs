@@ -1,10 +1,6 @@
 namespace Norrebex.Core.Models;
 
 
-/// <summary>Which of a task's stamps a one-deep column sort orders by; <see cref="None"/> is the
-/// unsorted state.</summary>
-public enum TaskSortColumn { None, Created, Modified }
-
 /// <summary>A one-deep, column-driven task-list sort — "<paramref name="Column"/> <paramref name="NewestFirst"/>",
 /// e.g. created with newest first. None is itself a value, so dismissing the sort is just another
 /// pick.</summary>

@@ -273,7 +273,7 @@ public sealed class BranchService
         var sourceTask = ResolveTask(link.SourceId, exceptProjectId: link.TargetProjectId);
         if (sourceTask is { } live)
         {
-            return new OriginInfo(link, Exists: true, Label: live.ProjectName + LabelSeparator + live.TaskName,
+            return new OriginInfo(link, SourceExists: true, Label: live.ProjectName + LabelSeparator + live.TaskName,
                 SourceProjectId: live.ProjectId, SourceTaskId: link.SourceId, SourceArchived: live.IsArchived);
         }
 
@@ -289,14 +289,14 @@ public sealed class BranchService
         if (migrated is not null && taskName is not null)
         {
             IDictionary<string, object> found = DapperRow.Row(migrated);
-            return new OriginInfo(link, Exists: true,
+            return new OriginInfo(link, SourceExists: true,
                 Label: DapperRow.RequiredString(found, "project_name") + LabelSeparator + taskName,
                 SourceProjectId: DapperRow.RequiredInt(found, "project_id"),
                 SourceTaskId: link.SourceId, SourceArchived: true);
         }
         // Last resort: no live or archived project holds the task, so the label frozen at branch
         // time is kept, and Exists reports whether the task row survives in either database.
-        return new OriginInfo(link, Exists: TaskExists(link.SourceId), Label: link.SourceLabel,
+        return new OriginInfo(link, SourceExists: TaskExists(link.SourceId), Label: link.SourceLabel,
             SourceProjectId: null, SourceTaskId: null, SourceArchived: false);
     }
 

@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Norrebex.Core.Content;
 using Norrebex.Core.Models;
+using Task = System.Threading.Tasks.Task;
 using LiteDB;
 
 namespace Norrebex.Core.Services;
@@ -126,7 +127,7 @@ public sealed class NoteHistoryService
                     Timestamp = DateTime.UtcNow,
                     IsManualSave = isManualSave,
                     PreviousSnapshotId = latest?.Id,
-                    Format = extracted == null ? SnapshotFormat.Plain : SnapshotFormat.ImageReferences,
+                    Format = extracted == null ? SnapshotFormat.InlineImages : SnapshotFormat.ImageReferences,
                     ImageRefs = extracted == null ? null : StoreImages(extracted.Images)
                 });
             });

@@ -1,4 +1,5 @@
 using Norrebex.Core.Models;
+using Task = Norrebex.Core.Models.Task;
 
 namespace Norrebex.Core.Services;
 
