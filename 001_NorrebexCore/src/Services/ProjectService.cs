@@ -299,6 +299,10 @@ public class ProjectService
                 return (task, DapperRow.RequiredString(row, "project_name"));
             }).ToList();
 
+    /// <summary>The first active project holding the task, or null when none does.</summary>
+    public int? GetProjectIdOfTask(int taskId) =>
+        _main.ExecuteScalar<int?>($"SELECT MIN(project_id) FROM {ProjectMembership.ProjectsOf("@taskId")}", new { taskId });
+
     /// <summary>The names of the given tasks that exist, by id.</summary>
     public Dictionary<int, string> GetTaskNames(List<int> taskIds) =>
         taskIds.Count == 0 ? [] : _main.Query<(int Id, string Name)>("SELECT id, name FROM Tasks WHERE id IN @taskIds", new { taskIds })

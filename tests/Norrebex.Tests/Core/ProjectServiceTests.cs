@@ -1,0 +1,176 @@
+using Norrebex.Core.Models;
+
+namespace Norrebex.Tests.Core;
+
+public sealed class ProjectServiceTests
+{
+    [Fact]
+    public void Projects_are_created_edited_ordered_and_deleted()
+    {
+        using var data = new TestData();
+        var projects = data.Projects;
+        var first = projects.CreateProject("📁", "First", "one");
+        var second = projects.CreateProject("📦", "Second", null);
+        var task = projects.CreateTask(second, "Gone with its project");
+
+        projects.UpdateProject(first, "🌿", "First renamed", "described");
+        projects.SetMdRepoPath(first, "/notes/a\n/notes/b");
+        projects.ReorderProjects([second, first]);
+
+        var edited = projects.GetProject(first)!;
+        Assert.Equal(("🌿", "First renamed", "described", "/notes/a\n/notes/b"), (edited.Emoji, edited.Name, edited.Description, edited.MdRepoPath));
+        Assert.Equal([second, first], projects.GetAllProjects("manual").Select(p => p.Id));
+
+        projects.DeleteProject(second);
+        Assert.Equal([first], projects.GetAllProjects().Select(p => p.Id));
+        Assert.Null(projects.GetTask(task));
+    }
+
+    [Fact]
+    public void Archiving_moves_a_project_with_its_tasks_to_the_archive_and_restoring_brings_it_back()
+    {
+        using var data = new TestData();
+        var projects = data.Projects;
+        var projectId = projects.CreateProject("📁", "Archived", null);
+        var parent = projects.CreateTask(projectId, "Parent");
+        var child = projects.CreateChildTask(parent, projectId, "Child");
+        projects.AddAttachment(child, "a.txt", "text/plain", [1, 2, 3]);
+        projects.Folders.CreateFolder("Group", FolderScope.ForProject(projectId), null, [parent], []);
+        projects.UpdateTask(child, "Child", null, NorrebexStatus.Red);
+
+        projects.ArchiveProject(projectId);
+
+        Assert.Empty(projects.GetAllProjects());
+        Assert.Null(projects.GetTask(child));
+        var archived = Assert.Single(projects.GetArchivedProjects());
+        Assert.NotNull(archived.ArchivedDate);
+        var tree = projects.GetTasksForProject(projectId, archived: true);
+        Assert.Equal("Child", Assert.Single(Assert.Single(tree).Children).Name);
+        Assert.Equal(NorrebexStatus.Red, projects.ComputeStatusSnapshot(projectId, archived: true).ProjectStatus);
+
+        projects.UnarchiveProject(projectId);
+
+        Assert.Empty(projects.GetArchivedProjects());
+        var restored = Assert.Single(projects.GetTasksForProject(projectId));
+        var restoredChild = Assert.Single(restored.Children);
+        Assert.Equal([1, 2, 3], projects.GetAttachmentData(Assert.Single(restoredChild.Attachments).Id));
+        Assert.Equal("Group", Assert.Single(projects.Folders.GetProjectFolders(projectId).Folders).Name);
+        Assert.Equal(NorrebexStatus.Red, Assert.Single(projects.StatusHistory.GetChanges(child)).To);
+    }
+
+    [Fact]
+    public void Each_kind_of_item_is_created_at_the_end_of_the_list_or_under_its_parent()
+    {
+        using var data = new TestData();
+        var projects = data.Projects;
+        var projectId = projects.CreateProject("📁", "P", null);
+        var profile = new KanbanProfile { Id = 4, Stages = ["To do", "Done"] };
+        var task = projects.CreateTask(projectId, "Task");
+        var board = projects.CreateKanbanBoard(projectId, null, "Board", null, profile);
+        var todo = projects.CreateTodoList(projectId, task, "List");
+        var card = projects.CreateCard(board, projectId, "Card", """[{"label":"s","stage":"Done","state":1}]""");
+
+        var roots = projects.GetTasksForProject(projectId);
+        Assert.Equal([(task, TaskType.Simple), (board, TaskType.Kanban)], roots.Select(t => (t.Id, t.TaskType)));
+        Assert.Equal((todo, TaskType.TodoList), (roots[0].Children[0].Id, roots[0].Children[0].TaskType));
+        var loadedBoard = projects.GetTaskInProject(board, projectId)!;
+        Assert.Equal((4, """["To do","Done"]"""), (loadedBoard.KanbanProfileId, loadedBoard.StagesSnapshot));
+        var loadedCard = Assert.Single(loadedBoard.Children);
+        Assert.Equal((card, TaskType.Card, NorrebexStatus.Green), (loadedCard.Id, loadedCard.TaskType, loadedCard.Status));
+        Assert.All(roots, r => Assert.Equal(projectId, r.ProjectId));
+    }
+
+    [Fact]
+    public void Renaming_notes_collapsing_and_dod_steps_are_stored()
+    {
+        using var data = new TestData();
+        var projects = data.Projects;
+        var projectId = projects.CreateProject("📁", "P", null);
+        var id = projects.CreateTask(projectId, "Old");
+
+        projects.RenameTask(id, "New", "desc");
+        projects.UpdateTaskNotes(id, """{"content":{},"html":"<p>a <a data-task-id=\"7\">x</a></p>"}""");
+        projects.SetTaskCollapsed(id, true);
+        projects.UpdateDodSteps(id, """[{"label":"wait","stage":"A","state":2}]""");
+
+        var task = projects.GetTask(id)!;
+        Assert.Equal(("New", "desc", true, NorrebexStatus.Orange), (task.Name, task.Description, task.IsCollapsed, task.Status));
+        Assert.Equal("<p>a <a data-task-id=\"7\">x</a></p>", projects.GetTaskNotes(id));
+        Assert.Equal(NorrebexStatus.Orange, projects.StatusHistory.GetOpenEpisode(id)!.Status);
+    }
+
+    [Fact]
+    public void Tasks_are_reparented_and_reordered_and_a_move_under_their_own_child_is_refused()
+    {
+        using var data = new TestData();
+        var projects = data.Projects;
+        var projectId = projects.CreateProject("📁", "P", null);
+        var a = projects.CreateTask(projectId, "A");
+        var b = projects.CreateTask(projectId, "B");
+        var c = projects.CreateTask(projectId, "C");
+
+        Assert.True(projects.ReparentTask(b, a, projectId));
+        Assert.True(projects.ReparentTask(c, a, projectId));
+        Assert.False(projects.ReparentTask(a, c, projectId));
+        projects.ReorderChildTasks([c, b]);
+        Assert.Equal([c, b], Assert.Single(projects.GetTasksForProject(projectId)).Children.Select(t => t.Id));
+
+        Assert.True(projects.ReparentTask(c, null, projectId));
+        projects.ReorderTopLevelTasks([c, a], projectId);
+        Assert.Equal([c, a], projects.GetTasksForProject(projectId).Select(t => t.Id));
+    }
+
+    [Fact]
+    public void Removing_a_task_deletes_its_subtree_unless_another_project_still_holds_it()
+    {
+        using var data = new TestData();
+        var projects = data.Projects;
+        var projectId = projects.CreateProject("📁", "P", null);
+        var parent = projects.CreateTask(projectId, "Parent");
+        var child = projects.CreateChildTask(parent, projectId, "Child");
+        var shared = projects.CreateTask(projectId, "Shared");
+        projects.AddAttachment(child, "a.bin", null, [9]);
+        var other = projects.Branches.BranchTasks([shared], new("🌱", "Other", ""), projectId);
+
+        projects.RemoveTaskFromProject(parent, projectId);
+        projects.RemoveTaskFromProject(shared, projectId);
+
+        Assert.Null(projects.GetTask(child));
+        Assert.Empty(projects.GetTasksForProject(projectId));
+        Assert.Equal(shared, Assert.Single(projects.GetTasksForProject(other)).Id);
+    }
+
+    [Fact]
+    public void The_task_picker_and_the_properties_read_names_projects_and_attachments()
+    {
+        using var data = new TestData();
+        var projects = data.Projects;
+        var projectId = projects.CreateProject("📁", "Alpha", null);
+        var task = projects.CreateTask(projectId, "Write");
+        var child = projects.CreateChildTask(task, projectId, "Draft");
+        var attachment = projects.AddAttachment(child, "a.txt", "text/plain", "hello"u8.ToArray());
+
+        Assert.Equal([("Write", "Alpha"), ("Draft", "Alpha")],
+            projects.GetAllTasksFlat().OrderBy(p => p.Task.Id).Select(p => (p.Task.Name, p.ProjectName)));
+        Assert.Equal(new Dictionary<int, string> { [child] = "Draft" }, projects.GetTaskNames([child, 999]));
+        Assert.Equal(["📁 Alpha"], projects.GetProjectLabelsContaining(child));
+        Assert.Equal("hello"u8.ToArray(), projects.GetAttachmentData(attachment));
+        Assert.Equal("a.txt", Assert.Single(projects.GetTaskInProject(child, projectId)!.Attachments).Filename);
+    }
+
+    [Fact]
+    public void A_project_takes_its_light_from_its_tasks()
+    {
+        using var data = new TestData();
+        var projects = data.Projects;
+        var projectId = projects.CreateProject("📁", "P", null);
+        var task = projects.CreateTask(projectId, "T");
+        var child = projects.CreateChildTask(task, projectId, "C");
+        Assert.Equal(NorrebexStatus.White, projects.ComputeProjectStatus(projectId));
+
+        projects.SetTaskStatus(child, NorrebexStatus.Orange);
+
+        Assert.Equal(NorrebexStatus.Orange, projects.ComputeProjectStatus(projectId));
+        Assert.Equal(NorrebexStatus.Orange, projects.ComputeStatusSnapshotsByProject()[projectId].TaskStatus(task));
+    }
+}
