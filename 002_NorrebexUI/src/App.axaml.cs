@@ -338,7 +338,7 @@ internal static class AppPaths
 
     /// <summary>Appends a timestamped entry to the crash log. Best-effort: a log that
     /// can't be written is the same non-event as one nothing ever reads.</summary>
-    internal static void Log(string title, object? details)
+    internal static void Log(string title, object? details = null)
     {
         try
         {

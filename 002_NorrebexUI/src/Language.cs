@@ -387,6 +387,8 @@ static class Language
     public static string PluginManagerRequiresNewerHost(string v) => string.Format(Get("PluginManagerRequiresNewerHost"), v);
     public static string PluginManagerUninstallConfirm(string name) => string.Format(Get("PluginManagerUninstallConfirm"), name);
     public static string PluginManagerInstalledVersion(string v) => string.Format(Get("PluginManagerInstalledVersion"), v);
+    public static string PluginManagerInstallFailed(string error) => string.Format(Get("PluginManagerInstallFailed"), error);
+    public static string PluginManagerUninstallFailed(string error) => string.Format(Get("PluginManagerUninstallFailed"), error);
     public static string TabKanban => Get("TabKanban");
     public static string TabCompare => Get("TabCompare");
     public static string MenuCompareSelected => Get("MenuCompareSelected");

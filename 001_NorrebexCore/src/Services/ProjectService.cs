@@ -428,6 +428,11 @@ public class ProjectService
     public virtual void UpdateTaskNotes(int id, string notes) =>
         _main.Execute("UPDATE Tasks SET notes=@notes, last_update=@now WHERE id=@id", new { id, notes, now = DbDate.UtcNowText() });
 
+    /// <summary>Links the task to the .md file its note comes from; the .md sync finds it again by
+    /// this path.</summary>
+    public virtual void SetTaskSourcePath(int id, string? path) =>
+        _main.Execute("UPDATE Tasks SET source_path=@path WHERE id=@id", new { id, path });
+
     /// <summary>Stores a card's DoD steps; the card's status follows its steps and a change is
     /// recorded.</summary>
     public virtual void UpdateDodSteps(int id, string stepsJson)

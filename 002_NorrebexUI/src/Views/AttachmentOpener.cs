@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
 using Norrebex.Core.Models;
+using Task = System.Threading.Tasks.Task;
 using Norrebex.Core.Services;
 
 namespace Norrebex.UI.Views;

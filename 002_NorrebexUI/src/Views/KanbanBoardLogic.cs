@@ -39,8 +39,8 @@ namespace Norrebex.UI.Views
             var avgAgeDays = cards.Average(c => Math.Max(0, (utcNow - c.CreatedDate).TotalDays));
             var blockedCount = cards.Count(c =>
                 Norrebex.Core.Services.KanbanStageDeriver.DeriveStatus(
-                    Norrebex.Core.Models.DodStep.ParseList(c.DodStepsJson)) == Norrebex.Core.Models.NorrebexStatus.Red);
-            return new KanbanKpis(HasMetrics: true, midFlightCount, avgAgeDays, blockedCount);
+                    Norrebex.Core.Models.DodStep.ParseList(c.DodStepsJson)) == Norrebex.Core.Models.NorrebexStatus.Blocked);
+            return new KanbanKpis(HasCards: true, midFlightCount, avgAgeDays, blockedCount);
         }
 
         // Delegates to the shared stage matcher in Norrebex.Core.
@@ -104,5 +104,57 @@ namespace Norrebex.UI.Views
             // and 3 against 5 gives 0.6.
             return wip > 0 ? Math.Clamp((double)cardCount / wip, 0.0, 1.0) : 0.0;
         }
+
+        /// <summary>
+        /// The board's stages: its profile's, or, when the profile is gone, the copy the board
+        /// took when it was made (a JSON array of names).
+        /// </summary>
+        internal static List<string> ResolveStages(Norrebex.Core.Models.KanbanProfile? profile, string? stagesSnapshot)
+        {
+            if (profile is not null) return profile.Stages.ToList();
+            return string.IsNullOrWhiteSpace(stagesSnapshot)
+                ? new List<string>()
+                : System.Text.Json.JsonSerializer.Deserialize<List<string>>(stagesSnapshot) ?? new List<string>();
+        }
+
+        /// <summary>
+        /// Whether a card in <paramref name="sourceStage"/> may be dragged to
+        /// <paramref name="targetStage"/>. A card's stage follows its steps, so a move is only a
+        /// request to approve the steps of the stages it passes: it goes forward only, into a
+        /// column under its WIP limit, and needs a step the advance dialog can approve. A blocked
+        /// step at or before the card's own stage holds the card until it is resolved on the card.
+        /// </summary>
+        internal static KanbanMoveCheck CheckMove(
+            IReadOnlyList<string> stages,
+            IReadOnlyDictionary<string, int>? wipLimits,
+            int targetCardCount,
+            IReadOnlyList<Norrebex.Core.Models.DodStep> steps,
+            string sourceStage,
+            string targetStage)
+        {
+            var list = stages.ToList();
+            var sourceIndex = list.IndexOf(sourceStage);
+            if (sourceIndex < 0 || list.IndexOf(targetStage) <= sourceIndex) return KanbanMoveCheck.NotForward;
+            if (wipLimits is not null && wipLimits.TryGetValue(targetStage, out var limit) && limit > 0 && targetCardCount >= limit)
+                return KanbanMoveCheck.WipLimitReached;
+            if (steps.Any(s => s.IsBlocked && list.IndexOf(s.Stage) <= sourceIndex)) return KanbanMoveCheck.Blocked;
+            var relevant = KanbanDodAdvanceLogic.GetRelevantStages(list, sourceStage, targetStage);
+            return KanbanDodAdvanceLogic.GetPendingIndices(steps, relevant).Count == 0
+                ? KanbanMoveCheck.NothingToApprove
+                : KanbanMoveCheck.Allowed;
+        }
+    }
+
+    /// <summary>The answer to a card move on the board; anything but Allowed refuses it.</summary>
+    internal enum KanbanMoveCheck
+    {
+        Allowed,
+        /// <summary>The target is the card's own stage or an earlier one.</summary>
+        NotForward,
+        WipLimitReached,
+        /// <summary>A blocked step holds the card in its stage.</summary>
+        Blocked,
+        /// <summary>No step of the passed stages is left open, so approving changes nothing.</summary>
+        NothingToApprove,
     }
 }

@@ -141,7 +141,7 @@ internal static class KanbanCardPanelLogic
 
     internal static bool ShouldClearBlocker(DodStepState nextState)
     {
-        return nextState is DodStepState.Todo or DodStepState.Done;
+        return nextState is DodStepState.Undone or DodStepState.Done;
     }
 
     internal static void ApplyStepState(DodStep step, DodStepState nextState)
@@ -162,7 +162,7 @@ internal static class KanbanCardPanelLogic
         {
             Label = t.Label,
             Stage = t.Stage,
-            State = DodStepState.Todo,
+            State = DodStepState.Undone,
         }).ToList() ?? new List<DodStep>();
     }
 

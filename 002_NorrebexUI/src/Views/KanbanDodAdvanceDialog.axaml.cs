@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Norrebex.Core.Interfaces;
 using Norrebex.Core.Models;
 using Avalonia;
 using Avalonia.Controls;
@@ -34,6 +33,7 @@ internal sealed partial class KanbanDodAdvanceDialog : UserControl
     /// </summary>
     private readonly List<int> _pendingIndices;
     private readonly HashSet<string> _relevantStages;
+    private readonly List<Button> _dotBtns;
     private readonly List<Border> _blockerPanels;
     private readonly List<TextBox> _reasonBoxes;
     private readonly List<TextBox> _noteBoxes;
@@ -323,8 +323,8 @@ internal sealed partial class KanbanDodAdvanceDialog : UserControl
         if (step.IsBlocked)
         {
             KanbanCardPanel.AddBlockedPopupOptions(_popupOptions, _popup,
-                setUndone: () => SetState(pos, idx, DodStepState.Undone, ellipse, label, mainRow),
-                setDone: () =>
+                onUndone: () => SetState(pos, idx, DodStepState.Undone, ellipse, label, mainRow),
+                onDone: () =>
                 {
                     // The cascade runs before SetState, so the confirm refresh inside SetState
                     // sees the prior steps already done.

@@ -71,6 +71,6 @@ internal static class KanbanDodAdvanceLogic
         int position) =>
         pendingIndices
             .Take(Math.Clamp(position, 0, pendingIndices.Count))
-            .Where(index => steps[index].State == DodStepState.Pending)
+            .Where(index => steps[index].State == DodStepState.Undone)
             .ToList();
 }

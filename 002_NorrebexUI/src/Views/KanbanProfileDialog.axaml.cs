@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Norrebex.Core.Models;
+using Task = System.Threading.Tasks.Task;
 using Norrebex.Core.Services;
 using Avalonia;
 using Avalonia.Controls;

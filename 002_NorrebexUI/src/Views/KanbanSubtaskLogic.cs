@@ -22,7 +22,7 @@ internal static class KanbanSubtaskLogic
         {
             Label = label,
             Stage = string.Empty,
-            State = DodStepState.Pending,
+            State = DodStepState.Undone,
         });
         return true;
     }
@@ -36,7 +36,7 @@ internal static class KanbanSubtaskLogic
 
         // This assignment compiles only because DodStep is a reference type, so it changes the
         // shared step while the list stays unchanged.
-        items[index].State = items[index].IsDone ? DodStepState.Pending : DodStepState.Done;
+        items[index].State = items[index].IsDone ? DodStepState.Undone : DodStepState.Done;
         return true;
     }
 

@@ -8,6 +8,7 @@ using Avalonia.Interactivity;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using Norrebex.Core.Models;
+using Task = System.Threading.Tasks.Task;
 using Norrebex.Database;
 using Norrebex.UI.Services;
 using Norrebex.UI.ViewModels;

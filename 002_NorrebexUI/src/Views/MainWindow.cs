@@ -53,7 +53,7 @@ internal sealed partial class MainWindow : Window
     /// </summary>
     private async void OnSyncMdFilesClick(object? sender, RoutedEventArgs e)
     {
-        await OnSyncMdFilesAsync();
+        await SyncMdAsync();
     }
 
     private void OnSearchBoxKeyDown(object? sender, KeyEventArgs e)

@@ -22,7 +22,7 @@ namespace Norrebex.UI.Views
                 : snapshot.IsManualSave ? "ManualSaveBg" : "BgOverlay";
 
             return new NoteSnapshotCardState(
-                IsActive: isActive,
+                IsOldest: isActive,
                 IsClickable: !isActive,
                 BackgroundKey: backgroundKey);
         }

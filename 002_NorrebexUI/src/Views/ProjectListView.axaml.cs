@@ -10,6 +10,7 @@ using Avalonia.Media;
 using Avalonia.VisualTree;
 using Avalonia.Layout;
 using Norrebex.Core.Models;
+using Task = System.Threading.Tasks.Task;
 using Norrebex.UI.ViewModels;
 
 namespace Norrebex.UI.Views;

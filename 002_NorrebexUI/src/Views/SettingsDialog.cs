@@ -6,6 +6,9 @@ namespace Norrebex.UI.Views;
 /// <summary>The Settings modal's four combo selections as row indices.</summary>
 internal readonly record struct SettingsSelectionIndices(int LanguageIndex, int ThemeIndex, int SpellCheckIndex, int FileIconsIndex);
 
+/// <summary>What the Settings modal saves: the language, theme, spell-check and file-icon tags.</summary>
+internal sealed record SettingsResult(string Language, string Theme, string SpellCheckLang, string FileIcons);
+
 /// <summary>Pure mappings the Settings modal needs to render and to build its result.
 /// A known theme key maps to its own row and any other maps to row 0.</summary>
 internal static class SettingsDialogLogic

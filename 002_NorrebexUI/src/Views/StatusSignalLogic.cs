@@ -8,8 +8,8 @@ internal static class StatusSignalLogic
 {
     internal static bool ShouldShow(TaskType taskType, int childCount, TaskType? parentType, NorrebexStatus storedStatus, StatusEpisode? openEpisode)
     {
-        // Only a childless File row qualifies, and never one directly under a FunctionGroup.
-        if (taskType != TaskType.File || childCount > 0 || parentType == TaskType.FunctionGroup)
+        // Only a childless plain task qualifies, and never an item directly under a to-do list.
+        if (taskType != TaskType.Simple || childCount > 0 || parentType == TaskType.TodoList)
         {
             return false;
         }

@@ -483,16 +483,16 @@ internal sealed partial class TaskDetailView : UserControl
         _pluginTabAction = action.HasValue ? (ITaskTabAction?)provider : null;
         PluginTabActionBtn.IsVisible = action.HasValue;
         if (!action.HasValue) return;
-        PluginTabActionBtn.Content = action.Value.icon is null
-            ? action.Value.label
-            : MakeActionContent(action.Value.icon, action.Value.label);
+        PluginTabActionBtn.Content = action.Value.Icon is null
+            ? action.Value.Label
+            : MakeActionContent(action.Value.Icon, action.Value.Label);
         ToolTip.SetTip(PluginTabActionBtn,
-            string.IsNullOrWhiteSpace(action.Value.tooltip) ? null : action.Value.tooltip);
+            string.IsNullOrWhiteSpace(action.Value.Tooltip) ? null : action.Value.Tooltip);
     }
 
     private StackPanel MakeActionContent(Geometry icon, string label)
     {
-        var iconPath = new Path { Data = icon, Width = 24, Height = 24, StrokeThickness = 2, StrokeLineCap = PenLineCap.Round, StrokeJoin = PenLineJoin.Round };
+        var iconPath = new Avalonia.Controls.Shapes.Path { Data = icon, Width = 24, Height = 24, StrokeThickness = 2, StrokeLineCap = PenLineCap.Round, StrokeJoin = PenLineJoin.Round };
         // The icon stroke follows the button foreground, so it recolours with the theme and hover
         // states.
         iconPath.Bind(Shape.StrokeProperty, PluginTabActionBtn.GetObservable(TemplatedControl.ForegroundProperty));

@@ -292,7 +292,7 @@ internal sealed partial class TaskDetailView : UserControl
             if (_collapsed.Remove(task.Id)) _projectService.SetTaskCollapsed(task.Id, false);
             task = task.ParentTaskId is { } parentId ? FindTask(parentId) : null;
         }
-        SelectTab("tasks", force: false);
+        SelectTab("tasks");
         RebuildTaskTree();
     }
 
@@ -476,7 +476,7 @@ internal sealed partial class TaskDetailView : UserControl
         NavigateTo((TaskViewModel)row.Tag);
         _keepNotesTab = false;
         // The tab switch is skipped when the target tab is already active.
-        if (_activeTab != target) SelectTab(target, force: false);
+        if (_activeTab != target) SelectTab(target);
     }
 
     // The dragged set: a folder row drags just that folder; a task row's set

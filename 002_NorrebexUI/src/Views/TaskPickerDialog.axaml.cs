@@ -5,7 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using System.Linq;
-using Language = Norrebex.UI.Localization.Language;
+using Language = Norrebex.UI.Language;
 
 namespace Norrebex.UI.Views;
 
@@ -18,7 +18,7 @@ internal sealed partial class TaskPickerDialog : UserControl
     /// <summary>
     /// This constructor loads no tasks and leaves the labels unset.
     /// </summary>
-    internal TaskPickerDialog()
+    public TaskPickerDialog()
     {
         InitializeComponent();
     }

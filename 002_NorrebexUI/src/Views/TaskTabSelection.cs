@@ -40,7 +40,7 @@ internal static class TaskTabSelection
         taskType switch
         {
             TaskType.Kanban => "kanban",
-            TaskType.List => "todolist",
+            TaskType.TodoList => "todolist",
             _ => "notes",
         };
 

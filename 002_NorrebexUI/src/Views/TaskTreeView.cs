@@ -46,7 +46,7 @@ internal sealed record TaskTreeView(string? Filter, TaskListSort Sort)
 
     /// <summary>The date a column sort orders by: the last update by default, created when asked.</summary>
     internal DateTime SortDate(TaskViewModel task) =>
-        Sort.Column == TaskSortColumn.CreatedDate ? task.CreatedDate : task.LastUpdate;
+        Sort.Column == TaskSortColumn.Created ? task.CreatedDate : task.LastUpdate;
 
     /// <summary>
     /// Drops the selected tasks that the filter has hidden.

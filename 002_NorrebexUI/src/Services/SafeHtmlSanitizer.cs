@@ -1,0 +1,27 @@
+using Ganss.Xss;
+
+namespace Norrebex.UI.Services;
+
+/// <summary>
+/// Cleans note HTML before a web view shows it. The editor page may speak to the host, so no
+/// script, event handler or script URL may reach it from a note, an import or a Markdown file.
+/// </summary>
+internal static class SafeHtmlSanitizer
+{
+    /// <summary>
+    /// The package's defaults (no scripts, handlers, frames or styles that run code), plus what a
+    /// note holds: data-* attributes (task links, highlights) and data: images, inline or as blob
+    /// references, and mailto links. Configured once; Sanitize is safe to call from any thread.
+    /// </summary>
+    private static readonly HtmlSanitizer Sanitizer = Create();
+
+    private static HtmlSanitizer Create()
+    {
+        var sanitizer = new HtmlSanitizer { AllowDataAttributes = true };
+        sanitizer.AllowedSchemes.Add("data");
+        sanitizer.AllowedSchemes.Add("mailto");
+        return sanitizer;
+    }
+
+    internal static string SanitizeNoteHtml(string html) => Sanitizer.Sanitize(html);
+}

@@ -1,0 +1,89 @@
+using System.Security.Cryptography;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Norrebex.Core.Models;
+using Task = System.Threading.Tasks.Task;
+using Norrebex.UI;
+using Norrebex.UI.Views;
+
+namespace Norrebex.Tests.Editor;
+
+/// <summary>The note editor's host side, as the page's bridge messages reach it.</summary>
+public sealed class NoteEditorTests
+{
+    [AvaloniaFact]
+    public async Task A_manual_save_from_the_page_stores_the_note_and_queues_a_snapshot()
+    {
+        using var data = new TestData();
+        var taskId = data.Projects.CreateTask(data.Projects.CreateProject("📁", "P"), "Write report");
+        var editor = new NoteEditorView();
+        editor.Initialize("task", taskId, data.History, data.Settings, data.Projects);
+        NoteSnapshotSavedEventArgs? saved = null;
+        editor.SnapshotSaved += (_, e) => saved = e;
+
+        await editor.HandleMessageAsync($$"""{"type":"manualsave","content":"<p>Hello</p>","noteId":{{taskId}}}""");
+        await data.History.QueuedSnapshotsDone();
+
+        Assert.Equal("<p>Hello</p>", data.Projects.GetTaskNotes(taskId));
+        Assert.True(Assert.Single(data.History.GetSnapshots("task", taskId)).IsManualSave);
+        Assert.Equal(Language.NoteEditorSavedManually("Write report"),
+            SaveStatusLogic.Describe(saved!.IsManualSave, saved.ChangeDescription));
+    }
+
+    [AvaloniaFact]
+    public void The_page_is_served_and_the_editor_reports_ready_once_it_has_loaded()
+    {
+        var editor = new NoteEditorView();
+        var ready = 0;
+        editor.EditorReady += (_, _) => ready++;
+        var window = new Window { Content = editor };
+        window.Show();
+        for (var i = 0; i < 100 && ready == 0; i++)
+            Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(1, ready);
+        using var http = new HttpClient();
+        var page = http.GetStringAsync($"http://127.0.0.1:{App.EditorServerPort}/editor.html").GetAwaiter().GetResult();
+        Assert.Contains("contenteditable", page);
+        Assert.Contains("files-dropped", page);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Restoring_a_snapshot_from_the_history_gives_its_html()
+    {
+        using var data = new TestData();
+        foreach (var text in new[] { "one", "two", "three" })
+        {
+            data.History.SaveSnapshot("task", 1, NoteEditorLogic.NoteJson($"<p>{text}</p>"), isManualSave: false);
+            Thread.Sleep(20);
+        }
+        var view = new NoteHistoryView();
+        view.Initialize("task", 1, data.History);
+        string? restored = null;
+        view.RestoreRequested += (_, content) => restored = NoteEditorView.ExtractHtml(content);
+
+        // Newest first; the oldest card has nothing to restore.
+        var buttons = view.GetLogicalDescendants().OfType<Button>().Where(b => b.Tag is NoteSnapshot).ToList();
+        Assert.Equal(2, buttons.Count);
+        buttons[1].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        Assert.Equal("<p>two</p>", restored);
+    }
+
+    [Fact]
+    public void A_blob_reference_is_answered_with_the_image_the_history_stored()
+    {
+        using var data = new TestData();
+        const string base64 = "iVBORw0KGgo=";
+        data.History.SaveSnapshot("task", 1, $"<p><img src=\"data:image/png;base64,{base64}\"></p>", isManualSave: true);
+        var hash = Convert.ToHexStringLower(SHA256.HashData(Convert.FromBase64String(base64)));
+
+        Assert.Equal($"data:image/png;base64,{base64}", NoteEditorLogic.ImageDataUrl(data.History, $"data:image/png;sha256,{hash}"));
+        Assert.Null(NoteEditorLogic.ImageDataUrl(data.History, $"data:image/png;sha256,{new string('0', 64)}"));
+        Assert.Null(NoteEditorLogic.ImageDataUrl(data.History, "https://example.org/a.png"));
+    }
+}

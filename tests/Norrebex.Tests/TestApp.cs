@@ -1,0 +1,34 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Norrebex.UI;
+using Norrebex.UI.Views;
+
+[assembly: AvaloniaTestApplication(typeof(Norrebex.Tests.TestApp))]
+
+namespace Norrebex.Tests;
+
+/// <summary>
+/// The program's App on the headless platform, with its data in a fresh folder and the editor
+/// file server started as Program does. The web view package's headless adapter is switched on,
+/// since the machine's web view can't run without a display.
+/// </summary>
+public static class TestApp
+{
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        var config = Directory.CreateDirectory(
+            Path.Combine(Path.GetTempPath(), "norrebex-ui-test-" + Guid.NewGuid().ToString("N")));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config.FullName);
+        typeof(NativeWebView).Assembly.GetType("Avalonia.Controls.WebViewAdapter")!
+            .GetProperty("UseHeadless")!.SetValue(null, true);
+        var server = new EditorFileServer();
+        server.Start();
+        App.EditorServerPort = server.Port;
+        App.EditorFileServer = server;
+        return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    }
+
+    /// <summary>Waits for the services App starts in the background.</summary>
+    public static void WaitForServices() => App.ServicesReady.GetAwaiter().GetResult();
+}
