@@ -102,6 +102,10 @@ static class Program
             // thread that acquired it.
             mutex.ReleaseMutex();
             mutex.Dispose();
+            // "Start anyway" clears the flag and closes the window. Avalonia starts only once per
+            // process, so the program then starts again as a new one.
+            if (!BackupService.StartupFailedFlagExists(dataDir))
+                StartAgain(args);
             return;
         }
 
@@ -157,6 +161,20 @@ static class Program
             mutex.Dispose();
         }
         }
+
+    /// <summary>Starts the program again with the same arguments; under the dotnet host the
+    /// program's own assembly goes first.</summary>
+    private static void StartAgain(string[] args)
+    {
+        var exe = Environment.ProcessPath;
+        if (exe is null) return;
+        var start = new System.Diagnostics.ProcessStartInfo(exe) { UseShellExecute = false };
+        if (Path.GetFileNameWithoutExtension(exe) == "dotnet")
+            start.ArgumentList.Add(typeof(Program).Assembly.Location);
+        foreach (var arg in args)
+            start.ArgumentList.Add(arg);
+        System.Diagnostics.Process.Start(start)?.Dispose();
+    }
 
     // Only treat 0 as a clean shutdown — anything else means the run did not close cleanly,
     // so the startup-failed flag is left in place and recovery mode takes over on the next launch.
