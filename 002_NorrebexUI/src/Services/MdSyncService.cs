@@ -18,10 +18,11 @@ internal sealed class MdSyncService
     private const string TaskParentType = "task";
 
     /// <summary>
-    /// Cancelled on exit or before an update restart and never renewed: once the databases are
-    /// about to close, no sync may start writing again.
+    /// Cancelled on exit or before an update restart, and replaced at once: the syncs running then
+    /// stop, while a sync started afterwards (the update failed and the program carries on) still
+    /// runs. Nothing can start one between the cancel and the exit or restart that follows it.
     /// </summary>
-    private static readonly CancellationTokenSource s_cancel = new();
+    private static CancellationTokenSource s_cancel = new();
     private static readonly object s_runningLock = new();
     /// <summary>The background parts still running, each as a task that never faults.</summary>
     private static readonly HashSet<Task> s_running = [];
@@ -76,7 +77,7 @@ internal sealed class MdSyncService
     }
 
     /// <summary>Stops the background part of every running sync at its next file.</summary>
-    internal static void CancelBackgroundWrites() => s_cancel.Cancel();
+    internal static void CancelBackgroundWrites() => Interlocked.Exchange(ref s_cancel, new()).Cancel();
 
     /// <summary>False when a background part was still running when <paramref name="timeout"/>
     /// passed.</summary>

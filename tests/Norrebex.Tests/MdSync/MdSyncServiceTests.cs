@@ -83,4 +83,17 @@ public sealed class MdSyncServiceTests : IDisposable
         Assert.Empty(_data.Projects.GetTasksForProject(_projectId));
         Assert.Equal(Language.MdSyncNoFiles, result.Summary());
     }
+
+    [Fact]
+    public async Task A_sync_after_the_update_restart_cancelled_the_writes_still_runs()
+    {
+        // The update dialog stops running syncs before it applies the update; when applying
+        // fails, the program carries on and its next sync must work.
+        MdSyncService.CancelBackgroundWrites();
+        File.WriteAllText(Path.Combine(_folder, "later.md"), "later");
+
+        var result = await SyncAsync();
+
+        Assert.Equal(1, result.Created);
+    }
 }
