@@ -8,8 +8,8 @@ namespace Norrebex.UI.Services;
 /// <summary>
 /// Syncs a project with the .md files of its folders. Each task made from a file keeps the file's
 /// full path in <c>source_path</c>; a file no task points at becomes a new task (named after the
-/// file, its note the rendered HTML), a task whose file now renders differently gets the new note
-/// and a history snapshot, and the rest is left alone. Reading the files and replacing notes run
+/// file, its note the rendered HTML), a task whose file now renders differently from what the
+/// last sync brought in gets the new note and a history snapshot, and the rest is left alone. Reading the files and replacing notes run
 /// on a pool thread over a connection of their own, so the exit and the update restart stop them
 /// through <see cref="CancelBackgroundWrites"/> and <see cref="WaitForBackgroundWrites"/>.
 /// </summary>
@@ -131,7 +131,11 @@ internal sealed class MdSyncService
                 continue;
             }
 
-            var stale = linked[file.SourcePath].Where(t => t.Html != file.Html).Select(t => t.Id).ToList();
+            // A note edited in the program differs from its file too; only a file that renders
+            // differently from what the last sync brought in replaces it.
+            var stale = linked[file.SourcePath]
+                .Where(t => t.Html != file.Html && LastSyncedHtml(t.Id) != file.Html)
+                .Select(t => t.Id).ToList();
             foreach (var id in stale)
             {
                 WriteNote(db, id, file.Html);
@@ -143,6 +147,12 @@ internal sealed class MdSyncService
         }
         return new Scan(newFiles, updated, unchanged);
     }
+
+    /// <summary>The note the task's newest sync snapshot holds, or null when it has none.</summary>
+    private string? LastSyncedHtml(int taskId) =>
+        _history.GetSnapshots(TaskParentType, taskId).FirstOrDefault(s => s.ChangeDescription == Language.NoteChangeMdSync) is { } synced
+            ? _history.GetSnapshotContent(synced.Id)
+            : null;
 
     /// <summary>The .md files directly in the folders, each once, in path order; a folder that
     /// does not exist is skipped.</summary>

@@ -61,13 +61,17 @@ public sealed class MdSyncServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task A_sync_with_nothing_changed_reports_up_to_date()
+    public async Task A_sync_with_no_file_changed_reports_up_to_date_and_keeps_notes_edited_since()
     {
         File.WriteAllText(Path.Combine(_folder, "same.md"), "unchanged");
         await SyncAsync();
+        await _data.History.QueuedSnapshotsDone();
+        var id = Assert.Single(_data.Projects.GetTasksForProject(_projectId)).Id;
+        _data.Projects.UpdateTaskNotes(id, "<p>edited in the program</p>");
 
         var result = await SyncAsync();
 
+        Assert.Equal("<p>edited in the program</p>", _data.Projects.GetTaskNotes(id));
         Assert.Equal((0, 0, 1), (result.Created, result.Updated, result.Unchanged));
         Assert.Empty(result.ChangedTaskIds);
         Assert.Equal(Language.MdSyncUpToDate(1), result.Summary());
