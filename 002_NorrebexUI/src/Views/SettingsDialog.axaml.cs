@@ -31,12 +31,6 @@ internal sealed partial class SettingsDialog : UserControl
         ("Tmds.DBus.Protocol", () => Language.LibDescDBus, "https://www.nuget.org/packages/Tmds.DBus.Protocol"),
     };
 
-    /// <summary>
-    /// The program's source has no address of its own in the code; the News row opens the release
-    /// notes page (<see cref="ReleaseNotes"/>) and this row the site that page lives on.
-    /// </summary>
-    private const string SourceCodeUrl = "https://updates.example/";
-
     /// <summary>Receives the saved <see cref="SettingsResult"/> on OK, null on Cancel.</summary>
     internal Action<object?>? OnComplete { get; set; }
 
@@ -100,12 +94,13 @@ internal sealed partial class SettingsDialog : UserControl
     private void BuildLibraries()
     {
         AddLibraryRow(Language.LibNews, Language.LibNewsDesc, ReleaseNotes.ForApp("", Language.CurrentLanguage));
-        AddLibraryRow(Language.LibSourceCode, Language.LibSourceCodeDesc, SourceCodeUrl);
+        // The code names no address for the program's source, so this row has no link.
+        AddLibraryRow(Language.LibSourceCode, Language.LibSourceCodeDesc, null);
         foreach (var (name, description, url) in Libraries)
             AddLibraryRow(name, description(), url);
     }
 
-    private void AddLibraryRow(string name, string description, string url)
+    private void AddLibraryRow(string name, string description, string? url)
     {
         var link = new Button
         {
@@ -116,10 +111,10 @@ internal sealed partial class SettingsDialog : UserControl
             Padding = new Thickness(0),
             Cursor = new Cursor(StandardCursorType.Hand),
         };
-        link.Click += (_, _) => OpenUrl(url);
+        link.Click += (_, _) => OpenUrl(url!);
 
         var panel = new StackPanel { Spacing = 2 };
-        panel.Children.Add(link);
+        panel.Children.Add(url is null ? new TextBlock { Text = name, Foreground = AppTheme.Brush(ThemeKeys.FgPrimary) } : link);
         panel.Children.Add(new TextBlock
         {
             Text = description,
