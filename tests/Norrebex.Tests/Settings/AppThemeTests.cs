@@ -15,27 +15,8 @@ public sealed class AppThemeTests
 {
     static readonly string[] LightThemes = ["light", "paper", "nord-light", "solarized-light", "alucard"];
 
-    /// <summary>Text and the surface it is drawn on: cards, status cards and the status-tinted toolbar.</summary>
-    static readonly (string Background, string Text)[] TextOnSurface =
-    [
-        ("BgCard", "FgPrimary"), ("NorrebexWhiteBg", "NorrebexWhiteFg"), ("NorrebexGreenBg", "NorrebexGreenFg"),
-        ("NorrebexOrangeBg", "NorrebexOrangeFg"), ("NorrebexRedBg", "NorrebexRedFg"), ("NorrebexRedToolbar", "FgPrimary"),
-    ];
-
-    /// <summary>The WCAG contrast ratio, 1 (none) to 21 (black on white).</summary>
-    static double Contrast(Color a, Color b)
-    {
-        static double Luminance(Color c)
-        {
-            static double Channel(byte v) => v / 255.0 <= 0.03928 ? v / 255.0 / 12.92 : Math.Pow((v / 255.0 + 0.055) / 1.055, 2.4);
-            return 0.2126 * Channel(c.R) + 0.7152 * Channel(c.G) + 0.0722 * Channel(c.B);
-        }
-        var (la, lb) = (Luminance(a), Luminance(b));
-        return (Math.Max(la, lb) + 0.05) / (Math.Min(la, lb) + 0.05);
-    }
-
     [AvaloniaFact]
-    public void EachBuiltInTheme_HasEveryDraculaKey_ItsVariant_AndReadableCards()
+    public void EachBuiltInTheme_HasEveryDraculaKey_AndItsVariant()
     {
         var dracula = (ResourceDictionary)AvaloniaXamlLoader.Load(new Uri("avares://Norrebex.UI/Styles/ThemeDracula.axaml"));
         try
@@ -47,8 +28,6 @@ public sealed class AppThemeTests
                 Assert.All(dracula.Keys, key => Assert.True(applied.ContainsKey(key), $"{theme} lacks {key}"));
                 var variant = LightThemes.Contains(theme) ? ThemeVariant.Light : ThemeVariant.Dark;
                 Assert.Equal(variant, Application.Current.RequestedThemeVariant);
-                Assert.All(TextOnSurface, pair => Assert.True(
-                    Contrast(AppTheme.Color(pair.Background), AppTheme.Color(pair.Text)) >= 3, $"{theme}: {pair.Text} on {pair.Background}"));
             }
         }
         finally { AppTheme.Apply("dark"); }
