@@ -372,4 +372,59 @@ public sealed class TaskPageTests
         Assert.True(view.CompareTabBorder.IsVisible);
         page.Main.Close();
     }
+
+    [AvaloniaFact]
+    public void TheRowsMenuButton_OpensTheRowMenu()
+    {
+        var page = TaskPage.Open((p, id) => Seed(p, id, "One"), "tasks");
+        var row = page.Row("One");
+        TaskPage.Click(row.GetLogicalDescendants().OfType<Button>().Single(b => Equals(b.Content, "⋯")));
+        Assert.True(row.ContextMenu!.IsOpen);
+        row.ContextMenu.Close();
+        page.Main.Close();
+    }
+
+    [AvaloniaFact]
+    public void TheTasksTab_ShowsANoteWrittenWhileItWasHidden()
+    {
+        int first = 0;
+        var page = TaskPage.Open((p, id) => { first = p.CreateTask(id, "First"); return p.CreateTask(id, "Second"); }, "tasks");
+        TaskPage.Click(page.View.NotesTabBtn);
+        TaskPage.Projects.UpdateTaskNotes(first, "<p>Written meanwhile</p>");
+        TaskPage.Click(page.View.ChildrenTabBtn);
+        Assert.Contains("Written meanwhile", ((Norrebex.UI.ViewModels.TaskViewModel)page.Row("First").Tag!).Notes);
+        page.Main.Close();
+    }
+
+    /// <summary>Opens a new project on a board holding one card; returns the card's id.</summary>
+    private static (TaskPage Page, KanbanBoardView Board, int Card) OpenBoard()
+    {
+        int card = 0;
+        var page = TaskPage.Open((p, id) =>
+        {
+            int board = p.CreateKanbanBoard(id, null, "Board", null, App.KanbanProfileService!.GetAll()[0]);
+            card = p.CreateCard(board, id, "The card", "[]");
+            return board;
+        }, "kanban");
+        return (page, page.View.KanbanPanel.Children.OfType<KanbanBoardView>().Single(), card);
+    }
+
+    [AvaloniaFact]
+    public void ACardSelectedOnTheBoard_EndsTheBreadcrumb()
+    {
+        var (page, board, card) = OpenBoard();
+        board.SelectCard(card);
+        Assert.Contains("The card", page.Main.MillerBarPanel.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
+        page.Main.Close();
+    }
+
+    [AvaloniaFact]
+    public void ABoardMadeFromTheBoard_OpensOnItsBoard()
+    {
+        var (page, board, _) = OpenBoard();
+        board.CreateBoard(App.KanbanProfileService!.GetAll()[0], "Second board");
+        Assert.Equal(("Second board", "kanban"),
+            (TaskPage.Projects.GetTask(page.View.CurrentTaskId!.Value)!.Name, page.View.ActiveTab));
+        page.Main.Close();
+    }
 }
