@@ -220,8 +220,12 @@ internal sealed class NoteEditorView : UserControl
             : null;
         SnapshotSaved?.Invoke(this, new NoteSnapshotSavedEventArgs { IsManualSave = manual, ChangeDescription = name });
         if (MainWindow.Instance is { } window)
+        {
             window.SaveStatusText.Text = SaveStatusLogic.ToolbarText(
                 this.FindAncestorOfType<TaskDetailView>() is not null, SaveStatusLogic.Describe(manual, name));
+            // The status line starts hidden (MainWindow.axaml); a save is what shows it.
+            window.SaveStatusText.IsVisible = window.SaveStatusText.Text.Length > 0;
+        }
     }
 
     private async Task AnswerImageAsync(EditorBridgeMessage message)

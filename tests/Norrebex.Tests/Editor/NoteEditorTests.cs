@@ -34,6 +34,19 @@ public sealed class NoteEditorTests
     }
 
     [AvaloniaFact]
+    public async Task A_save_on_the_task_page_shows_the_status_line()
+    {
+        int task = 0;
+        var page = Norrebex.Tests.TaskPage.TaskPage.Open((p, id) => task = p.CreateTask(id, "Status"));
+
+        await App.SharedEditor!.HandleMessageAsync($$"""{"type":"autosave","content":"<p>x</p>","noteId":{{task}}}""");
+
+        Assert.True(page.Main.SaveStatusText.IsVisible);
+        Assert.Equal(Language.NoteEditorAutoSaved("Status"), page.Main.SaveStatusText.Text);
+        page.Main.Close();
+    }
+
+    [AvaloniaFact]
     public void The_page_is_served_and_the_editor_reports_ready_once_it_has_loaded()
     {
         var editor = new NoteEditorView();
