@@ -63,7 +63,12 @@ internal sealed partial class NoteHistoryView : UserControl
     {
         SnapshotStack.Children.Clear();
         // Cards are rebuilt with the default border, so the old selection must not survive the
-        // rebuild.
+        // rebuild; nor may its diff (another task's note may now be shown), fetched or not.
+        if (_selectedId is not null)
+        {
+            _diffFetchToken++;
+            DiffCleared?.Invoke(this, EventArgs.Empty);
+        }
         _selectedId = null;
 
         // Without a service the list stays blank; the empty-history message appears only when the
