@@ -62,6 +62,13 @@ internal sealed class NoteEditorView : UserControl
         _host.NavigationCompleted += OnPageLoaded;
         _host.NavigationFailed += (_, _) => AppPaths.Log("The note editor page failed to load", _webView.Source);
         _host.MessageReceived += (_, raw) => _ = HandleMessageAsync(raw);
+        // On X11 a file dragged from the desktop is dropped on the window, never on the page in the
+        // native web view, so the drop is taken here and passed on as the page would.
+        FileDropZone.Attach(this, paths =>
+        {
+            if (!_readOnly && _noteId is int id)
+                HostMessage?.Invoke(this, new EditorBridgeMessage(EditorBridgeMessageKind.FilesDropped, NoteId: id, Files: TaskFileDrop.ReadPaths(paths)));
+        });
         // Source rather than Navigate: the web view loads it again if it is re-created after a move.
         if (App.EditorServerPort > 0)
             _webView.Source = new Uri($"http://127.0.0.1:{App.EditorServerPort}/{PageName}");
