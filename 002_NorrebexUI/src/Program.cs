@@ -76,8 +76,11 @@ static class Program
         var dataDir = AppPaths.DataDirectory;
         // The mutex is requested as owned; only the first process gets ownership, and that
         // ownership stays with this thread until ReleaseMutex. A later launch sees firstInstance
-        // false and never owns it.
-        var mutex = new System.Threading.Mutex(true, "NorrebexApp-SingleInstance", out var firstInstance);
+        // false and never owns it. Off Windows a plain name is seen only within one process
+        // session (each terminal is one), so there the name is machine-wide and carries the user,
+        // as the pipe's name does.
+        var mutex = new System.Threading.Mutex(true, OperatingSystem.IsWindows() ? "NorrebexApp-SingleInstance"
+            : "Global\\NorrebexApp-SingleInstance-" + Environment.UserName, out var firstInstance);
 
         var mode = DecideStartupMode(firstInstance, BackupService.StartupFailedFlagExists(dataDir));
 

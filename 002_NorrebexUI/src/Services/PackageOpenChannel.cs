@@ -81,8 +81,10 @@ internal static class PackageOpenChannel
         {
             NamedPipeServerStream next;
             // The first instance is created with FirstPipeInstance, so this throws when any
-            // process already holds the name.
-            try { next = Listen(pipeName, first: true); }
+            // process already holds the name. Off Windows the pipe is a socket file that a run
+            // ending without closing it leaves behind, and FirstPipeInstance fails on that file;
+            // there the single-instance mutex alone keeps the name to one process.
+            try { next = Listen(pipeName, first: OperatingSystem.IsWindows()); }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
                 return; // another instance already owns the pipe name
