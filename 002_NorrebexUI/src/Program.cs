@@ -339,7 +339,13 @@ static class Program
 
 sealed class RecoveryApp : Avalonia.Application
 {
-    public override void Initialize() { }
+    // The list of backups and the buttons need the control templates a theme gives; without one
+    // the list shows nothing.
+    public override void Initialize()
+    {
+        Styles.Add(new Avalonia.Themes.Fluent.FluentTheme());
+        RequestedThemeVariant = Avalonia.Styling.ThemeVariant.Dark;
+    }
 
     public override void OnFrameworkInitializationCompleted()
     {

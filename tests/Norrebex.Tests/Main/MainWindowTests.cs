@@ -78,6 +78,20 @@ public sealed class MainWindowTests
     }
 
     [AvaloniaFact]
+    public void ProjectList_ShowsAProjectMadeThroughTheServices()
+    {
+        TestApp.WaitForServices();
+        var name = Unique("Listed");
+        App.ProjectService!.CreateProject("🧪", name);
+
+        var window = Open();
+
+        var list = Assert.IsType<ProjectListView>(window.LeftContent.Content);
+        Assert.Contains(list.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.Contains(name) == true);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void NewProject_RefusesAnEmptyNameThenShowsTheProject()
     {
         var window = Open();
