@@ -151,6 +151,20 @@ public sealed class MainWindowTests
     }
 
     [AvaloniaFact]
+    public void ViewButtons_SwitchBetweenTheCardsAndTheTitleList()
+    {
+        var window = Open();
+
+        Click(window.BtnViewTitle);
+        Assert.Equal(ProjectViewMode.Title, Vm(window).ViewMode);
+        Assert.IsType<ProjectTitleListView>(window.LeftContent.Content);
+        Click(window.BtnViewDetail);
+
+        Assert.IsType<ProjectListView>(window.LeftContent.Content);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void ArchiveThenRestore_ThroughTheMenuAndTheArchiveView()
     {
         var window = Open();
