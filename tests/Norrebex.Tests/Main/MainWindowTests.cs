@@ -78,6 +78,20 @@ public sealed class MainWindowTests
     }
 
     [AvaloniaFact]
+    public void ProjectList_ShowsAProjectMadeThroughTheServices()
+    {
+        TestApp.WaitForServices();
+        var name = Unique("Listed");
+        App.ProjectService!.CreateProject("🧪", name);
+
+        var window = Open();
+
+        var list = Assert.IsType<ProjectListView>(window.LeftContent.Content);
+        Assert.Contains(list.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.Contains(name) == true);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void NewProject_RefusesAnEmptyNameThenShowsTheProject()
     {
         var window = Open();
@@ -133,6 +147,20 @@ public sealed class MainWindowTests
 
         Assert.Equal("last_update_asc", Vm(window).SortOrder);
         Assert.True(Position(first.Id) < Position(second.Id));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void ViewButtons_SwitchBetweenTheCardsAndTheTitleList()
+    {
+        var window = Open();
+
+        Click(window.BtnViewTitle);
+        Assert.Equal(ProjectViewMode.Title, Vm(window).ViewMode);
+        Assert.IsType<ProjectTitleListView>(window.LeftContent.Content);
+        Click(window.BtnViewDetail);
+
+        Assert.IsType<ProjectListView>(window.LeftContent.Content);
         window.Close();
     }
 
