@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Threading;
 using Norrebex.UI;
 using Norrebex.UI.Views;
 
@@ -31,4 +32,20 @@ public static class TestApp
 
     /// <summary>Waits for the services App starts in the background.</summary>
     public static void WaitForServices() => App.ServicesReady.GetAwaiter().GetResult();
+
+    /// <summary>
+    /// Shows a new main window and waits until it has finished its start, which happens once its
+    /// note editor is ready and goes back to the last place opened: a test acting earlier would
+    /// see that navigation land in the middle of its steps.
+    /// </summary>
+    internal static MainWindow OpenMainWindow()
+    {
+        WaitForServices();
+        var window = new MainWindow();
+        window.Show();
+        for (var until = DateTime.UtcNow.AddSeconds(20); App.SharedEditor is not { IsReady: true } && DateTime.UtcNow < until; Thread.Sleep(10))
+            Dispatcher.UIThread.RunJobs();
+        Dispatcher.UIThread.RunJobs();
+        return window;
+    }
 }

@@ -54,7 +54,8 @@ public sealed class NoteEditorTests
         editor.EditorReady += (_, _) => ready++;
         var window = new Window { Content = editor };
         window.Show();
-        for (var i = 0; i < 100 && ready == 0; i++)
+        // The page loads off the UI thread, so this waits for it, up to a busy machine's pace.
+        for (var until = DateTime.UtcNow.AddSeconds(20); ready == 0 && DateTime.UtcNow < until; Thread.Sleep(10))
             Dispatcher.UIThread.RunJobs();
 
         Assert.Equal(1, ready);

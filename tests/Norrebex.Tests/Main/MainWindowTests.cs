@@ -26,10 +26,7 @@ public sealed class MainWindowTests
         var settings = App.SettingsService!.Load();
         settings.LastProjectId = 0;
         App.SettingsService.Save(settings);
-        var window = new MainWindow();
-        window.Show();
-        Dispatcher.UIThread.RunJobs();
-        return window;
+        return TestApp.OpenMainWindow();
     }
 
     static MainViewModel Vm(MainWindow window) => Assert.IsType<MainViewModel>(window.DataContext);

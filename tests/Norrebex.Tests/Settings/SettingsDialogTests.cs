@@ -14,14 +14,7 @@ namespace Norrebex.Tests.Settings;
 /// </summary>
 public sealed class SettingsDialogTests
 {
-    static MainWindow Open()
-    {
-        var window = new MainWindow();
-        window.Show();
-        TestApp.WaitForServices();
-        Dispatcher.UIThread.RunJobs();
-        return window;
-    }
+    static MainWindow Open() => TestApp.OpenMainWindow();
 
     static void Click(Button button)
     {

@@ -31,10 +31,7 @@ internal sealed class TaskPage
     /// open, or null), and opens it the way the window opens a place.</summary>
     internal static TaskPage Open(Func<ProjectService, int, int?> seed, string? tab = null)
     {
-        var main = new MainWindow();
-        main.Show();
-        TestApp.WaitForServices();
-        Dispatcher.UIThread.RunJobs();
+        var main = TestApp.OpenMainWindow();
         int projectId = Projects.CreateProject("🧪", "Tasks " + Guid.NewGuid().ToString("N")[..8]);
         int? taskId = seed(Projects, projectId);
         Assert.IsType<MainViewModel>(main.DataContext).LoadProjects();
