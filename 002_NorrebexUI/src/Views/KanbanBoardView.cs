@@ -29,6 +29,8 @@ internal sealed class KanbanBoardView : UserControl
     private readonly KanbanCardPanel _cardPanel;
     /// <summary>Each stage's column, for finding the column a dragged card is dropped on.</summary>
     private readonly List<(string Stage, Border Column)> _columns = [];
+    /// <summary>Each card's border, for outlining the selected card without a rebuild.</summary>
+    private readonly Dictionary<int, Border> _cardBorders = [];
 
     private Task? _board;
     private ProjectService? _projects;
@@ -175,6 +177,7 @@ internal sealed class KanbanBoardView : UserControl
 
         _columnsStack.Children.Clear();
         _columns.Clear();
+        _cardBorders.Clear();
         var byStage = _cards.ToLookup(c => KanbanBoardLogic.DeriveStage(_stages, c));
         for (var i = 0; i < _stages.Count; i++)
         {
@@ -328,6 +331,7 @@ internal sealed class KanbanBoardView : UserControl
             Cursor = new Cursor(StandardCursorType.Hand),
             Child = body,
         };
+        _cardBorders[card.Id] = border;
         border.Tapped += (_, _) => SelectCard(card.Id);
         border.DoubleTapped += (_, _) => NavigateToKanbanTask?.Invoke(this, card.Id);
         border.PointerPressed += (_, e) =>
@@ -434,11 +438,17 @@ internal sealed class KanbanBoardView : UserControl
 
     internal void SelectCard(int cardId)
     {
+        // The panel saves its title and blocker boxes when they lose focus, and a clicked card
+        // takes no focus, so the focus is cleared before the panel shows another card.
+        TopLevel.GetTopLevel(this)?.FocusManager?.Focus(null);
         if (_cards.FirstOrDefault(c => c.Id == cardId) is not { } card) return;
         _selectedCardId = cardId;
         LoadCardPanel(card);
         _cardPanelHost.IsVisible = true;
-        Rebuild();
+        // Only the outlines change: rebuilt cards would break a double-click, whose second press
+        // must land on the element of the first.
+        foreach (var (id, cardBorder) in _cardBorders)
+            cardBorder.BorderBrush = AppTheme.Brush(id == cardId ? "AccentBlue" : "BorderSubtle");
         CardSelectionChanged?.Invoke(this, EventArgs.Empty);
     }
 

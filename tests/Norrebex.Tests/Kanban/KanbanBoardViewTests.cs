@@ -103,6 +103,30 @@ public sealed class KanbanBoardViewTests
     }
 
     [AvaloniaFact]
+    public void A_title_being_typed_is_saved_when_another_card_is_selected()
+    {
+        using var board = new Board();
+        board.View.AddCard("Login page");
+        board.View.AddCard("Logout");
+        var window = new Window { Content = board.View };
+        window.Show();
+        board.View.SelectCard(board.Card("Login page").Id);
+        // The shown panel is laid out before its title can take focus.
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        board.Panel.CardTitle.Focus();
+        Assert.True(board.Panel.CardTitle.IsFocused);
+        board.Panel.CardTitle.Text = "Sign-in page";
+
+        board.View.SelectCard(board.Card("Logout").Id);
+        // Closed before the data goes, so the shown panel stops following theme changes.
+        window.Close();
+
+        Assert.Contains(board.Data.Projects.GetTaskInProject(board.BoardId, board.ProjectId)!.Children,
+            c => c.Name == "Sign-in page");
+        Assert.Equal("Logout", board.Panel.CardTitle.Text);
+    }
+
+    [AvaloniaFact]
     public void A_subtask_is_added_from_the_card_panel()
     {
         using var board = new Board();
