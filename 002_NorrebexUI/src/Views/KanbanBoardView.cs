@@ -266,7 +266,8 @@ internal sealed class KanbanBoardView : UserControl
             Width = ColumnWidth,
             Margin = new Thickness(0, 0, 10, 0),
             CornerRadius = new CornerRadius(6),
-            Background = AppTheme.Brush("BgSecondary"),
+            // The board sits on BgSecondary, so the column takes the next shade to show as a lane.
+            Background = AppTheme.Brush("BgTertiary"),
             Child = stack,
         };
     }
