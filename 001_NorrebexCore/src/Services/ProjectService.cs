@@ -509,21 +509,28 @@ public class ProjectService
 
     /// <summary>
     /// Takes a task out of a project: with its subtree it is deleted, unless another project
-    /// still holds it, in which case only this project's place for it goes.
+    /// still holds it, in which case only this project's place for it goes. A subtask's place is
+    /// under its parent, which every project holding the tree shares, so it leaves them all; it
+    /// stays, without its parent, only where it heads a project itself.
     /// </summary>
     public virtual void RemoveTaskFromProject(int taskId, int projectId)
     {
         using var tx = _main.BeginTransaction();
-        _main.Execute("DELETE FROM ProjectTasks WHERE project_id=@projectId AND task_id=@taskId", new { projectId, taskId }, tx);
-        var heldElsewhere = _main.ExecuteScalar<int>(
-            $"SELECT COUNT(*) FROM {ProjectMembership.ProjectsOf("@taskId", "r.project_id", "r.project_id <> @projectId")}",
-            new { taskId, projectId }, tx) > 0;
+        var args = new { taskId, projectId };
+        var isRoot = _main.ExecuteScalar<int>("SELECT COUNT(*) FROM ProjectRoots WHERE project_id=@projectId AND task_id=@taskId", args, tx) > 0;
+        _main.Execute("DELETE FROM ProjectTasks WHERE project_id=@projectId AND task_id=@taskId", args, tx);
+        var heldElsewhere = _main.ExecuteScalar<int>(isRoot
+            ? $"SELECT COUNT(*) FROM {ProjectMembership.ProjectsOf("@taskId", "r.project_id", "r.project_id <> @projectId")}"
+            : "SELECT COUNT(*) FROM ProjectRoots WHERE task_id=@taskId AND project_id <> @projectId",
+            args, tx) > 0;
         List<int> removed = [];
         if (!heldElsewhere)
         {
             removed = SubtreeIds(taskId, tx);
             DeleteTaskRows(_main, removed, tx);
         }
+        else if (!isRoot)
+            _main.Execute("UPDATE Tasks SET parent_task_id=NULL WHERE id=@taskId", args, tx);
         FolderInvariants.Enforce(_main, tx);
         TouchProject(projectId, DbDate.UtcNowText(), tx);
         tx.Commit();

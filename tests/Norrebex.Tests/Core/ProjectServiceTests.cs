@@ -129,9 +129,13 @@ public sealed class ProjectServiceTests
         var parent = projects.CreateTask(projectId, "Parent");
         var child = projects.CreateChildTask(parent, projectId, "Child");
         var shared = projects.CreateTask(projectId, "Shared");
+        var sharedChild = projects.CreateChildTask(shared, projectId, "Shared child");
         projects.AddAttachment(child, "a.bin", null, [9]);
         var other = projects.Branches.BranchTasks([shared], new("🌱", "Other", ""), projectId);
 
+        // A subtask of a tree two projects share is deleted from both.
+        projects.RemoveTaskFromProject(sharedChild, other);
+        Assert.Null(projects.GetTask(sharedChild));
         projects.RemoveTaskFromProject(parent, projectId);
         projects.RemoveTaskFromProject(shared, projectId);
 
