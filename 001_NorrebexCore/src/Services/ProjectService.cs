@@ -121,21 +121,35 @@ public class ProjectService
         if (from.ExecuteScalar<int>("SELECT COUNT(*) FROM Projects WHERE id=@id", new { id }) == 0)
             throw new InvalidOperationException($"Project {id} does not exist.");
         var taskIds = TaskIdsOf(from, id, null);
-        var ids = new { ids = taskIds, id };
         using (var toTx = to.BeginTransaction())
         {
+            // A task that another project shares can be in both databases, and main's copy is the
+            // live one: archiving replaces the archive's older copy, restoring keeps main's copy
+            // with its attachments, history and folders.
+            var held = to.Query<int>("SELECT id FROM Tasks WHERE id IN @taskIds", new { taskIds }, toTx).ToList();
+            if (archived)
+                to.Execute(
+                    @"DELETE FROM Tasks WHERE id IN @held;
+                      DELETE FROM Attachments WHERE parent_type='task' AND parent_id IN @held;
+                      DELETE FROM Folders WHERE task_id IN @held;",
+                    new { held }, toTx);
+            var moved = archived ? taskIds : taskIds.Except(held).ToList();
+            var ids = new { ids = moved, id };
             CopyRows(from, to, toTx, "Projects", "id = @id", ids);
             var order = (to.ExecuteScalar<int?>("SELECT MAX(display_order) FROM Projects WHERE id <> @id", new { id }, toTx) ?? 0) + 1;
             to.Execute("UPDATE Projects SET archived_date=@archivedDate, display_order=@order WHERE id=@id",
                 new { id, archivedDate = archived ? DbDate.UtcNowText() : null, order }, toTx);
-            // A task both databases hold keeps the copy of the side it moves to.
-            CopyRows(from, to, toTx, "Tasks", "id IN @ids", ids, ignoreExisting: true);
+            // A merge may have given one of these uids to another task of the target, and the
+            // unique uid index would refuse the row; the moved task takes a fresh uid (the insert
+            // trigger's) instead.
+            var uids = to.Query<string>("SELECT uid FROM Tasks WHERE uid IS NOT NULL", transaction: toTx).ToHashSet(StringComparer.Ordinal);
+            CopyRows(from, to, toTx, "Tasks", "id IN @ids", ids,
+                adjust: row => { if (row["uid"] is string uid && !uids.Add(uid)) row["uid"] = null; });
             CopyRows(from, to, toTx, "ProjectTasks", "project_id = @id", ids, ignoreExisting: true);
-            var present = to.Query<int>("SELECT id FROM Attachments WHERE parent_type='task' AND parent_id IN @ids", ids, toTx).ToList();
-            CopyRows(from, to, toTx, "Attachments", "parent_type='task' AND parent_id IN @ids AND id NOT IN @present", new { ids = taskIds, present });
-            foreach (var taskId in taskIds)
+            CopyRows(from, to, toTx, "Attachments", "parent_type='task' AND parent_id IN @ids", ids);
+            foreach (var taskId in moved)
                 StatusHistoryStore.Copy(taskId, from, to, toTx);
-            CopyFolders(from, to, toTx, id, taskIds);
+            CopyFolders(from, to, toTx, id, moved);
             toTx.Commit();
         }
         // The note history is keyed by task id, and the ids move unchanged, so it stays as it is.
@@ -180,14 +194,15 @@ public class ProjectService
     /// <summary>
     /// Copies rows between the two databases column by column, keeping their ids. The column list
     /// is read from the table itself, so both databases need the same schema (they run the same
-    /// scripts).
+    /// scripts). <paramref name="adjust"/> may change a row's values before it is written.
     /// </summary>
     private static void CopyRows(SqliteConnection from, SqliteConnection to, SqliteTransaction toTx,
-        string table, string where, object args, bool ignoreExisting = false)
+        string table, string where, object args, bool ignoreExisting = false, Action<IDictionary<string, object?>>? adjust = null)
     {
         foreach (var source in from.Query($"SELECT * FROM {table} WHERE {where}", args))
         {
             IDictionary<string, object?> row = DapperRow.Row(source);
+            adjust?.Invoke(row);
             var columns = row.Keys.ToList();
             var parameters = new DynamicParameters();
             for (var i = 0; i < columns.Count; i++)

@@ -1,3 +1,4 @@
+using Dapper;
 using Norrebex.Core.Models;
 
 namespace Norrebex.Tests.Core;
@@ -56,6 +57,46 @@ public sealed class ProjectServiceTests
         Assert.Equal([1, 2, 3], projects.GetAttachmentData(Assert.Single(restoredChild.Attachments).Id));
         Assert.Equal("Group", Assert.Single(projects.Folders.GetProjectFolders(projectId).Folders).Name);
         Assert.Equal(NorrebexStatus.Red, Assert.Single(projects.StatusHistory.GetChanges(child)).To);
+    }
+
+    [Fact]
+    public void A_task_two_projects_share_keeps_its_live_copy_when_either_moves()
+    {
+        using var data = new TestData();
+        var projects = data.Projects;
+        var first = projects.CreateProject("📁", "First", null);
+        var task = projects.CreateTask(first, "Shared");
+        var second = projects.Branches.BranchTasks([task], new("🌱", "Second", ""), first);
+        projects.ArchiveProject(first);
+        projects.SetTaskStatus(task, NorrebexStatus.Orange);
+
+        projects.UnarchiveProject(first);
+        Assert.Equal([NorrebexStatus.Orange], projects.StatusHistory.GetChanges(task).Select(c => c.To));
+
+        projects.ArchiveProject(first);
+        projects.SetTaskStatus(task, NorrebexStatus.Red);
+        projects.ArchiveProject(second);
+        Assert.Equal(NorrebexStatus.Red, projects.ComputeStatusSnapshot(first, archived: true).TaskStatus(task));
+    }
+
+    [Fact]
+    public void A_restored_task_whose_uid_another_task_took_meanwhile_comes_back_with_a_new_one()
+    {
+        using var data = new TestData();
+        var projects = data.Projects;
+        var archived = projects.CreateProject("📦", "Old", null);
+        var task = projects.CreateTask(archived, "Kept");
+        projects.ArchiveProject(archived);
+        var uid = data.Db.ArchiveConnection.ExecuteScalar<string>("SELECT uid FROM Tasks WHERE id=@task", new { task });
+        // What a merge does when the package's uid is free in main.db.
+        var other = projects.CreateTask(projects.CreateProject("📁", "New", null), "Took the uid");
+        data.Db.MainConnection.Execute("UPDATE Tasks SET uid=@uid WHERE id=@other", new { uid, other });
+
+        projects.UnarchiveProject(archived);
+
+        var restored = projects.GetTask(task)!;
+        Assert.Equal("Kept", restored.Name);
+        Assert.NotEqual(uid, restored.Uid);
     }
 
     [Fact]
