@@ -103,8 +103,7 @@ public class ProjectService
         using var tx = db.BeginTransaction();
         var orphans = RemoveProjectRows(db, id, tx);
         tx.Commit();
-        if (db == _main)
-            DeleteNoteHistory(orphans);
+        DeleteNoteHistory(orphans);
     }
 
     /// <summary>
@@ -249,11 +248,17 @@ public class ProjectService
         StatusHistoryStore.DeleteFor(db, tx, taskIds);
     }
 
-    private void DeleteNoteHistory(IEnumerable<int> taskIds)
+    /// <summary>
+    /// Drops the note history of removed tasks. It is keyed by task id, which a task keeps in both
+    /// databases, so a task that one of them still holds keeps its history.
+    /// </summary>
+    private void DeleteNoteHistory(IReadOnlyCollection<int> taskIds)
     {
-        if (_noteHistory is null)
+        if (_noteHistory is null || taskIds.Count == 0)
             return;
-        foreach (var taskId in taskIds)
+        const string Held = "SELECT id FROM Tasks WHERE id IN @taskIds";
+        var held = _main.Query<int>(Held, new { taskIds }).Concat(_archive.Query<int>(Held, new { taskIds })).ToHashSet();
+        foreach (var taskId in taskIds.Where(t => !held.Contains(t)))
             _noteHistory.DeleteHistory(TaskParentType, taskId);
     }
 

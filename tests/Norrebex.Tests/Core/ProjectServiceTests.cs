@@ -80,6 +80,23 @@ public sealed class ProjectServiceTests
     }
 
     [Fact]
+    public void A_deleted_tasks_note_history_goes_once_neither_database_holds_the_task()
+    {
+        using var data = new TestData();
+        var projects = data.Projects;
+        var first = projects.CreateProject("📁", "First", null);
+        var task = projects.CreateTask(first, "Shared");
+        var second = projects.Branches.BranchTasks([task], new("🌱", "Second", ""), first);
+        data.History.SaveSnapshot("task", task, "<p>note</p>", isManualSave: false);
+        projects.ArchiveProject(first);
+
+        projects.DeleteProject(second);
+        Assert.Single(data.History.GetSnapshots("task", task));
+        projects.DeleteArchivedProject(first);
+        Assert.Empty(data.History.GetSnapshots("task", task));
+    }
+
+    [Fact]
     public void A_restored_task_whose_uid_another_task_took_meanwhile_comes_back_with_a_new_one()
     {
         using var data = new TestData();
