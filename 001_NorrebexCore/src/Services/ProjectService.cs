@@ -249,8 +249,9 @@ public class ProjectService
     }
 
     /// <summary>
-    /// Drops the note history of removed tasks. It is keyed by task id, which a task keeps in both
-    /// databases, so a task that one of them still holds keeps its history.
+    /// Drops the note history of removed tasks, manual saves too: nothing can show the history of
+    /// a task that is gone. It is keyed by task id, which a task keeps in both databases, so a
+    /// task that one of them still holds keeps its history.
     /// </summary>
     private void DeleteNoteHistory(IReadOnlyCollection<int> taskIds)
     {
@@ -259,7 +260,7 @@ public class ProjectService
         const string Held = "SELECT id FROM Tasks WHERE id IN @taskIds";
         var held = _main.Query<int>(Held, new { taskIds }).Concat(_archive.Query<int>(Held, new { taskIds })).ToHashSet();
         foreach (var taskId in taskIds.Where(t => !held.Contains(t)))
-            _noteHistory.DeleteHistory(TaskParentType, taskId);
+            _noteHistory.DeleteHistory(TaskParentType, taskId, includeManualSaves: true);
     }
 
     private static List<int> TaskIdsOf(SqliteConnection db, int projectId, SqliteTransaction? tx) =>

@@ -87,7 +87,7 @@ public sealed class ProjectServiceTests
         var first = projects.CreateProject("📁", "First", null);
         var task = projects.CreateTask(first, "Shared");
         var second = projects.Branches.BranchTasks([task], new("🌱", "Second", ""), first);
-        data.History.SaveSnapshot("task", task, "<p>note</p>", isManualSave: false);
+        data.History.SaveSnapshot("task", task, "<p>note</p>", isManualSave: true);
         projects.ArchiveProject(first);
 
         projects.DeleteProject(second);
