@@ -17,11 +17,14 @@ public static class BackupService
     private const int SlotsKept = 5;
     private const string SlotTimeFormat = "yyyyMMdd-HHmmss";
 
-    /// <summary>The data files a backup holds; the WAL files hold what is not yet checkpointed.</summary>
+    /// <summary>
+    /// The data files a backup holds; the WAL files and LiteDB's log hold what is not yet
+    /// checkpointed, and a restore must not leave the current ones beside the restored files.
+    /// </summary>
     private static readonly string[] DataFiles =
     [
         "main.db", "main.db-wal", "archive.db", "archive.db-wal", "profiles.db", "profiles.db-wal",
-        "settings.db", "settings.db-wal", "note_history.db", "note_history_v2.litedb",
+        "settings.db", "settings.db-wal", "note_history.db", "note_history_v2.litedb", "note_history_v2-log.litedb",
     ];
 
     /// <summary>One backup: a folder under the data folder's <c>backups</c> folder.</summary>
