@@ -58,10 +58,8 @@ public class ProjectService
     public IReadOnlyList<Project> GetArchivedProjects() =>
         _archive.Query("SELECT * FROM Projects ORDER BY archived_date DESC, id DESC").Select(MapProject).ToList();
 
-    public Project? GetProject(int id) => GetProject(id, archived: false);
-
-    public Project? GetProject(int id, bool archived) =>
-        Db(archived).Query("SELECT * FROM Projects WHERE id=@id", new { id }).Select(MapProject).FirstOrDefault();
+    public Project? GetProject(int id) =>
+        _main.Query("SELECT * FROM Projects WHERE id=@id", new { id }).Select(MapProject).FirstOrDefault();
 
     public virtual int CreateProject(string emoji, string name, string? description = null)
     {
@@ -82,15 +80,6 @@ public class ProjectService
     public virtual void SetMdRepoPath(int id, string? paths) =>
         _main.Execute("UPDATE Projects SET md_repo_path=@paths WHERE id=@id",
             new { id, paths = string.IsNullOrWhiteSpace(paths) ? null : paths });
-
-    /// <summary>Stores the manual order of the active projects: the first id is first.</summary>
-    public virtual void ReorderProjects(IReadOnlyList<int> projectIds)
-    {
-        using var tx = _main.BeginTransaction();
-        for (var i = 0; i < projectIds.Count; i++)
-            _main.Execute("UPDATE Projects SET display_order=@order WHERE id=@id", new { id = projectIds[i], order = i + 1 }, tx);
-        tx.Commit();
-    }
 
     /// <summary>Deletes an active project with the tasks that belong to no other project.</summary>
     public virtual void DeleteProject(int id) => DeleteProject(_main, id);
@@ -273,7 +262,7 @@ public class ProjectService
     /// <summary>The project's task tree without notes, and its rolled-up status.</summary>
     public ProjectStatusSnapshot ComputeStatusSnapshot(int projectId, bool archived)
     {
-        var roots = LoadTree(Db(archived), projectId, withNotes: false);
+        var roots = LoadTree(archived ? _archive : _main, projectId, withNotes: false);
         return new ProjectStatusSnapshot(TaskRollup.RollupProject(roots), Flatten(roots).DistinctBy(t => t.Id).ToList());
     }
 
@@ -285,9 +274,7 @@ public class ProjectService
 
     /// <summary>The project's top-level tasks in list order, each with its subtree, notes and
     /// attachments.</summary>
-    public IReadOnlyList<Task> GetTasksForProject(int projectId) => GetTasksForProject(projectId, archived: false);
-
-    public IReadOnlyList<Task> GetTasksForProject(int projectId, bool archived) => LoadTree(Db(archived), projectId, withNotes: true);
+    public IReadOnlyList<Task> GetTasksForProject(int projectId) => LoadTree(_main, projectId, withNotes: true);
 
     /// <summary>One task as the project shows it, with its subtree; null when the project does
     /// not hold it.</summary>
@@ -595,8 +582,6 @@ public class ProjectService
         ?? _archive.ExecuteScalar<byte[]?>("SELECT file_data FROM Attachments WHERE id=@id", new { id });
 
     // ---------- mapping ----------
-
-    private SqliteConnection Db(bool archived) => archived ? _archive : _main;
 
     /// <summary>
     /// The project's roots in list order, each with its subtree. Every task carries the project's

@@ -16,11 +16,11 @@ public sealed class ProjectServiceTests
 
         projects.UpdateProject(first, "🌿", "First renamed", "described");
         projects.SetMdRepoPath(first, "/notes/a\n/notes/b");
-        projects.ReorderProjects([second, first]);
 
         var edited = projects.GetProject(first)!;
         Assert.Equal(("🌿", "First renamed", "described", "/notes/a\n/notes/b"), (edited.Emoji, edited.Name, edited.Description, edited.MdRepoPath));
-        Assert.Equal([second, first], projects.GetAllProjects("manual").Select(p => p.Id));
+        Assert.Equal([first, second], projects.GetAllProjects("manual").Select(p => p.Id));
+        Assert.Equal([second, first], projects.GetAllProjects("created_desc").Select(p => p.Id));
 
         projects.DeleteProject(second);
         Assert.Equal([first], projects.GetAllProjects().Select(p => p.Id));
@@ -45,9 +45,8 @@ public sealed class ProjectServiceTests
         Assert.Null(projects.GetTask(child));
         var archived = Assert.Single(projects.GetArchivedProjects());
         Assert.NotNull(archived.ArchivedDate);
-        var tree = projects.GetTasksForProject(projectId, archived: true);
-        Assert.Equal("Child", Assert.Single(Assert.Single(tree).Children).Name);
-        Assert.Equal(NorrebexStatus.Red, projects.ComputeStatusSnapshot(projectId, archived: true).ProjectStatus);
+        var snapshot = projects.ComputeStatusSnapshot(projectId, archived: true);
+        Assert.Equal((NorrebexStatus.Red, NorrebexStatus.Red), (snapshot.ProjectStatus, snapshot.TaskStatus(parent)));
 
         projects.UnarchiveProject(projectId);
 
