@@ -155,38 +155,17 @@ public sealed class ProjectExporter
     private static Stream OpenAttachment(SqliteConnection db, AttachmentRow attachment) =>
         attachment.Size is null ? Stream.Null : new SqliteBlob(db, "Attachments", "file_data", attachment.Id, readOnly: true);
 
-    /// <summary>The task's note part, its images moved to blobs; returns its path, or null without a note.</summary>
+    /// <summary>
+    /// The task's note part, its images moved to blobs; returns its path, or null without a note.
+    /// The import writes this HTML back as the note, a form the program reads too.
+    /// </summary>
     private string? WriteNote(PackageWriter writer, TaskRow task, Blobs blobs)
     {
-        if (NoteHtml(task.Notes) is not { Length: > 0 } html)
+        if (ProjectService.NoteHtml(task.Notes) is not { Length: > 0 } html)
             return null;
         var path = ProjectPackage.NotePart(Key(task.Id));
         WriteText(writer, path, ProjectPackage.HtmlType, WithImagesAsBlobs(html, blobs));
         return path;
-    }
-
-    /// <summary>
-    /// The HTML of a stored note: the "html" of the editor's <c>{"content", "html"}</c> JSON, or the
-    /// text itself when it isn't JSON. The import writes this HTML back as the note, a form the
-    /// program reads too; JSON that is no such object holds no note.
-    /// </summary>
-    private static string? NoteHtml(string? stored)
-    {
-        if (string.IsNullOrWhiteSpace(stored))
-            return null;
-        try
-        {
-            using var document = JsonDocument.Parse(stored);
-            return document.RootElement.ValueKind == JsonValueKind.Object
-                && document.RootElement.TryGetProperty("html", out var html)
-                && html.ValueKind == JsonValueKind.String
-                    ? html.GetString()
-                    : null;
-        }
-        catch (JsonException)
-        {
-            return stored;
-        }
     }
 
     /// <summary>

@@ -323,23 +323,30 @@ public class ProjectService
                 new { taskId })
             .Select(p => string.IsNullOrEmpty(p.Emoji) ? p.Name : $"{p.Emoji} {p.Name}").ToList();
 
-    /// <summary>The task's note as HTML: the <c>html</c> of a stored <c>{"content", "html"}</c>
-    /// note, or the stored text when it is plain HTML.</summary>
-    public string? GetTaskNotes(int taskId)
+    /// <summary>The task's note as HTML (see <see cref="NoteHtml"/>).</summary>
+    public string? GetTaskNotes(int taskId) =>
+        NoteHtml(_main.ExecuteScalar<string?>("SELECT notes FROM Tasks WHERE id=@taskId", new { taskId }));
+
+    /// <summary>
+    /// The HTML of a stored note: the "html" of the editor's <c>{"content", "html"}</c> JSON, or the
+    /// text itself when it isn't JSON; null for no note, and for JSON that is no such object.
+    /// </summary>
+    internal static string? NoteHtml(string? stored)
     {
-        var notes = _main.ExecuteScalar<string?>("SELECT notes FROM Tasks WHERE id=@taskId", new { taskId });
-        if (string.IsNullOrWhiteSpace(notes))
-            return notes;
+        if (string.IsNullOrWhiteSpace(stored))
+            return null;
         try
         {
-            using var doc = JsonDocument.Parse(notes);
-            return doc.RootElement.ValueKind == JsonValueKind.Object
-                && doc.RootElement.TryGetProperty("html", out var html) && html.ValueKind == JsonValueKind.String
-                ? html.GetString() : "";
+            using var document = JsonDocument.Parse(stored);
+            return document.RootElement.ValueKind == JsonValueKind.Object
+                && document.RootElement.TryGetProperty("html", out var html)
+                && html.ValueKind == JsonValueKind.String
+                    ? html.GetString()
+                    : null;
         }
         catch (JsonException)
         {
-            return notes;
+            return stored;
         }
     }
 
