@@ -11,6 +11,30 @@ namespace Norrebex.Core.Services;
 /// </summary>
 public sealed class SettingsService
 {
+    /// <summary>
+    /// Each setting's key, its stored text, and how that text is read back; a text that is
+    /// missing or unreadable keeps the value the settings already hold.
+    /// </summary>
+    private static readonly (string Key, Func<AppSettings, string?> Get, Action<AppSettings, string?> Set)[] Keys =
+    [
+        ("device_id", s => s.DeviceId, (s, v) => s.DeviceId = v ?? s.DeviceId),
+        ("language", s => s.Language, (s, v) => s.Language = v ?? s.Language),
+        ("theme", s => s.Theme, (s, v) => s.Theme = v ?? s.Theme),
+        ("file_icons", s => s.FileIcons, (s, v) => s.FileIcons = v ?? s.FileIcons),
+        ("spell_check_lang", s => s.SpellCheckLang, (s, v) => s.SpellCheckLang = v ?? s.SpellCheckLang),
+        ("window_width", s => Text(s.WindowWidth), (s, v) => s.WindowWidth = Int(v) ?? s.WindowWidth),
+        ("window_height", s => Text(s.WindowHeight), (s, v) => s.WindowHeight = Int(v) ?? s.WindowHeight),
+        ("last_project_id", s => Text(s.LastProjectId), (s, v) => s.LastProjectId = Int(v) ?? s.LastProjectId),
+        ("last_task_id", s => s.LastTaskId is { } id ? Text(id) : null, (s, v) => s.LastTaskId = Int(v)),
+        ("last_tab", s => s.LastTab, (s, v) => s.LastTab = v),
+        ("note_history_enabled", s => Text(s.NoteHistoryEnabled), (s, v) => s.NoteHistoryEnabled = Bool(v) ?? s.NoteHistoryEnabled),
+        ("retention_hot_hours", s => Text(s.RetentionHotHours), (s, v) => s.RetentionHotHours = Int(v) ?? s.RetentionHotHours),
+        ("retention_recent_count", s => Text(s.RetentionRecentCount), (s, v) => s.RetentionRecentCount = Int(v) ?? s.RetentionRecentCount),
+        ("retention_manual_forever", s => Text(s.RetentionManualForever), (s, v) => s.RetentionManualForever = Bool(v) ?? s.RetentionManualForever),
+        ("retention_daily_days", s => Text(s.RetentionDailyDays), (s, v) => s.RetentionDailyDays = Int(v) ?? s.RetentionDailyDays),
+        ("retention_weekly_days", s => Text(s.RetentionWeeklyDays), (s, v) => s.RetentionWeeklyDays = Int(v) ?? s.RetentionWeeklyDays),
+    ];
+
     private readonly SqliteConnection _connection;
 
     public SettingsService(SqliteConnection settingsConnection)
@@ -23,59 +47,25 @@ public sealed class SettingsService
         var values = _connection.Query<(string Key, string? Value)>("SELECT key, value FROM app_settings")
             .ToDictionary(r => r.Key, r => r.Value);
         var settings = new AppSettings();
-        string? Text(string key) => values.TryGetValue(key, out var v) ? v : null;
-        int? Number(string key) => int.TryParse(Text(key), NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) ? n : null;
-        bool? Flag(string key) => Text(key) switch { "1" => true, "0" => false, _ => null };
-
-        settings.DeviceId = Text("device_id") ?? settings.DeviceId;
-        settings.Language = Text("language") ?? settings.Language;
-        settings.Theme = Text("theme") ?? settings.Theme;
-        settings.FileIcons = Text("file_icons") ?? settings.FileIcons;
-        settings.SpellCheckLang = Text("spell_check_lang") ?? settings.SpellCheckLang;
-        settings.WindowWidth = Number("window_width") ?? settings.WindowWidth;
-        settings.WindowHeight = Number("window_height") ?? settings.WindowHeight;
-        settings.LastProjectId = Number("last_project_id") ?? settings.LastProjectId;
-        settings.LastTaskId = Number("last_task_id");
-        settings.LastTab = Text("last_tab");
-        settings.NoteHistoryEnabled = Flag("note_history_enabled") ?? settings.NoteHistoryEnabled;
-        settings.RetentionHotHours = Number("retention_hot_hours") ?? settings.RetentionHotHours;
-        settings.RetentionRecentCount = Number("retention_recent_count") ?? settings.RetentionRecentCount;
-        settings.RetentionManualForever = Flag("retention_manual_forever") ?? settings.RetentionManualForever;
-        settings.RetentionDailyDays = Number("retention_daily_days") ?? settings.RetentionDailyDays;
-        settings.RetentionWeeklyDays = Number("retention_weekly_days") ?? settings.RetentionWeeklyDays;
+        foreach (var (key, _, set) in Keys)
+            set(settings, values.GetValueOrDefault(key));
         return settings;
     }
 
     /// <summary>Writes every setting in one transaction; a null value is stored as NULL.</summary>
     public void Save(AppSettings settings)
     {
-        static string Number(int value) => value.ToString(CultureInfo.InvariantCulture);
-        static string Flag(bool value) => value ? "1" : "0";
-        var rows = new Dictionary<string, string?>
-        {
-            ["device_id"] = settings.DeviceId,
-            ["language"] = settings.Language,
-            ["theme"] = settings.Theme,
-            ["file_icons"] = settings.FileIcons,
-            ["spell_check_lang"] = settings.SpellCheckLang,
-            ["window_width"] = Number(settings.WindowWidth),
-            ["window_height"] = Number(settings.WindowHeight),
-            ["last_project_id"] = Number(settings.LastProjectId),
-            ["last_task_id"] = settings.LastTaskId is { } taskId ? Number(taskId) : null,
-            ["last_tab"] = settings.LastTab,
-            ["note_history_enabled"] = Flag(settings.NoteHistoryEnabled),
-            ["retention_hot_hours"] = Number(settings.RetentionHotHours),
-            ["retention_recent_count"] = Number(settings.RetentionRecentCount),
-            ["retention_manual_forever"] = Flag(settings.RetentionManualForever),
-            ["retention_daily_days"] = Number(settings.RetentionDailyDays),
-            ["retention_weekly_days"] = Number(settings.RetentionWeeklyDays),
-        };
         using var tx = _connection.BeginTransaction();
-        foreach (var (key, value) in rows)
+        foreach (var (key, get, _) in Keys)
             _connection.Execute(
                 @"INSERT INTO app_settings (key, value, last_modified) VALUES (@key, @value, @now)
                   ON CONFLICT(key) DO UPDATE SET value = excluded.value, last_modified = excluded.last_modified",
-                new { key, value, now = DbDate.UtcNowText() }, tx);
+                new { key, value = get(settings), now = DbDate.UtcNowText() }, tx);
         tx.Commit();
     }
+
+    private static string Text(int value) => value.ToString(CultureInfo.InvariantCulture);
+    private static string Text(bool value) => value ? "1" : "0";
+    private static int? Int(string? text) => int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) ? n : null;
+    private static bool? Bool(string? text) => text switch { "1" => true, "0" => false, _ => null };
 }
