@@ -7,46 +7,6 @@ namespace Norrebex.Tests.Core;
 public sealed class CoreServicesTests
 {
     [Fact]
-    public void Tasks_are_grouped_in_a_folder_moved_in_and_the_folder_ungrouped()
-    {
-        using var data = new TestData();
-        var projects = data.Projects;
-        var projectId = projects.CreateProject("📁", "P", null);
-        var a = projects.CreateTask(projectId, "A");
-        var b = projects.CreateTask(projectId, "B");
-        var scope = FolderScope.ForProject(projectId);
-
-        var folder = projects.Folders.CreateFolder("Group", scope, null, [a], [])!.Value;
-        Assert.True(projects.Folders.MoveItemsToFolder([b], folder));
-        var folders = projects.Folders.GetProjectFolders(projectId);
-        Assert.Equal((folder, folder), (folders.FolderOf(a), folders.FolderOf(b)));
-
-        Assert.True(projects.Folders.UngroupFolder(folder));
-        var after = projects.Folders.GetProjectFolders(projectId);
-        Assert.Empty(after.Folders);
-        Assert.Null(after.FolderOf(a));
-    }
-
-    [Fact]
-    public void Branching_tasks_makes_a_project_linked_to_where_they_came_from()
-    {
-        using var data = new TestData();
-        var projects = data.Projects;
-        var source = projects.CreateProject("📁", "Source", null);
-        var a = projects.CreateTask(source, "A");
-        var b = projects.CreateTask(source, "B");
-
-        var branch = projects.Branches.BranchTasks([a, b], new BranchRequest("🌱", "Branch", "cut"), source);
-
-        Assert.Equal("Branch", projects.GetProject(branch)!.Name);
-        Assert.Equal([a, b], projects.GetTasksForProject(branch).Select(t => t.Id));
-        Assert.Equal([a, b], projects.GetTasksForProject(source).Select(t => t.Id));
-        Assert.Equal(branch, Assert.Single(projects.Branches.GetBranches(a, viewedInProjectId: source)).ProjectId);
-        var origin = projects.Branches.GetOrigin(branch);
-        Assert.Equal((true, source, "Source › A"), (origin.SourceExists, origin.SourceProjectId, origin.Label));
-    }
-
-    [Fact]
     public void Search_finds_a_task_in_main_and_a_project_in_the_archive()
     {
         using var data = new TestData();

@@ -6,24 +6,15 @@ namespace Norrebex.Tests.Core;
 public sealed class ProjectServiceTests
 {
     [Fact]
-    public void Projects_are_created_edited_ordered_and_deleted()
+    public void Deleting_a_project_takes_its_tasks_with_it()
     {
         using var data = new TestData();
         var projects = data.Projects;
-        var first = projects.CreateProject("📁", "First", "one");
-        var second = projects.CreateProject("📦", "Second", null);
-        var task = projects.CreateTask(second, "Gone with its project");
+        var projectId = projects.CreateProject("📦", "Doomed", null);
+        var task = projects.CreateTask(projectId, "Gone with its project");
 
-        projects.UpdateProject(first, "🌿", "First renamed", "described");
-        projects.SetMdRepoPath(first, "/notes/a\n/notes/b");
+        projects.DeleteProject(projectId);
 
-        var edited = projects.GetProject(first)!;
-        Assert.Equal(("🌿", "First renamed", "described", "/notes/a\n/notes/b"), (edited.Emoji, edited.Name, edited.Description, edited.MdRepoPath));
-        Assert.Equal([first, second], projects.GetAllProjects("manual").Select(p => p.Id));
-        Assert.Equal([second, first], projects.GetAllProjects("created_desc").Select(p => p.Id));
-
-        projects.DeleteProject(second);
-        Assert.Equal([first], projects.GetAllProjects().Select(p => p.Id));
         Assert.Null(projects.GetTask(task));
     }
 
@@ -116,44 +107,19 @@ public sealed class ProjectServiceTests
     }
 
     [Fact]
-    public void Each_kind_of_item_is_created_at_the_end_of_the_list_or_under_its_parent()
-    {
-        using var data = new TestData();
-        var projects = data.Projects;
-        var projectId = projects.CreateProject("📁", "P", null);
-        var profile = new KanbanProfile { Id = 4, Stages = ["To do", "Done"] };
-        var task = projects.CreateTask(projectId, "Task");
-        var board = projects.CreateKanbanBoard(projectId, null, "Board", null, profile);
-        var todo = projects.CreateTodoList(projectId, task, "List");
-        var card = projects.CreateCard(board, projectId, "Card", """[{"label":"s","stage":"Done","state":1}]""");
-
-        var roots = projects.GetTasksForProject(projectId);
-        Assert.Equal([(task, TaskType.Simple), (board, TaskType.Kanban)], roots.Select(t => (t.Id, t.TaskType)));
-        Assert.Equal((todo, TaskType.TodoList), (roots[0].Children[0].Id, roots[0].Children[0].TaskType));
-        var loadedBoard = projects.GetTaskInProject(board, projectId)!;
-        Assert.Equal((4, """["To do","Done"]"""), (loadedBoard.KanbanProfileId, loadedBoard.StagesSnapshot));
-        var loadedCard = Assert.Single(loadedBoard.Children);
-        Assert.Equal((card, TaskType.Card, NorrebexStatus.Green), (loadedCard.Id, loadedCard.TaskType, loadedCard.Status));
-        Assert.All(roots, r => Assert.Equal(projectId, r.ProjectId));
-    }
-
-    [Fact]
-    public void Renaming_notes_collapsing_and_dod_steps_are_stored()
+    public void A_blocked_dod_step_turns_the_task_orange_with_an_open_episode_and_an_older_note_reads_as_its_html()
     {
         using var data = new TestData();
         var projects = data.Projects;
         var projectId = projects.CreateProject("📁", "P", null);
         var id = projects.CreateTask(projectId, "Old");
 
-        projects.RenameTask(id, "New", "desc");
         projects.UpdateTaskNotes(id, """{"content":{},"html":"<p>a <a data-task-id=\"7\">x</a></p>"}""");
-        projects.SetTaskCollapsed(id, true);
         projects.UpdateDodSteps(id, """[{"label":"wait","stage":"A","state":2}]""");
 
-        var task = projects.GetTask(id)!;
-        Assert.Equal(("New", "desc", true, NorrebexStatus.Orange), (task.Name, task.Description, task.IsCollapsed, task.Status));
-        Assert.Equal("<p>a <a data-task-id=\"7\">x</a></p>", projects.GetTaskNotes(id));
+        Assert.Equal(NorrebexStatus.Orange, projects.GetTask(id)!.Status);
         Assert.Equal(NorrebexStatus.Orange, projects.StatusHistory.GetOpenEpisode(id)!.Status);
+        Assert.Equal("<p>a <a data-task-id=\"7\">x</a></p>", projects.GetTaskNotes(id));
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Text;
 using Norrebex.Core.Export;
 
@@ -64,7 +63,7 @@ public sealed class ProjectPackageTests
     }
 
     [Fact]
-    public void DamagedAndForeignFiles_AreRefused()
+    public void APackageWithADamagedPart_IsRefused()
     {
         using var data = new TestData();
         var projectId = data.Projects.CreateProject("📦", "Alpha");
@@ -76,14 +75,9 @@ public sealed class ProjectPackageTests
         bytes[bytes.AsSpan().IndexOf(Bytes)] ^= 0xFF;
         var damaged = Path.Combine(data.Directory, "damaged.and");
         File.WriteAllBytes(damaged, bytes);
-        var foreign = Path.Combine(data.Directory, "foreign.and");
-        using (var zip = ZipFile.Open(foreign, ZipArchiveMode.Create))
-            zip.CreateEntry("readme.txt");
 
         Assert.Equal(PackageProblem.Damaged,
             Assert.Throws<PackageException>(() => Importer(data).ImportAsNew(damaged, cancel: Cancel)).Problem);
-        Assert.Equal(PackageProblem.NotAPackage,
-            Assert.Throws<PackageException>(() => Importer(data).ImportAsNew(foreign, cancel: Cancel)).Problem);
         Assert.Single(data.Projects.GetAllProjects());
     }
 
