@@ -54,9 +54,17 @@ public class ProjectService
         _main.Query($"SELECT * FROM Projects ORDER BY {ProjectOrders.GetValueOrDefault(sortOrder ?? "", ProjectOrders["last_update_desc"])}")
             .Select(MapProject).ToList();
 
-    /// <summary>The archived projects, most recently archived first.</summary>
-    public IReadOnlyList<Project> GetArchivedProjects() =>
-        _archive.Query("SELECT * FROM Projects ORDER BY archived_date DESC, id DESC").Select(MapProject).ToList();
+    /// <summary>
+    /// The archived projects, most recently archived first, each with the light its tasks give it
+    /// (the archive list shows it; the stored computed_status is only worked out at start).
+    /// </summary>
+    public IReadOnlyList<Project> GetArchivedProjects()
+    {
+        var projects = _archive.Query("SELECT * FROM Projects ORDER BY archived_date DESC, id DESC").Select(MapProject).ToList();
+        foreach (var project in projects)
+            project.ComputedStatus = ComputeStatusSnapshot(project.Id, archived: true).ProjectStatus;
+        return projects;
+    }
 
     public Project? GetProject(int id) =>
         _main.Query("SELECT * FROM Projects WHERE id=@id", new { id }).Select(MapProject).FirstOrDefault();

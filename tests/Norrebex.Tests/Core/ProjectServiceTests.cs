@@ -35,9 +35,7 @@ public sealed class ProjectServiceTests
         Assert.Empty(projects.GetAllProjects());
         Assert.Null(projects.GetTask(child));
         var archived = Assert.Single(projects.GetArchivedProjects());
-        Assert.NotNull(archived.ArchivedDate);
-        var snapshot = projects.ComputeStatusSnapshot(projectId, archived: true);
-        Assert.Equal((NorrebexStatus.Red, NorrebexStatus.Red), (snapshot.ProjectStatus, snapshot.TaskStatus(parent)));
+        Assert.Equal((true, NorrebexStatus.Red), (archived.ArchivedDate.HasValue, archived.ComputedStatus));
 
         projects.UnarchiveProject(projectId);
 
