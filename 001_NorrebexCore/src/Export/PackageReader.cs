@@ -16,19 +16,19 @@ namespace Norrebex.Core.Export;
 public sealed class PackageReader : IDisposable
 {
     /// <summary>Most parts one package may list; far beyond any project a person keeps.</summary>
-    public const int MaxParts = 200_000;
+    private const int MaxParts = 200_000;
 
     /// <summary>Most bytes all parts together may unpack to (16 GiB); attachments make up most of it.</summary>
-    public const long MaxTotalBytes = 16L * 1024 * 1024 * 1024;
+    private const long MaxTotalBytes = 16L * 1024 * 1024 * 1024;
 
     /// <summary>
     /// Largest part read whole into memory (256 MiB): JSON, notes, history and note images.
     /// Attachments stream through <see cref="OpenPart"/> and are not bound by it.
     /// </summary>
-    public const int MaxInMemoryBytes = 256 * 1024 * 1024;
+    private const int MaxInMemoryBytes = 256 * 1024 * 1024;
 
     /// <summary>Largest manifest (64 MiB); even <see cref="MaxParts"/> entries stay well below it.</summary>
-    public const int MaxManifestBytes = 64 * 1024 * 1024;
+    private const int MaxManifestBytes = 64 * 1024 * 1024;
 
     private readonly FileStream _file;
     private readonly ZipArchive _zip;
