@@ -17,6 +17,9 @@ public class ProjectService
     private const string TaskParentType = "task";
     private const string TodoListSubtype = "todolist";
 
+    /// <summary>A task row without its note, the one column that can be large.</summary>
+    private const string ColumnsButNotes = "t.id, t.parent_task_id, t.name, t.description, t.status, t.computed_status, t.created_date, t.last_update, t.display_order, t.is_collapsed, t.task_type, t.task_subtype, t.kanban_profile_id, t.dod_steps, t.stages_snapshot, t.source_path, t.uid";
+
     private readonly SqliteConnection _main;
     private readonly SqliteConnection _archive;
     private readonly NoteHistoryService? _noteHistory;
@@ -304,7 +307,7 @@ public class ProjectService
     /// <summary>Every task of every active project with the project's name, for the task picker.
     /// A task two projects hold is listed once for each.</summary>
     public IEnumerable<(Task Task, string ProjectName)> GetAllTasksFlat() =>
-        _main.Query(@"SELECT t.*, i.project_id AS index_project_id, p.name AS project_name FROM Tasks t
+        _main.Query($@"SELECT {ColumnsButNotes}, i.project_id AS index_project_id, p.name AS project_name FROM Tasks t
                       JOIN ProjectTaskIndex i ON i.task_id = t.id JOIN Projects p ON p.id = i.project_id
                       ORDER BY p.name, t.name")
             .Select(r =>
@@ -604,7 +607,7 @@ public class ProjectService
     /// </summary>
     private static List<Task> LoadTree(SqliteConnection db, int projectId, bool withNotes)
     {
-        var columns = withNotes ? "t.*" : "t.id, t.parent_task_id, t.name, t.description, t.status, t.computed_status, t.created_date, t.last_update, t.display_order, t.is_collapsed, t.task_type, t.task_subtype, t.kanban_profile_id, t.dod_steps, t.stages_snapshot, t.source_path, t.uid";
+        var columns = withNotes ? "t.*" : ColumnsButNotes;
         var tasks = db.Query($"SELECT {columns} FROM Tasks t WHERE t.id IN {ProjectMembership.TasksOf("@projectId")}", new { projectId })
             .Select(r => (Task)MapTask(r, withNotes)).ToDictionary(t => t.Id);
         var rootOrder = db.Query<(int TaskId, int Order)>("SELECT task_id, display_order FROM ProjectRoots WHERE project_id=@projectId", new { projectId })
