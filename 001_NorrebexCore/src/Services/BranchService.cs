@@ -295,7 +295,7 @@ public sealed class BranchService
                 SourceTaskId: link.SourceId, SourceArchived: true);
         }
         // Last resort: no live or archived project holds the task, so the label frozen at branch
-        // time is kept, and Exists reports whether the task row survives in either database.
+        // time is kept, and SourceExists reports whether the task row survives in either database.
         return new OriginInfo(link, SourceExists: TaskExists(link.SourceId), Label: link.SourceLabel,
             SourceProjectId: null, SourceTaskId: null, SourceArchived: false);
     }
