@@ -1,5 +1,7 @@
 namespace Norrebex.Core.Models;
 
+/// <summary>Which of a task's stamps a one-deep column sort orders by; <see cref="None"/> is the
+/// unsorted state.</summary>
 public enum TaskSortColumn
 {
     /// <summary>
