@@ -36,7 +36,6 @@ public sealed partial class ProjectViewModel : ObservableObject
     public string Name => Project.Name;
     public string DisplayName => string.IsNullOrEmpty(Project.Emoji) ? Project.Name : $"{Project.Emoji} {Project.Name}";
     public string? Description => Project.Description;
-    public DateTime? ArchivedDate => Project.ArchivedDate;
     public string LastUpdateFormatted => Project.LastUpdate.ToLocalTime().ToString("yyyy-MM-dd HH:mm");
 
     /// <summary>The project's .md folders; stored one path per line.</summary>

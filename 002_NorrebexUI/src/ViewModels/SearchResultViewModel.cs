@@ -4,19 +4,16 @@ using Norrebex.Core.Services;
 namespace Norrebex.UI.ViewModels;
 
 /// <summary>
-/// One hit of the project search: a project, a task or a folder, with where it lives.
+/// One hit of the project search (a project, a task or a folder) and what a click on it opens.
 /// </summary>
 public sealed class SearchResultViewModel(SearchResult result)
 {
     public SearchResult Result { get; } = result;
     public string Name => Result.Name;
-    public string? Description => Result.Description;
     public NorrebexStatus Status => Result.Status;
     public bool IsArchived => Result.IsArchived;
     /// <summary>The project to open: the hit itself, or the project of a task or folder.</summary>
     public int ProjectId => Result.EntityType == "project" ? Result.EntityId : Result.ProjectId ?? 0;
     /// <summary>The task to open in that project, for a task hit.</summary>
     public int? TaskId => Result.EntityType == "task" ? Result.EntityId : Result.ParentTaskId;
-    /// <summary>Where the hit lives, for a task or folder: its project, and the branch origin.</summary>
-    public string? Location => Result.EntityType == "project" ? Result.BranchedFrom : Result.ProjectName;
 }
