@@ -48,7 +48,11 @@ public sealed partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private ObservableCollection<SearchResultViewModel> _searchResults = [];
 
-    /// <summary>The projects the list shows; the same list, since the search shows its hits apart.</summary>
+    /// <summary>
+    /// The projects the list shows; the same list, since the search shows its hits apart. Its
+    /// change is the change of Projects, so it is not announced a second time (the lists would
+    /// be built twice).
+    /// </summary>
     public ObservableCollection<ProjectViewModel> FilteredProjects => Projects;
 
     /// <summary>Reads the active and archived projects again, keeping the selection by id.</summary>
@@ -57,7 +61,6 @@ public sealed partial class MainViewModel : ObservableObject
         var selectedId = SelectedProject?.Id;
         Projects = new(_service.GetAllProjects(SortOrder).Select(p => new ProjectViewModel(p, _service)));
         ArchivedProjects = new(_service.GetArchivedProjects());
-        OnPropertyChanged(nameof(FilteredProjects));
         SelectedProject = Projects.FirstOrDefault(p => p.Id == selectedId);
     }
 
