@@ -30,7 +30,7 @@ public sealed class TaskPageTests
         var page = TaskPage.Open((p, id) => second = Seed(p, id, "First", "Second"));
         var view = page.View;
 
-        Assert.Equal((page.ProjectId, (int?)second, "notes"), view.CurrentPosition);
+        Assert.Equal((page.ProjectId, (int?)second, "notes"), page.Main.CurrentNavPosition);
         Assert.True(view.NotesPanel.IsVisible);
         Assert.Same(view.EditorHost, App.SharedEditor!.Parent);
         Assert.Contains("Second", page.Main.MillerBarPanel.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
@@ -258,7 +258,7 @@ public sealed class TaskPageTests
         page.Overlay<BranchDialog>().OnComplete!(new BranchRequest("🌿", name, ""));
         Dispatcher.UIThread.RunJobs();
 
-        Assert.Equal(name, TaskPage.Projects.GetProject(page.View.ProjectId)!.Name);
+        Assert.Equal(name, TaskPage.Projects.GetProject(page.Main.CurrentNavPosition.ProjectId)!.Name);
         Assert.Contains(page.Main.MillerBarPanel.GetLogicalDescendants().OfType<TextBlock>(),
             t => t.Text?.Contains("Source") == true);
 
