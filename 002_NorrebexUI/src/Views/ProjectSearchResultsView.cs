@@ -23,7 +23,9 @@ internal sealed class ProjectSearchResultsView : UserControl
     internal ProjectSearchResultsView(Action<SearchResultViewModel> open)
     {
         _open = open;
-        Background = AppTheme.Brush("BgPrimary");
+        // Bound to the key, so the page's own background follows a theme change; the rows are
+        // built again for one.
+        Bind(BackgroundProperty, this.GetResourceObservable("BgPrimary"));
         Content = new ScrollViewer { Content = _stack };
     }
 
@@ -43,7 +45,9 @@ internal sealed class ProjectSearchResultsView : UserControl
             Rebuild();
     }
 
-    private void Rebuild()
+    /// <summary>Builds the rows again: for new results, and after a theme change, since each
+    /// row takes the theme's brushes when it is built.</summary>
+    internal void Rebuild()
     {
         _stack.Children.Clear();
         if (_vm == null) return;

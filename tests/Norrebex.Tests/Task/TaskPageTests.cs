@@ -4,6 +4,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
+using Avalonia.Media;
 using Avalonia.Threading;
 using Microsoft.Data.Sqlite;
 using Norrebex.Core.Models;
@@ -393,6 +394,21 @@ public sealed class TaskPageTests
         TaskPage.Projects.UpdateTaskNotes(first, "<p>Written meanwhile</p>");
         TaskPage.Click(page.View.ChildrenTabBtn);
         Assert.Contains("Written meanwhile", ((Norrebex.UI.ViewModels.TaskViewModel)page.Row("First").Tag!).Notes);
+        page.Main.Close();
+    }
+
+    [AvaloniaFact]
+    public void AThemeChange_RepaintsTheRowsAndTheBreadcrumb()
+    {
+        var page = TaskPage.Open((p, id) => Seed(p, id, "Current"), "tasks");
+        try
+        {
+            AppTheme.Apply("light");
+            Assert.Equal(AppTheme.Color("AccentBlueTint"), ((ISolidColorBrush)page.Row("Current").Background!).Color);
+            Assert.Contains(page.Main.MillerBarPanel.GetLogicalDescendants().OfType<TextBlock>(),
+                t => t.Text == "Current" && ((ISolidColorBrush)t.Foreground!).Color == AppTheme.Color("FgPrimary"));
+        }
+        finally { AppTheme.Apply("dark"); }
         page.Main.Close();
     }
 
