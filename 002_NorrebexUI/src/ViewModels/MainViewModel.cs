@@ -55,7 +55,10 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     public ObservableCollection<ProjectViewModel> FilteredProjects => Projects;
 
-    /// <summary>Reads the active and archived projects again, keeping the selection by id.</summary>
+    /// <summary>
+    /// Reads the active and archived projects again, keeping the selection by id; a selected
+    /// project no longer among the active ones (archived, deleted) leaves nothing selected.
+    /// </summary>
     public void LoadProjects()
     {
         var selectedId = SelectedProject?.Id;
@@ -96,8 +99,6 @@ public sealed partial class MainViewModel : ObservableObject
     private void ArchiveProject(ProjectViewModel project)
     {
         _service.ArchiveProject(project.Id);
-        if (SelectedProject?.Id == project.Id)
-            SelectedProject = null;
         LoadProjects();
     }
 
@@ -105,8 +106,6 @@ public sealed partial class MainViewModel : ObservableObject
     private void DeleteProject(ProjectViewModel project)
     {
         _service.DeleteProject(project.Id);
-        if (SelectedProject?.Id == project.Id)
-            SelectedProject = null;
         LoadProjects();
     }
 
