@@ -48,16 +48,22 @@ public sealed partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private ObservableCollection<SearchResultViewModel> _searchResults = [];
 
-    /// <summary>The projects the list shows; the same list, since the search shows its hits apart.</summary>
+    /// <summary>
+    /// The projects the list shows; the same list, since the search shows its hits apart. Its
+    /// change is the change of Projects, so it is not announced a second time (the lists would
+    /// be built twice).
+    /// </summary>
     public ObservableCollection<ProjectViewModel> FilteredProjects => Projects;
 
-    /// <summary>Reads the active and archived projects again, keeping the selection by id.</summary>
+    /// <summary>
+    /// Reads the active and archived projects again, keeping the selection by id; a selected
+    /// project no longer among the active ones (archived, deleted) leaves nothing selected.
+    /// </summary>
     public void LoadProjects()
     {
         var selectedId = SelectedProject?.Id;
         Projects = new(_service.GetAllProjects(SortOrder).Select(p => new ProjectViewModel(p, _service)));
         ArchivedProjects = new(_service.GetArchivedProjects());
-        OnPropertyChanged(nameof(FilteredProjects));
         SelectedProject = Projects.FirstOrDefault(p => p.Id == selectedId);
     }
 
@@ -93,8 +99,6 @@ public sealed partial class MainViewModel : ObservableObject
     private void ArchiveProject(ProjectViewModel project)
     {
         _service.ArchiveProject(project.Id);
-        if (SelectedProject?.Id == project.Id)
-            SelectedProject = null;
         LoadProjects();
     }
 
@@ -102,8 +106,6 @@ public sealed partial class MainViewModel : ObservableObject
     private void DeleteProject(ProjectViewModel project)
     {
         _service.DeleteProject(project.Id);
-        if (SelectedProject?.Id == project.Id)
-            SelectedProject = null;
         LoadProjects();
     }
 

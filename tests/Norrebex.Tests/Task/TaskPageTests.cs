@@ -4,6 +4,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
+using Avalonia.Media;
 using Avalonia.Threading;
 using Microsoft.Data.Sqlite;
 using Norrebex.Core.Models;
@@ -30,7 +31,7 @@ public sealed class TaskPageTests
         var page = TaskPage.Open((p, id) => second = Seed(p, id, "First", "Second"));
         var view = page.View;
 
-        Assert.Equal((page.ProjectId, (int?)second, "notes"), view.CurrentPosition);
+        Assert.Equal((page.ProjectId, (int?)second, "notes"), page.Main.CurrentNavPosition);
         Assert.True(view.NotesPanel.IsVisible);
         Assert.Same(view.EditorHost, App.SharedEditor!.Parent);
         Assert.Contains("Second", page.Main.MillerBarPanel.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
@@ -258,7 +259,7 @@ public sealed class TaskPageTests
         page.Overlay<BranchDialog>().OnComplete!(new BranchRequest("🌿", name, ""));
         Dispatcher.UIThread.RunJobs();
 
-        Assert.Equal(name, TaskPage.Projects.GetProject(page.View.ProjectId)!.Name);
+        Assert.Equal(name, TaskPage.Projects.GetProject(page.Main.CurrentNavPosition.ProjectId)!.Name);
         Assert.Contains(page.Main.MillerBarPanel.GetLogicalDescendants().OfType<TextBlock>(),
             t => t.Text?.Contains("Source") == true);
 
@@ -393,6 +394,21 @@ public sealed class TaskPageTests
         TaskPage.Projects.UpdateTaskNotes(first, "<p>Written meanwhile</p>");
         TaskPage.Click(page.View.ChildrenTabBtn);
         Assert.Contains("Written meanwhile", ((Norrebex.UI.ViewModels.TaskViewModel)page.Row("First").Tag!).Notes);
+        page.Main.Close();
+    }
+
+    [AvaloniaFact]
+    public void AThemeChange_RepaintsTheRowsAndTheBreadcrumb()
+    {
+        var page = TaskPage.Open((p, id) => Seed(p, id, "Current"), "tasks");
+        try
+        {
+            AppTheme.Apply("light");
+            Assert.Equal(AppTheme.Color("AccentBlueTint"), ((ISolidColorBrush)page.Row("Current").Background!).Color);
+            Assert.Contains(page.Main.MillerBarPanel.GetLogicalDescendants().OfType<TextBlock>(),
+                t => t.Text == "Current" && ((ISolidColorBrush)t.Foreground!).Color == AppTheme.Color("FgPrimary"));
+        }
+        finally { AppTheme.Apply("dark"); }
         page.Main.Close();
     }
 
