@@ -70,10 +70,6 @@ internal sealed class PluginManagerService
             .OfType<PluginRegistryEntry>()];
     }
 
-    /// <summary>The installed copy of a registry entry's plugin, or null.</summary>
-    internal PluginRegistryEntry? Installed(PluginRegistryEntry entry) =>
-        GetInstalled().FirstOrDefault(i => string.Equals(i.Folder, entry.Folder, StringComparison.OrdinalIgnoreCase));
-
     /// <summary>
     /// Installed plugins the registry has a newer version of. Empty when no registry is set or it
     /// can't be reached: a missing update notice is no error worth showing.
