@@ -71,24 +71,16 @@ internal sealed class PluginManagerService
     }
 
     /// <summary>
-    /// Installed plugins the registry has a newer version of. Empty when no registry is set or it
-    /// can't be reached: a missing update notice is no error worth showing.
+    /// Installed plugins the registry has a newer version of. Empty when nothing is installed or no
+    /// registry is set; a registry that can't be read throws (<see cref="UpdateNotice"/> logs it).
     /// </summary>
     internal async Task<IReadOnlyList<PluginRegistryEntry>> GetAvailableUpdatesAsync(CancellationToken cancel = default)
     {
         var installed = GetInstalled();
         if (installed.Count == 0 || RegistryAddress is null) return [];
-        try
-        {
-            var registry = await GetRegistryAsync(cancel);
-            return [.. registry.Where(e => HostSupports(e)
-                && installed.Any(i => string.Equals(i.Folder, e.Folder, StringComparison.OrdinalIgnoreCase) && IsNewer(e.Version, i.Version)))];
-        }
-        catch (Exception ex) when (ex is HttpRequestException or JsonException or TaskCanceledException or IOException)
-        {
-            AppPaths.Log("Plugin update check failed", ex);
-            return [];
-        }
+        var registry = await GetRegistryAsync(cancel);
+        return [.. registry.Where(e => HostSupports(e)
+            && installed.Any(i => string.Equals(i.Folder, e.Folder, StringComparison.OrdinalIgnoreCase) && IsNewer(e.Version, i.Version)))];
     }
 
     /// <summary>True when <paramref name="candidate"/> is a later version than <paramref name="current"/>.</summary>
