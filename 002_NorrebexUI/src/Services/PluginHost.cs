@@ -38,8 +38,6 @@ internal sealed class PluginHost
 
     internal static string PluginsDirectory(string dataDir) => Path.Combine(dataDir, PluginsFolderName);
 
-    internal IReadOnlyList<LoadedPlugin> LoadedPlugins { get { lock (_gate) return [.. _loaded]; } }
-
     /// <summary>The porters plugins registered, as package extensions for export and import.</summary>
     public IEnumerable<IPackageExtension> ProjectPorters { get { lock (_gate) return [.. _porters.Select(p => p.Porter)]; } }
 

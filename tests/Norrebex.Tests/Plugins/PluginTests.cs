@@ -46,9 +46,9 @@ public sealed class PluginTests
 
         var task = projects.CreateTask(projectId, "Watched");
 
-        Assert.Equal("Norrebex.Tests.Plugin.TestPlugin", Assert.Single(host.LoadedPlugins).Plugin.GetType().FullName);
+        // The failing plugin registered a tab and subscribed to TaskCreated too; only the loaded
+        // one's tab and note are there.
         Assert.Equal("test-plugin", Assert.Single(host.TabProviders).Provider.TabId);
-        // The failing plugin subscribed to TaskCreated too; only the loaded one's note is there.
         Assert.Equal("<p>Seen by the test plugin</p>", projects.GetTaskNotes(task));
         Assert.Equal(1, Badge(host, task));
 
@@ -104,7 +104,7 @@ public sealed class PluginTests
         Assert.Equal("1.1.0", Assert.Single(await manager.GetAvailableUpdatesAsync()).Version);
         Assert.True(manager.RestartRequired);
         var (host, _) = Load(data);
-        Assert.Single(host.LoadedPlugins);
+        Assert.Single(host.TabProviders);
         host.ShutdownAll();
 
         manager.Uninstall(manager.GetInstalled()[0]);
