@@ -1,6 +1,5 @@
 // Stand-in for the Avalonia.Markup.Xaml.Loader package, which is served only for Avalonia 11.
 using System.Globalization;
-using System.Reflection;
 using System.Xml.Linq;
 using Avalonia.Controls;
 using Avalonia.Media;
@@ -19,8 +18,7 @@ public static class AvaloniaRuntimeXamlLoader
     const string XamlNs = "http://schemas.microsoft.com/winfx/2006/xaml";
 
     /// <summary>Parses <paramref name="xaml"/> into the object its root element describes.</summary>
-    /// <param name="localAssembly">Accepted for the package's signature; no local types are resolved.</param>
-    public static object Parse(string xaml, Assembly? localAssembly = null)
+    public static object Parse(string xaml)
     {
         XElement root;
         try { root = XDocument.Parse(xaml, LoadOptions.SetLineInfo).Root!; }
@@ -39,9 +37,6 @@ public static class AvaloniaRuntimeXamlLoader
         }
         return dictionary;
     }
-
-    /// <summary>Parses <paramref name="xaml"/> and casts the result to <typeparamref name="T"/>.</summary>
-    public static T Parse<T>(string xaml, Assembly? localAssembly = null) => (T)Parse(xaml, localAssembly);
 
     static object ParseValue(XElement element)
     {
