@@ -11,7 +11,9 @@ internal static class SafeHtmlSanitizer
     /// <summary>
     /// The package's defaults (no scripts, handlers, frames or styles that run code), plus what a
     /// note holds: data-* attributes (task links, highlights) and data: images, inline or as blob
-    /// references, and mailto links. Configured once; Sanitize is safe to call from any thread.
+    /// references, and mailto links. Forms go, with what they hold: a click on their button would
+    /// navigate the page, where only a Ctrl+click on a link may open anything. Configured once;
+    /// Sanitize is safe to call from any thread.
     /// </summary>
     private static readonly HtmlSanitizer Sanitizer = Create();
 
@@ -20,6 +22,7 @@ internal static class SafeHtmlSanitizer
         var sanitizer = new HtmlSanitizer { AllowDataAttributes = true };
         sanitizer.AllowedSchemes.Add("data");
         sanitizer.AllowedSchemes.Add("mailto");
+        sanitizer.AllowedTags.Remove("form");
         return sanitizer;
     }
 

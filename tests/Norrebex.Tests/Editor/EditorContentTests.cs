@@ -22,10 +22,11 @@ public sealed class EditorContentTests
     }
 
     [Fact]
-    public void A_shown_note_keeps_task_links_highlights_and_images_but_loses_scripts()
+    public void A_shown_note_keeps_task_links_highlights_and_images_but_loses_scripts_and_forms()
     {
         var note = NoteEditorLogic.NoteJson("<p onclick=\"x()\"><a data-task-id=\"7\">@T</a><mark data-hl=\"pink\">m</mark>"
-            + "<img src=\"data:image/png;base64,iVBORw0KGgo=\"><script>x()</script></p>");
+            + "<img src=\"data:image/png;base64,iVBORw0KGgo=\"><script>x()</script></p>"
+            + "<form action=\"https://example.org/\"><button>Send</button></form>");
 
         Assert.Equal("<p><a data-task-id=\"7\">@T</a><mark data-hl=\"pink\">m</mark><img src=\"data:image/png;base64,iVBORw0KGgo=\"></p>",
             TaskCompareLogic.ExtractSanitizedNotesHtml(note));
