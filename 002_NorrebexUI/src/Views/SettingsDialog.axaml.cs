@@ -16,19 +16,20 @@ namespace Norrebex.UI.Views;
 /// </summary>
 internal sealed partial class SettingsDialog : UserControl
 {
-    /// <summary>The Libraries tab: each package's name, description and page.</summary>
-    private static readonly (string Name, Func<string> Description, string Url)[] Libraries =
+    /// <summary>The Libraries tab: each package's name and description. The code names no address
+    /// for them, so their rows have no link.</summary>
+    private static readonly (string Name, Func<string> Description)[] Libraries =
     {
-        ("Avalonia", () => Language.LibDescAvalonia, "https://www.nuget.org/packages/Avalonia"),
-        ("Avalonia.Controls.WebView", () => Language.LibDescWebView, "https://www.nuget.org/packages/Avalonia.Controls.WebView"),
-        ("CommunityToolkit.Mvvm", () => Language.LibDescMvvm, "https://www.nuget.org/packages/CommunityToolkit.Mvvm"),
-        ("Microsoft.Data.Sqlite", () => Language.LibDescSqlite, "https://www.nuget.org/packages/Microsoft.Data.Sqlite"),
-        ("Dapper", () => Language.LibDescDapper, "https://www.nuget.org/packages/Dapper"),
-        ("LiteDB", () => Language.LibDescLiteDb, "https://www.nuget.org/packages/LiteDB"),
-        ("Markdig", () => Language.LibDescMarkdig, "https://www.nuget.org/packages/Markdig"),
-        ("Velopack", () => Language.LibDescVelopack, "https://www.nuget.org/packages/Velopack"),
-        ("Lucide.Avalonia", () => Language.LibDescLucide, "https://www.nuget.org/packages/Lucide.Avalonia"),
-        ("Tmds.DBus.Protocol", () => Language.LibDescDBus, "https://www.nuget.org/packages/Tmds.DBus.Protocol"),
+        ("Avalonia", () => Language.LibDescAvalonia),
+        ("Avalonia.Controls.WebView", () => Language.LibDescWebView),
+        ("CommunityToolkit.Mvvm", () => Language.LibDescMvvm),
+        ("Microsoft.Data.Sqlite", () => Language.LibDescSqlite),
+        ("Dapper", () => Language.LibDescDapper),
+        ("LiteDB", () => Language.LibDescLiteDb),
+        ("Markdig", () => Language.LibDescMarkdig),
+        ("Velopack", () => Language.LibDescVelopack),
+        ("Lucide.Avalonia", () => Language.LibDescLucide),
+        ("Tmds.DBus.Protocol", () => Language.LibDescDBus),
     };
 
     /// <summary>Receives the saved <see cref="SettingsResult"/> on OK, null on Cancel.</summary>
@@ -96,8 +97,8 @@ internal sealed partial class SettingsDialog : UserControl
         AddLibraryRow(Language.LibNews, Language.LibNewsDesc, ReleaseNotes.ForApp("", Language.CurrentLanguage));
         // The code names no address for the program's source, so this row has no link.
         AddLibraryRow(Language.LibSourceCode, Language.LibSourceCodeDesc, null);
-        foreach (var (name, description, url) in Libraries)
-            AddLibraryRow(name, description(), url);
+        foreach (var (name, description) in Libraries)
+            AddLibraryRow(name, description(), null);
     }
 
     private void AddLibraryRow(string name, string description, string? url)
