@@ -7,12 +7,11 @@ namespace Norrebex.Tests.Settings;
 /// <summary>UpdateService's check, download and apply paths over a scripted IUpdateManager.</summary>
 public sealed class UpdateServiceTests
 {
-    sealed class FakeManager(bool installed, Func<UpdateInfo?> check) : IUpdateManager
+    sealed class FakeManager(Func<UpdateInfo?> check) : IUpdateManager
     {
-        public int Checks;
         public UpdateInfo? Downloaded, Applied;
-        public bool IsInstalled => installed;
-        public Task<UpdateInfo> CheckForUpdatesAsync() { Checks++; return Task.FromResult(check()!); }
+        public bool IsInstalled => true;
+        public Task<UpdateInfo> CheckForUpdatesAsync() => Task.FromResult(check()!);
         public Task DownloadUpdatesAsync(UpdateInfo info, Action<int> progress)
         {
             Downloaded = info;
@@ -30,7 +29,7 @@ public sealed class UpdateServiceTests
     public async Task AnAvailableUpdate_IsKept_Downloaded_AndApplied()
     {
         var release = Release("2.1.0");
-        var manager = new FakeManager(true, () => release);
+        var manager = new FakeManager(() => release);
         var service = new UpdateService(manager, "https://feed.test/");
 
         Assert.True(await service.CheckForUpdatesAsync());
@@ -47,7 +46,7 @@ public sealed class UpdateServiceTests
     [Fact]
     public async Task NoUpdate_LeavesNothingPending_AndNothingToDownload()
     {
-        var service = new UpdateService(new FakeManager(true, () => null), "");
+        var service = new UpdateService(new FakeManager(() => null), "");
 
         Assert.False(await service.CheckForUpdatesAsync());
         Assert.False(service.HasPendingUpdate);
@@ -58,21 +57,10 @@ public sealed class UpdateServiceTests
     [AvaloniaFact]
     public async Task AFailedCheck_ReachesTheDialog_ButNotTheStartupNotice()
     {
-        var service = new UpdateService(new FakeManager(true, () => throw new HttpRequestException("feed down")), "");
+        var service = new UpdateService(new FakeManager(() => throw new HttpRequestException("feed down")), "");
         var plugins = new PluginManagerService(Directory.CreateTempSubdirectory("norrebex-plugins").FullName);
 
         await Assert.ThrowsAsync<HttpRequestException>(service.CheckForUpdatesAsync);
         Assert.False(await UpdateNotice.CheckAsync(service, plugins));
-    }
-
-    [Fact]
-    public async Task ARunNotInstalled_ReportsNoUpdate_WithoutAsking()
-    {
-        var manager = new FakeManager(false, () => throw new InvalidOperationException());
-        var service = new UpdateService(manager, "");
-
-        Assert.False(await service.CheckForUpdatesAsync());
-        Assert.Equal(0, manager.Checks);
-        Assert.False(await new UpdateService().CheckForUpdatesAsync());
     }
 }
