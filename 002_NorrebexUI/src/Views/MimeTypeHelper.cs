@@ -1,8 +1,8 @@
 namespace Norrebex.UI.Views;
 
 /// <summary>
-/// Content types by file extension for what the editor's file server hands out: the editor page
-/// and the kinds of file a note or an attachment holds.
+/// Content types by file extension: for what the editor's file server hands out (the editor
+/// page) and for the type an attachment is stored with.
 /// </summary>
 internal static class MimeTypeHelper
 {
