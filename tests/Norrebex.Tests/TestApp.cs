@@ -6,6 +6,9 @@ using Norrebex.UI;
 using Norrebex.UI.Views;
 
 [assembly: AvaloniaTestApplication(typeof(Norrebex.Tests.TestApp))]
+// The program keeps its language, theme and services in statics; tests that change them (the
+// preferences) must not run beside tests that read them.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Norrebex.Tests;
 
