@@ -65,7 +65,7 @@ public class ProjectService
     {
         var projects = _archive.Query("SELECT * FROM Projects ORDER BY archived_date DESC, id DESC").Select(MapProject).ToList();
         foreach (var project in projects)
-            project.ComputedStatus = ComputeStatusSnapshot(project.Id, archived: true).ProjectStatus;
+            project.ComputedStatus = RollupProject(_archive, project.Id);
         return projects;
     }
 
@@ -160,33 +160,37 @@ public class ProjectService
     /// <summary>Copies the folders of the project's list and of its tasks' lists, with new ids.</summary>
     private static void CopyFolders(SqliteConnection from, SqliteConnection to, SqliteTransaction toTx, int projectId, IReadOnlyList<int> taskIds)
     {
-        var folders = from.Query<(long Id, long? Parent)>(
-            "SELECT id, parent_folder_id FROM Folders WHERE project_id=@projectId OR task_id IN @taskIds ORDER BY id",
+        var folders = from.Query<(long Id, long? Parent, long? ProjectId, long? TaskId, string Name, long Order, long Collapsed, string Created)>(
+            @"SELECT id, parent_folder_id, project_id, task_id, name, display_order, is_collapsed, created_date
+              FROM Folders WHERE project_id=@projectId OR task_id IN @taskIds ORDER BY id",
             new { projectId, taskIds }).ToList();
+        var byId = folders.ToDictionary(f => f.Id);
+        var items = from.Query<(long Folder, string Type, long Item, long Order)>(
+            "SELECT folder_id, item_type, item_id, display_order FROM FolderItems WHERE folder_id IN @ids", new { ids = byId.Keys })
+            .ToLookup(i => i.Folder);
         var newIds = new Dictionary<long, long>();
         // Parents are written before their children, so each child can point at its parent's new id.
-        void Copy(long id, long? parent)
+        void Copy(long id)
         {
             if (newIds.ContainsKey(id))
                 return;
+            var folder = byId[id];
             long? newParent = null;
-            if (parent is { } p && folders.Any(f => f.Id == p))
+            if (folder.Parent is { } p && byId.ContainsKey(p))
             {
-                Copy(p, folders.First(f => f.Id == p).Parent);
+                Copy(p);
                 newParent = newIds[p];
             }
             to.Execute(
                 @"INSERT INTO Folders (project_id, task_id, parent_folder_id, name, display_order, is_collapsed, created_date)
-                  VALUES (@projectId, @taskId, @newParent, @name, @order, @collapsed, @created)",
-                (object)from.Query("SELECT project_id AS projectId, task_id AS taskId, name, display_order AS \"order\", is_collapsed AS collapsed, created_date AS created, @newParent AS newParent FROM Folders WHERE id=@id",
-                    new { id, newParent }).Single(), toTx);
+                  VALUES (@ProjectId, @TaskId, @newParent, @Name, @Order, @Collapsed, @Created)",
+                new { folder.ProjectId, folder.TaskId, newParent, folder.Name, folder.Order, folder.Collapsed, folder.Created }, toTx);
             var copied = newIds[id] = to.ExecuteScalar<long>("SELECT last_insert_rowid()", transaction: toTx);
             to.Execute("INSERT OR IGNORE INTO FolderItems (folder_id, item_type, item_id, display_order) VALUES (@copied, @Type, @Item, @Order)",
-                from.Query<(string Type, long Item, long Order)>("SELECT item_type, item_id, display_order FROM FolderItems WHERE folder_id=@id", new { id })
-                    .Select(i => new { copied, i.Type, i.Item, i.Order }), toTx);
+                items[id].Select(i => new { copied, i.Type, i.Item, i.Order }), toTx);
         }
-        foreach (var (id, parent) in folders)
-            Copy(id, parent);
+        foreach (var folder in folders)
+            Copy(folder.Id);
         FolderInvariants.Enforce(to, toTx);
     }
 
@@ -268,7 +272,10 @@ public class ProjectService
 
     // ---------- status ----------
 
-    public NorrebexStatus ComputeProjectStatus(int projectId) => ComputeStatusSnapshot(projectId, archived: false).ProjectStatus;
+    public NorrebexStatus ComputeProjectStatus(int projectId) => RollupProject(_main, projectId);
+
+    private static NorrebexStatus RollupProject(SqliteConnection db, int projectId) =>
+        TaskRollup.RollupProject(LoadTree(db, projectId, withNotes: false));
 
     /// <summary>The project's task tree without notes, and its rolled-up status.</summary>
     public ProjectStatusSnapshot ComputeStatusSnapshot(int projectId, bool archived)
@@ -399,21 +406,18 @@ public class ProjectService
             _ => ("simple", null),
         };
         using var tx = _main.BeginTransaction();
-        // New items go last: after the parent's children, or after the project's top level.
-        var order = (parentId is { } parent
-            ? _main.ExecuteScalar<int?>("SELECT MAX(display_order) FROM Tasks WHERE parent_task_id=@parent", new { parent }, tx)
-            : _main.ExecuteScalar<int?>("SELECT MAX(display_order) FROM ProjectRoots WHERE project_id=@projectId", new { projectId }, tx)) ?? 0;
+        var order = NextOrder(parentId, projectId, tx);
         _main.Execute(
             @"INSERT INTO Tasks (project_id, parent_task_id, name, description, status, computed_status, created_date, last_update,
                                  display_order, task_type, task_subtype, kanban_profile_id, dod_steps, stages_snapshot)
               VALUES (@projectId, @parentId, @name, @description, @status, @status, @now, @now,
                       @order, @taskType, @subtype, @profileId, @dodSteps, @stagesSnapshot)",
-            new { projectId, parentId, name, description, status = (int)status, now, order = order + 1, taskType, subtype, profileId, dodSteps, stagesSnapshot },
+            new { projectId, parentId, name, description, status = (int)status, now, order, taskType, subtype, profileId, dodSteps, stagesSnapshot },
             tx);
         var id = _main.ExecuteScalar<int>("SELECT last_insert_rowid()", transaction: tx);
         if (parentId is null)
             _main.Execute("INSERT INTO ProjectTasks (project_id, task_id, display_order) VALUES (@projectId, @id, @order)",
-                new { projectId, id, order = order + 1 }, tx);
+                new { projectId, id, order }, tx);
         TouchProject(projectId, now, tx);
         tx.Commit();
         return id;
@@ -428,25 +432,26 @@ public class ProjectService
     public virtual void UpdateTask(int id, string name, string? description, NorrebexStatus status, string? notes = null)
     {
         var now = DbDate.UtcNowText();
-        using var tx = _main.BeginTransaction();
-        var old = _main.ExecuteScalar<int?>("SELECT status FROM Tasks WHERE id=@id", new { id }, tx);
-        if (old is null)
-            return;
-        _main.Execute(
+        UpdateWithStatus(id, status, now,
             "UPDATE Tasks SET name=@name, description=@description, status=@status, notes=COALESCE(@notes, notes), last_update=@now WHERE id=@id",
-            new { id, name, description, status = (int)status, notes, now }, tx);
-        StatusHistoryStore.RecordChange(_main, tx, id, (NorrebexStatus)old.Value, status, now);
-        tx.Commit();
+            new { id, name, description, status = (int)status, notes, now });
     }
 
     /// <summary>Sets one task's status and records the change.</summary>
     public virtual void SetTaskStatus(int id, NorrebexStatus status)
     {
         var now = DbDate.UtcNowText();
+        UpdateWithStatus(id, status, now, "UPDATE Tasks SET status=@status, last_update=@now WHERE id=@id", new { id, status = (int)status, now });
+    }
+
+    /// <summary>Runs <paramref name="update"/> on the task and records its change to
+    /// <paramref name="status"/>; a task that is gone is left alone.</summary>
+    private void UpdateWithStatus(int id, NorrebexStatus status, string now, string update, object args)
+    {
         using var tx = _main.BeginTransaction();
         if (_main.ExecuteScalar<int?>("SELECT status FROM Tasks WHERE id=@id", new { id }, tx) is not { } old)
             return;
-        _main.Execute("UPDATE Tasks SET status=@status, last_update=@now WHERE id=@id", new { id, status = (int)status, now }, tx);
+        _main.Execute(update, args, tx);
         StatusHistoryStore.RecordChange(_main, tx, id, (NorrebexStatus)old, status, now);
         tx.Commit();
     }
@@ -465,13 +470,8 @@ public class ProjectService
     {
         var status = KanbanStageDeriver.DeriveStatus(DodStep.ParseList(stepsJson));
         var now = DbDate.UtcNowText();
-        using var tx = _main.BeginTransaction();
-        if (_main.ExecuteScalar<int?>("SELECT status FROM Tasks WHERE id=@id", new { id }, tx) is not { } old)
-            return;
-        _main.Execute("UPDATE Tasks SET dod_steps=@stepsJson, status=@status, last_update=@now WHERE id=@id",
-            new { id, stepsJson, status = (int)status, now }, tx);
-        StatusHistoryStore.RecordChange(_main, tx, id, (NorrebexStatus)old, status, now);
-        tx.Commit();
+        UpdateWithStatus(id, status, now, "UPDATE Tasks SET dod_steps=@stepsJson, status=@status, last_update=@now WHERE id=@id",
+            new { id, stepsJson, status = (int)status, now });
     }
 
     public virtual void SetTaskCollapsed(int id, bool collapsed) =>
@@ -487,23 +487,18 @@ public class ProjectService
         using var tx = _main.BeginTransaction();
         if (newParentId is { } parent)
         {
-            // Walking up from the new parent must not meet the task itself.
-            for (int? at = parent; at is { } current; at = _main.ExecuteScalar<int?>("SELECT parent_task_id FROM Tasks WHERE id=@current", new { current }, tx))
-                if (current == taskId)
-                    return false;
-            var order = (_main.ExecuteScalar<int?>("SELECT MAX(display_order) FROM Tasks WHERE parent_task_id=@parent", new { parent }, tx) ?? 0) + 1;
+            if (SubtreeIds(taskId, tx).Contains(parent))
+                return false;
+            var order = NextOrder(parent, projectId, tx);
             _main.Execute("UPDATE Tasks SET parent_task_id=@parent, display_order=@order, last_update=@now WHERE id=@taskId",
                 new { taskId, parent, order, now = DbDate.UtcNowText() }, tx);
             _main.Execute("DELETE FROM ProjectTasks WHERE project_id=@projectId AND task_id=@taskId", new { projectId, taskId }, tx);
         }
         else
         {
-            var order = (_main.ExecuteScalar<int?>("SELECT MAX(display_order) FROM ProjectRoots WHERE project_id=@projectId", new { projectId }, tx) ?? 0) + 1;
+            var order = NextOrder(null, projectId, tx);
             _main.Execute("UPDATE Tasks SET parent_task_id=NULL, last_update=@now WHERE id=@taskId", new { taskId, now = DbDate.UtcNowText() }, tx);
-            _main.Execute(
-                @"INSERT INTO ProjectTasks (project_id, task_id, display_order) VALUES (@projectId, @taskId, @order)
-                  ON CONFLICT(project_id, task_id) DO UPDATE SET display_order = excluded.display_order",
-                new { projectId, taskId, order }, tx);
+            _main.Execute(SetRootOrder, new { projectId, taskId, order }, tx);
         }
         FolderInvariants.Enforce(_main, tx);
         tx.Commit();
@@ -517,10 +512,7 @@ public class ProjectService
             return;
         using var tx = _main.BeginTransaction();
         for (var i = 0; i < taskIds.Count; i++)
-            _main.Execute(
-                @"INSERT INTO ProjectTasks (project_id, task_id, display_order) VALUES (@project, @taskId, @order)
-                  ON CONFLICT(project_id, task_id) DO UPDATE SET display_order = excluded.display_order",
-                new { project, taskId = taskIds[i], order = i + 1 }, tx);
+            _main.Execute(SetRootOrder, new { projectId = project, taskId = taskIds[i], order = i + 1 }, tx);
         tx.Commit();
     }
 
@@ -573,6 +565,18 @@ public class ProjectService
         tx.Commit();
         DeleteNoteHistory(removed);
     }
+
+    /// <summary>A task's place in a project's top level, added or moved.</summary>
+    private const string SetRootOrder =
+        @"INSERT INTO ProjectTasks (project_id, task_id, display_order) VALUES (@projectId, @taskId, @order)
+          ON CONFLICT(project_id, task_id) DO UPDATE SET display_order = excluded.display_order";
+
+    /// <summary>The place after the last one: among the parent's children, or in the project's top
+    /// level when there is no parent.</summary>
+    private int NextOrder(int? parentId, int projectId, SqliteTransaction tx) =>
+        ((parentId is { } parent
+            ? _main.ExecuteScalar<int?>("SELECT MAX(display_order) FROM Tasks WHERE parent_task_id=@parent", new { parent }, tx)
+            : _main.ExecuteScalar<int?>("SELECT MAX(display_order) FROM ProjectRoots WHERE project_id=@projectId", new { projectId }, tx)) ?? 0) + 1;
 
     private List<int> SubtreeIds(int taskId, SqliteTransaction tx) =>
         _main.Query<int>(
