@@ -11,7 +11,11 @@ internal static class FileDropZone
     /// paths go to <paramref name="onPaths"/>. Drops without local files (text, items with no
     /// path on this machine) are left alone.
     /// </summary>
-    internal static void Attach(Control target, Action<IReadOnlyList<string>> onPaths)
+    internal static void Attach(Control target, Action<IReadOnlyList<string>> onPaths) =>
+        Attach(target, (paths, _) => onPaths(paths));
+
+    /// <summary>As above, with the drop's event for where it landed.</summary>
+    internal static void Attach(Control target, Action<IReadOnlyList<string>, DragEventArgs> onPaths)
     {
         DragDrop.SetAllowDrop(target, true);
         target.AddHandler(DragDrop.DragOverEvent, (_, e) =>
@@ -30,7 +34,7 @@ internal static class FileDropZone
             if (paths is not { Count: > 0 })
                 return;
             e.Handled = true;
-            onPaths(paths);
+            onPaths(paths, e);
         });
     }
 }

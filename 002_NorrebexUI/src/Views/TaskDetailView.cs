@@ -284,14 +284,7 @@ internal sealed partial class TaskDetailView : UserControl
         _projectService.Folders.ExpandAncestors(folderId);
         // A folder scoped to a project root has no TaskId, so there are no task ancestors to
         // expand.
-        TaskViewModel task = folder.Scope.TaskId is { } folderTaskId ? FindTask(folderTaskId) : null;
-        while (task is not null)
-        {
-            // Only tasks actually held in _collapsed are persisted as expanded, so already-open
-            // ancestors cost no service call.
-            if (_collapsed.Remove(task.Id)) _projectService.SetTaskCollapsed(task.Id, false);
-            task = task.ParentTaskId is { } parentId ? FindTask(parentId) : null;
-        }
+        if (folder.Scope.TaskId is { } folderTaskId && FindTask(folderTaskId) is { } task) ExpandPathTo(task);
         SelectTab("tasks");
         RebuildTaskTree();
     }

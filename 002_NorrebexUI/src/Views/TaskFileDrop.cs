@@ -48,15 +48,9 @@ internal static class TaskFileDrop
         // Scroll messages from the compare pages pass here too; they are cheap to turn away.
         if (string.IsNullOrEmpty(body) || !body.Contains(MessageType, StringComparison.Ordinal))
             return null;
-        try
-        {
-            var node = JsonNode.Parse(body);
-            return node is JsonObject && node["type"]?.GetValue<string>() == MessageType ? ParseFiles(node) : null;
-        }
-        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
-        {
-            return null;
-        }
+        return EditorBridgeMessage.TryParse(body, out var message) && message!.Kind == EditorBridgeMessageKind.FilesDropped
+            ? message.Files
+            : null;
     }
 
     /// <summary>
