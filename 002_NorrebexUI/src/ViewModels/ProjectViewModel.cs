@@ -56,6 +56,5 @@ public sealed partial class ProjectViewModel : ObservableObject
     {
         _projects.UpdateProject(Id, args.Emoji, args.Name, args.Description);
         _projects.SetMdRepoPath(Id, string.Join('\n', args.MdRepoPaths));
-        RefreshTasks();
     }
 }
