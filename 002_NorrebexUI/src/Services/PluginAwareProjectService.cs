@@ -66,7 +66,7 @@ internal sealed class PluginAwareProjectService(
         Created(projectId, () => base.CreateCard(parentId, projectId, name, stepsJson));
 
     public override void RenameTask(int id, string name, string? description) =>
-        Updated(id, () => base.RenameTask(id, name, description));
+        Updated(id, () => base.RenameTask(id, name, description), statusMayMove: false);
 
     public override void UpdateTask(int id, string name, string? description, NorrebexStatus status, string? notes = null) =>
         Updated(id, () => base.UpdateTask(id, name, description, status, notes), notesChanged: notes is not null);
@@ -74,7 +74,7 @@ internal sealed class PluginAwareProjectService(
     public override void SetTaskStatus(int id, NorrebexStatus status) => Updated(id, () => base.SetTaskStatus(id, status));
 
     public override void UpdateTaskNotes(int id, string notes) =>
-        Updated(id, () => base.UpdateTaskNotes(id, notes), notesChanged: true);
+        Updated(id, () => base.UpdateTaskNotes(id, notes), notesChanged: true, statusMayMove: false);
 
     public override void UpdateDodSteps(int id, string stepsJson) => Updated(id, () => base.UpdateDodSteps(id, stepsJson));
 
@@ -106,7 +106,7 @@ internal sealed class PluginAwareProjectService(
     public override int AddAttachment(int taskId, string fileName, string? mimeType, byte[] data)
     {
         var id = 0;
-        Updated(taskId, () => id = base.AddAttachment(taskId, fileName, mimeType, data));
+        Updated(taskId, () => id = base.AddAttachment(taskId, fileName, mimeType, data), statusMayMove: false);
         return id;
     }
 
@@ -120,20 +120,21 @@ internal sealed class PluginAwareProjectService(
     }
 
     /// <summary>Runs a change of one task and announces it: updated, its notes or its status
-    /// changed, and the project's light when it moved.</summary>
-    private void Updated(int taskId, Action change, bool notesChanged = false)
+    /// changed, and the project's light when it moved. A change that can't move a status (a
+    /// name, a note, a file; the note is saved as the user types) skips reading them.</summary>
+    private void Updated(int taskId, Action change, bool notesChanged = false, bool statusMayMove = true)
     {
         var projectId = GetProjectIdOfTask(taskId) ?? 0;
-        var statusBefore = GetTask(taskId)?.Status;
-        var projectBefore = projectId > 0 ? ComputeProjectStatus(projectId) : NorrebexStatus.White;
+        var statusBefore = statusMayMove ? GetTask(taskId)?.Status : null;
+        var projectBefore = statusMayMove && projectId > 0 ? ComputeProjectStatus(projectId) : (NorrebexStatus?)null;
         change();
         events.RaiseTaskUpdated(taskId, projectId);
         if (notesChanged)
             events.RaiseTaskNotesChanged(taskId, projectId);
-        if (GetTask(taskId)?.Status is { } statusAfter && statusBefore is { } old && old != statusAfter)
+        if (statusBefore is { } old && GetTask(taskId)?.Status is { } statusAfter && old != statusAfter)
             events.RaiseTaskStatusChanged(taskId, projectId, old, statusAfter);
-        if (projectId > 0)
-            ProjectStatusMoved(projectId, projectBefore);
+        if (projectBefore is { } before)
+            ProjectStatusMoved(projectId, before);
     }
 
     private void ProjectStatusMoved(int projectId, NorrebexStatus before)
