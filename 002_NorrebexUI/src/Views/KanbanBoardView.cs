@@ -428,12 +428,14 @@ internal sealed class KanbanBoardView : UserControl
     }
 
     /// <summary>Stores a card's steps; its column and status follow them.</summary>
-    internal void SaveSteps(int cardId, List<DodStep> steps)
+    // The open panel keeps its own list while it edits; only a change from elsewhere reloads it.
+    internal void SaveSteps(int cardId, List<DodStep> steps) => SaveSteps(cardId, steps, reloadPanel: cardId == _selectedCardId);
+
+    private void SaveSteps(int cardId, List<DodStep> steps, bool reloadPanel)
     {
         if (_projects is null) return;
         _projects.UpdateDodSteps(cardId, DodStep.Serialize(steps));
-        // The open panel keeps its own list while it edits; only a change from elsewhere reloads it.
-        Reload(reloadPanel: cardId == _selectedCardId);
+        Reload(reloadPanel);
         CardStatusChanged?.Invoke(this, EventArgs.Empty);
     }
 
@@ -446,31 +448,28 @@ internal sealed class KanbanBoardView : UserControl
         _selectedCardId = cardId;
         LoadCardPanel(card);
         _cardPanelHost.IsVisible = true;
-        // Only the outlines change: rebuilt cards would break a double-click, whose second press
-        // must land on the element of the first.
-        foreach (var (id, cardBorder) in _cardBorders)
-            cardBorder.BorderBrush = AppTheme.Brush(id == cardId ? "AccentBlue" : "BorderSubtle");
+        UpdateOutlines();
         CardSelectionChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>Only the outlines change: rebuilt cards would break a double-click, whose second
+    /// press must land on the element of the first.</summary>
+    private void UpdateOutlines()
+    {
+        foreach (var (id, cardBorder) in _cardBorders)
+            cardBorder.BorderBrush = AppTheme.Brush(id == _selectedCardId ? "AccentBlue" : "BorderSubtle");
     }
 
     private void LoadCardPanel(Task card) =>
         _cardPanel.Load(card, DodStep.ParseList(card.DodStepsJson), _stages,
-            (changed, steps) => SaveStepsFromPanel(changed.Id, steps), _profiles, _projects, _profile);
-
-    private void SaveStepsFromPanel(int cardId, List<DodStep> steps)
-    {
-        if (_projects is null) return;
-        _projects.UpdateDodSteps(cardId, DodStep.Serialize(steps));
-        Reload(reloadPanel: false);
-        CardStatusChanged?.Invoke(this, EventArgs.Empty);
-    }
+            (changed, steps) => SaveSteps(changed.Id, steps, reloadPanel: false), _profiles, _projects, _profile);
 
     private void CloseCardPanel()
     {
         if (_selectedCardId is null) return;
         _selectedCardId = null;
         _cardPanelHost.IsVisible = false;
-        Rebuild();
+        UpdateOutlines();
         CardSelectionChanged?.Invoke(this, EventArgs.Empty);
     }
 

@@ -108,7 +108,8 @@ internal sealed class TodoListView : UserControl
         };
 
         var notes = IconButton(LucideIconKind.FileText, Language.TodoListHasNotes);
-        notes.IsVisible = TodoListLogic.HasNotes(_projects?.GetTaskNotes(item.Id));
+        // The task row's rule: an editor opened and left empty still stores its empty paragraphs.
+        notes.IsVisible = TaskRowPopovers.NoteExcerpt(TaskCompareLogic.ExtractRawNotesHtml(item.Notes), 1).Length > 0;
         notes.Click += (_, _) => NavigateToItem?.Invoke(this, item.Id);
         var up = IconButton(LucideIconKind.ChevronUp, Language.TodoListMoveUp);
         up.Click += (_, _) => MoveItem(index, -1);
