@@ -631,7 +631,8 @@ public class ProjectService
             .OrderBy(t => t.DisplayOrder).ThenBy(t => t.Id).ToList();
     }
 
-    private static IEnumerable<Task> Flatten(IEnumerable<Task> tasks) =>
+    /// <summary>Every task of the trees, each before its children.</summary>
+    public static IEnumerable<Task> Flatten(IEnumerable<Task> tasks) =>
         tasks.SelectMany(t => Flatten(t.Children).Prepend(t));
 
     private static Dictionary<int, List<Attachment>> LoadAttachments(SqliteConnection db, List<int> taskIds) =>

@@ -1,7 +1,6 @@
 using Microsoft.Data.Sqlite;
 using Norrebex.Core.Services;
 using Norrebex.UI.Views;
-using CoreTask = Norrebex.Core.Models.Task;
 
 namespace Norrebex.UI.Services;
 
@@ -54,7 +53,7 @@ internal sealed class MdSyncService
 
         // The project's linked tasks are read on the caller's connection before the worker starts;
         // the worker only gets plain values, never that connection.
-        var linked = Flatten(_projects.GetTasksForProject(projectId))
+        var linked = ProjectService.Flatten(_projects.GetTasksForProject(projectId))
             .Where(t => !string.IsNullOrEmpty(t.SourcePath))
             .ToLookup(t => t.SourcePath!, t => (t.Id, Html: TaskCompareLogic.ExtractRawNotesHtml(t.Notes)), PathComparer);
 
@@ -192,9 +191,6 @@ internal sealed class MdSyncService
         }, TaskScheduler.Default);
         return work;
     }
-
-    private static IEnumerable<CoreTask> Flatten(IEnumerable<CoreTask> tasks) =>
-        tasks.SelectMany(t => Flatten(t.Children).Prepend(t));
 
     private sealed record Scan(IReadOnlyList<ImportedMarkdown> NewFiles, IReadOnlyList<int> UpdatedIds, int Unchanged);
 }

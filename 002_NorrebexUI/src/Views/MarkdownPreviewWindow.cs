@@ -18,16 +18,7 @@ internal sealed class MarkdownPreviewWindow : Window
         Background = AppTheme.Brush("BgSecondary");
         Content = _host.AsControl();
 
-        var colors = new TaskCompareLogic.NotesPageColors(
-            CssColor("BgSecondary"), CssColor("FgPrimary"), CssColor("BgCard"),
-            CssColor("BorderSubtle"), CssColor("AccentBlue"), CssColor("FgMuted"));
-        _host.NavigateToString(TaskCompareLogic.BuildNotesPage(SafeMarkdownRenderer.ToHtml(markdown), colors));
+        _host.NavigateToString(TaskCompareLogic.BuildNotesPage(SafeMarkdownRenderer.ToHtml(markdown), TaskCompareView.NotesPageColors()));
         Closed += (_, _) => _host.Dispose();
-    }
-
-    private static string CssColor(string key)
-    {
-        var c = AppTheme.Color(key);
-        return $"#{c.R:X2}{c.G:X2}{c.B:X2}";
     }
 }

@@ -285,11 +285,6 @@ internal sealed class NoteEditorView : UserControl
     /// <summary>The page's CSS variables from the current theme.</summary>
     private static Dictionary<string, string> ThemeVariables()
     {
-        static string Css(string key)
-        {
-            var c = AppTheme.Color(key);
-            return $"#{c.R:X2}{c.G:X2}{c.B:X2}";
-        }
         // Highlights are the status colours, see-through so the text stays readable on any theme.
         static string Tint(string key)
         {
@@ -298,17 +293,17 @@ internal sealed class NoteEditorView : UserControl
         }
         return new Dictionary<string, string>
         {
-            ["bg"] = Css("BgPrimary"),
-            ["fg"] = Css("FgPrimary"),
-            ["muted"] = Css("FgMuted"),
-            ["border"] = Css("BorderSubtle"),
-            ["bar"] = Css("BgSecondary"),
-            ["card"] = Css("BgCard"),
-            ["hover"] = Css("BgHover"),
-            ["accent"] = Css("AccentBlue"),
-            ["accent-fg"] = Css("AccentBlueFg"),
+            ["bg"] = TaskCompareView.CssColor("BgPrimary"),
+            ["fg"] = TaskCompareView.CssColor("FgPrimary"),
+            ["muted"] = TaskCompareView.CssColor("FgMuted"),
+            ["border"] = TaskCompareView.CssColor("BorderSubtle"),
+            ["bar"] = TaskCompareView.CssColor("BgSecondary"),
+            ["card"] = TaskCompareView.CssColor("BgCard"),
+            ["hover"] = TaskCompareView.CssColor("BgHover"),
+            ["accent"] = TaskCompareView.CssColor("AccentBlue"),
+            ["accent-fg"] = TaskCompareView.CssColor("AccentBlueFg"),
             ["accent-tint"] = Tint("AccentBlue"),
-            ["file-drop-color"] = Css("AccentBlue"),
+            ["file-drop-color"] = TaskCompareView.CssColor("AccentBlue"),
             ["hl-yellow"] = Tint("NorrebexOrangeDot"),
             ["hl-pink"] = Tint("NorrebexRedDot"),
             ["hl-green"] = Tint("NorrebexGreenDot"),

@@ -99,10 +99,7 @@ internal sealed partial class TaskCompareView : UserControl
     {
         // The colours are read once per build. The notes page only takes them when it is created,
         // which is why RefreshTheme rebuilds everything.
-        var theme = new TaskCompareLogic.NotesPageColors(
-            CssColor("BgSecondary"), CssColor("FgPrimary"),
-            CssColor("BgCard"), CssColor("BorderSubtle"),
-            CssColor("AccentBlue"), CssColor("FgMuted"));
+        var theme = NotesPageColors();
         int count = viewModel.Columns.Count;
         for (int i = 0; i < count; i++)
         {
@@ -139,7 +136,13 @@ internal sealed partial class TaskCompareView : UserControl
             : Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled;
     }
 
-    private static string CssColor(string key)
+    /// <summary>The notes page's colours from the current theme.</summary>
+    internal static TaskCompareLogic.NotesPageColors NotesPageColors() => new(
+        CssColor("BgSecondary"), CssColor("FgPrimary"),
+        CssColor("BgCard"), CssColor("BorderSubtle"),
+        CssColor("AccentBlue"), CssColor("FgMuted"));
+
+    internal static string CssColor(string key)
     {
         var c = AppTheme.Color(key);
         // Gives #RRGGBB for the notes page CSS; the alpha channel is dropped.
