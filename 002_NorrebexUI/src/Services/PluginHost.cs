@@ -1,5 +1,4 @@
 using System.Net;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Norrebex.Core.Export;
 using Norrebex.Plugins;
@@ -141,10 +140,12 @@ internal sealed class PluginHost
     /// <summary>
     /// Appends a paragraph to the task's note. When the note is open in an editor on the UI thread,
     /// the line goes into that editor, since its next save would otherwise write over the change.
+    /// A closed window's editor saves nothing more (plugins shut down after the window closes), so
+    /// the line is stored then.
     /// </summary>
     private void AppendToNotes(int taskId, string text)
     {
-        if (MainWindow.Instance is { } window && Dispatcher.UIThread.CheckAccess()
+        if (MainWindow.Instance is { } window && window.CheckAccess() && window.IsVisible
             && window.GetVisualDescendants().OfType<INoteAppendTarget>().FirstOrDefault(t => t.IsEditingTask(taskId)) is { } editor)
         {
             editor.AppendContent(text);
