@@ -12,6 +12,7 @@ public partial class StatusPickerDialog : Window
         // The named text blocks are null until this loads the XAML, so it must come first.
         InitializeComponent();
 
+        Title = Language.SetStatus;
         TitleLabel.Text = Language.SetStatus;
         WhiteTitle.Text = Language.StatusWhiteTitle;
         WhiteDesc.Text = Language.StatusWhiteDesc;

@@ -249,6 +249,37 @@ public sealed class TaskPageTests
     }
 
     [AvaloniaFact]
+    public void TheRowsDot_SetsTheStatusThroughThePicker_WithItsHistory()
+    {
+        int task = 0;
+        var page = TaskPage.Open((p, id) => task = Seed(p, id, "Plain"), "tasks");
+        Avalonia.Controls.Shapes.Ellipse Dot() =>
+            page.Row("Plain").GetLogicalDescendants().OfType<Avalonia.Controls.Shapes.Ellipse>().First();
+        StatusPickerDialog Picker()
+        {
+            page.ClickAt(Dot());
+            return Assert.IsType<StatusPickerDialog>(Assert.Single(page.Main.OwnedWindows));
+        }
+        void Choose(int button) => TaskPage.Click(Picker().GetLogicalDescendants().OfType<Button>().ElementAt(button));
+
+        Picker().Close();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(NorrebexStatus.None, TaskPage.Projects.GetTask(task)!.Status);
+        Assert.Empty(TaskPage.Projects.StatusHistory.GetChanges(task));
+
+        Choose(2);
+        Assert.Equal(NorrebexStatus.Orange, TaskPage.Projects.GetTask(task)!.Status);
+        Assert.Single(TaskPage.Projects.StatusHistory.GetChanges(task));
+        Assert.Same(AppTheme.Brush(NorrebexStatus.Orange.ToDotKey()), Dot().Fill);
+        page.Menu("Plain", Language.MenuFollowedUpToday);
+        Assert.Single(TaskPage.Projects.StatusHistory.GetOpenEpisode(task)!.FollowUps);
+
+        Choose(0);
+        Assert.Equal(NorrebexStatus.None, TaskPage.Projects.GetTask(task)!.Status);
+        page.Main.Close();
+    }
+
+    [AvaloniaFact]
     public void BranchIntoProject_OpensTheNewProject_WithALinkBack_AndABadgeOnTheSource()
     {
         var page = TaskPage.Open((p, id) => Seed(p, id, "Source"), "tasks");
