@@ -6,6 +6,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using Microsoft.Data.Sqlite;
 using Norrebex.UI;
 using Norrebex.UI.ViewModels;
 using Norrebex.UI.Views;
@@ -158,6 +159,30 @@ public sealed class MainWindowTests
         Click(window.BtnViewDetail);
 
         Assert.IsType<ProjectListView>(window.LeftContent.Content);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void IconView_ATileOpensItsProject_WhoseFirstTaskUpdatesItInTheList()
+    {
+        var window = Open();
+        var project = CreateProject(window, Unique("Tiled"));
+        using (var db = App.OpenWorkerMainConnection())
+        using (var cmd = new SqliteCommand("UPDATE Projects SET last_update='2020-01-01 10:00:00' WHERE id=$id", db))
+        {
+            cmd.Parameters.AddWithValue("$id", project.Id);
+            cmd.ExecuteNonQuery();
+        }
+        Vm(window).LoadProjects();
+
+        Click(window.BtnViewIcon);
+        var grid = Assert.IsType<ProjectIconGridView>(window.LeftContent.Content);
+        ClickAt(window, grid.TileWrap.Children.OfType<Border>().Single(t => ((ProjectViewModel)t.Tag!).Id == project.Id));
+        Assert.Equal(project.Id, window.CurrentNavPosition.ProjectId);
+
+        Click(window.BtnNavBack);
+        Assert.Same(grid, window.LeftContent.Content);
+        Assert.NotEqual(2020, Vm(window).Projects.Single(p => p.Id == project.Id).Project.LastUpdate.Year);
         window.Close();
     }
 
