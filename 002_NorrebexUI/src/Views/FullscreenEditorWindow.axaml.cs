@@ -9,6 +9,9 @@ public partial class FullscreenEditorWindow : Window
 {
     private NoteEditorView _editor = null!;
 
+    /// <summary>Set once the pending save is stored, so the close that follows goes through.</summary>
+    private bool _noteSaved;
+
     /// <summary>
     /// Leaves _editor null and the header unset; only the other constructor builds the editor, so
     /// handlers must allow for null.
@@ -59,6 +62,22 @@ public partial class FullscreenEditorWindow : Window
 
     private void OnClose(object? sender, RoutedEventArgs e)
     {
+        Close();
+    }
+
+    /// <summary>
+    /// The note is saved before the window goes, by its Close button or its title bar: the close
+    /// is put off once, the editor flushes with a bounded wait, and the window closes again. The
+    /// task page reloads the note when the window has closed, so it reads this save.
+    /// </summary>
+    protected override async void OnClosing(WindowClosingEventArgs e)
+    {
+        base.OnClosing(e);
+        if (_editor is null || !MainWindowLogic.ShouldSaveNoteBeforeClosing(e.Cancel, _noteSaved, _editor.IsReady, e.CloseReason))
+            return;
+        e.Cancel = true;
+        await _editor.FlushPendingSaveAsync(TimeSpan.FromSeconds(2));
+        _noteSaved = true;
         Close();
     }
 }

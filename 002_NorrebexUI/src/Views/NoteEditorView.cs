@@ -263,7 +263,9 @@ internal sealed class NoteEditorView : UserControl
 
     /// <summary>
     /// Strings, theme and spell check go along with every note, so a language, theme or setting
-    /// changed since shows on the next note.
+    /// changed since shows on the next note. So does whether a host takes the page's
+    /// <see cref="HostMessage"/>s: without one (the full-screen window) the page offers none of the
+    /// tools that need it.
     /// </summary>
     private async Task PushContentAsync()
     {
@@ -272,7 +274,7 @@ internal sealed class NoteEditorView : UserControl
         try
         {
             var spell = (_settings ?? App.SettingsService)?.Load().SpellCheckLang ?? "off";
-            await RunAsync(NoteEditorLogic.Call("setup", NoteEditorLogic.PageStrings(), ThemeVariables(), spell));
+            await RunAsync(NoteEditorLogic.Call("setup", NoteEditorLogic.PageStrings(), ThemeVariables(), spell, HostMessage is not null));
             if (_noteId is int id)
                 await RunAsync(NoteEditorLogic.Call("setContent", id, _html, _readOnly));
         }

@@ -47,6 +47,33 @@ public sealed class NoteEditorTests
     }
 
     [AvaloniaFact]
+    public async Task Closing_the_full_screen_editor_stores_its_pending_save_before_the_task_page_reloads_the_note()
+    {
+        int task = 0;
+        var page = Norrebex.Tests.TaskPage.TaskPage.Open((p, id) => task = p.CreateTask(id, "Long note"));
+        static void WaitFor(Func<bool> done)
+        {
+            for (var until = DateTime.UtcNow.AddSeconds(20); !done() && DateTime.UtcNow < until; Thread.Sleep(10))
+                Dispatcher.UIThread.RunJobs();
+        }
+        Norrebex.Tests.TaskPage.TaskPage.Click(page.Main.BtnFullscreen);
+        WaitFor(() => page.Main.OwnedWindows.Count > 0);
+        var window = Assert.IsType<FullscreenEditorWindow>(Assert.Single(page.Main.OwnedWindows));
+        var editor = Assert.IsType<NoteEditorView>(window.EditorHost.Content);
+        WaitFor(() => editor.IsReady);
+        string? notesAtClose = null;
+        window.Closed += (_, _) => notesAtClose = App.ProjectService!.GetTaskNotes(task);
+
+        Norrebex.Tests.TaskPage.TaskPage.Click(window.CloseBtn);
+        // The page answers the close's flush with the edit its autosave timer still held.
+        await editor.HandleMessageAsync($$"""{"type":"autosave","content":"<p>typed at once</p>","noteId":{{task}}}""");
+        WaitFor(() => notesAtClose is not null);
+
+        Assert.Equal("<p>typed at once</p>", notesAtClose);
+        page.Main.Close();
+    }
+
+    [AvaloniaFact]
     public void The_page_is_served_and_the_editor_reports_ready_once_it_has_loaded()
     {
         var editor = new NoteEditorView();
