@@ -15,7 +15,8 @@ sealed record EditorBridgeMessage(
     string? Lang = null,
     bool RegexError = false,
     int? NoteId = null,
-    IReadOnlyList<DroppedFile>? Files = null)
+    IReadOnlyList<DroppedFile>? Files = null,
+    bool Shift = false)
 {
     /// <summary>
     /// Returns false for malformed JSON, a non-object root, an unknown or missing "type", a
@@ -78,6 +79,9 @@ sealed record EditorBridgeMessage(
         ["open-task-search"] = _ => new EditorBridgeMessage(EditorBridgeMessageKind.OpenTaskSearch),
         ["open-new-item"] = _ => new EditorBridgeMessage(EditorBridgeMessageKind.OpenNewItem),
         ["toggle-history"] = _ => new EditorBridgeMessage(EditorBridgeMessageKind.ToggleHistory),
+        ["key"] = node => node["key"]?.GetValue<string>() is { } key
+            ? new EditorBridgeMessage(EditorBridgeMessageKind.RelayedKey, Content: key, Shift: node["shift"]?.GetValue<bool>() ?? false)
+            : null,
         ["spell-changed"] = node => new EditorBridgeMessage(EditorBridgeMessageKind.SpellChanged, Lang: node["lang"]?.GetValue<string>() ?? "off"),
         ["files-dropped"] = node =>
         {

@@ -56,4 +56,7 @@ internal enum EditorBridgeMessageKind
 
     /// <summary>One or more files were dropped onto the editor.</summary>
     FilesDropped,
+
+    /// <summary>A key typed over the page while the host's find bar has the keyboard.</summary>
+    RelayedKey,
 }

@@ -216,7 +216,7 @@ internal sealed class NoteEditorView : UserControl
         // The page names the note it was showing, so a save landing after a task switch still
         // goes to its own note.
         var saved = await NoteSaveLogic.SaveAsync(_parentType, message.NoteId, NoteEditorLogic.NoteJson(message.Content!),
-            manual, null, projects, history, AppPaths.Log);
+            manual, manual ? Language.NoteChangeManualSave : null, projects, history, AppPaths.Log);
         if (!saved)
             return;
         if (message.NoteId == _noteId)

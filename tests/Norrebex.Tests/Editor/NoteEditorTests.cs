@@ -74,6 +74,21 @@ public sealed class NoteEditorTests
     }
 
     [AvaloniaFact]
+    public async Task A_ctrl_s_version_is_listed_in_the_task_pages_history_as_a_manual_save()
+    {
+        int task = 0;
+        var page = Norrebex.Tests.TaskPage.TaskPage.Open((p, id) => task = p.CreateTask(id, "Saved"));
+
+        await App.SharedEditor!.HandleMessageAsync($$"""{"type":"manualsave","content":"<p>kept</p>","noteId":{{task}}}""");
+        await App.NoteHistoryService!.QueuedSnapshotsDone();
+        var history = new NoteHistoryView();
+        history.Initialize("task", task, App.NoteHistoryService);
+
+        Assert.Contains(history.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == Language.NoteChangeManualSave);
+        page.Main.Close();
+    }
+
+    [AvaloniaFact]
     public void The_page_is_served_and_the_editor_reports_ready_once_it_has_loaded()
     {
         var editor = new NoteEditorView();

@@ -371,6 +371,23 @@ public sealed class TaskPageTests
     }
 
     [AvaloniaFact]
+    public async System.Threading.Tasks.Task CtrlH_TheKeysThePagePassesOn_GoIntoTheFindBox_AndEscapeClosesIt()
+    {
+        var page = TaskPage.Open((p, id) => Seed(p, id, "Note"));
+        var editor = App.SharedEditor!;
+
+        await editor.HandleMessageAsync("{\"type\":\"open-inline-replace\"}");
+        foreach (var key in new[] { "a", "p", "p", "l", "e" })
+            await editor.HandleMessageAsync($"{{\"type\":\"key\",\"key\":\"{key}\"}}");
+        Assert.True(page.View.InlineReplaceRow.IsVisible);
+        Assert.Equal("apple", page.View.InlineSearchInput.Text);
+
+        await editor.HandleMessageAsync("{\"type\":\"key\",\"key\":\"Escape\"}");
+        Assert.False(page.View.InlineSearchBar.IsVisible);
+        page.Main.Close();
+    }
+
+    [AvaloniaFact]
     public void NoteButtonOnARow_OpensTheNotePopover()
     {
         var page = TaskPage.Open((p, id) =>
