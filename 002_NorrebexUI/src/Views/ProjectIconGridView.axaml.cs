@@ -80,33 +80,13 @@ internal sealed partial class ProjectIconGridView : UserControl
             VerticalAlignment = VerticalAlignment.Top,
         }, project.ComputedStatus, 1.5);
 
-        // Shown on hover only; at opacity 0 it still takes clicks, as in the other two views.
-        var moreBtn = new Button
-        {
-            Content = "⋮",
-            Background = AppTheme.Brush("ButtonBg"),
-            BorderBrush = AppTheme.Brush("ButtonBorder"),
-            BorderThickness = new Thickness(1),
-            CornerRadius = new CornerRadius(4),
-            Foreground = AppTheme.Brush("FgSecondary"),
-            Padding = new Thickness(6, 2),
-            FontSize = 14,
-            HorizontalAlignment = HorizontalAlignment.Right,
-            VerticalAlignment = VerticalAlignment.Top,
-            Opacity = 0,
-        };
+        var moreBtn = ProjectMenuHelper.MoreButton(tile, project, _vm!);
+        moreBtn.HorizontalAlignment = HorizontalAlignment.Right;
+        moreBtn.VerticalAlignment = VerticalAlignment.Top;
 
         tile.Child = new Panel { Children = { content, dot, moreBtn } };
-        tile.PointerEntered += (_, _) => moreBtn.Opacity = 1;
-        tile.PointerExited += (_, _) => moreBtn.Opacity = 0;
         // Selecting opens the project and rebuilds every tile, this one included.
         tile.PointerPressed += (_, _) => _vm?.SelectProjectCommand.Execute(project);
-        moreBtn.Click += (_, e) =>
-        {
-            e.Handled = true;
-            if (MainWindow.Instance is { } win && _vm != null)
-                ProjectMenuHelper.Show(win, project, _vm, popup => win.ShowPopup(popup, moreBtn));
-        };
         return tile;
     }
 }

@@ -159,6 +159,31 @@ internal sealed partial class ProjectListView : UserControl
 
         // Starts at zero opacity rather than hidden, so its column keeps its width and the time
         // text does not shift when hovering reveals it.
+        var moreBtn = ProjectMenuHelper.MoreButton(card, project, _vm!);
+        Grid.SetColumn(moreBtn, 3);
+        Grid.SetRow(moreBtn, 0);
+        Grid.SetRowSpan(moreBtn, 2);
+        layout.Children.Add(moreBtn);
+
+        card.Child = layout;
+
+        // Selecting changes SelectedProject, which rebuilds every card, including this one.
+        card.PointerPressed += (_, _) => _vm?.SelectProjectCommand.Execute(project);
+
+        return card;
+    }
+}
+
+/// <summary>Shared project context menu.</summary>
+internal static class ProjectMenuHelper
+{
+    /// <summary>
+    /// The ⋮ button of a project's card, row or tile. It shows while the pointer is over
+    /// <paramref name="owner"/>; at opacity 0 it still takes clicks. A click opens the project menu
+    /// under it, marked handled so the owner does not act on it too.
+    /// </summary>
+    internal static Button MoreButton(Control owner, ProjectViewModel project, MainViewModel vm)
+    {
         var moreBtn = new Button
         {
             Content = "⋮",
@@ -172,45 +197,18 @@ internal sealed partial class ProjectListView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             Opacity = 0,
         };
-        Grid.SetColumn(moreBtn, 3);
-        Grid.SetRow(moreBtn, 0);
-        Grid.SetRowSpan(moreBtn, 2);
-        layout.Children.Add(moreBtn);
-
-        card.Child = layout;
-
-        card.PointerEntered += (_, _) => moreBtn.Opacity = 1;
-        card.PointerExited += (_, _) => moreBtn.Opacity = 0;
-
-        // Selecting changes SelectedProject, which rebuilds every card, including this one.
-        card.PointerPressed += (_, _) => _vm?.SelectProjectCommand.Execute(project);
-
+        owner.PointerEntered += (_, _) => moreBtn.Opacity = 1;
+        owner.PointerExited += (_, _) => moreBtn.Opacity = 0;
         moreBtn.Click += (_, e) =>
         {
-            // Marks the routed Click handled so ancestors do not act on it.
             e.Handled = true;
-            ShowProjectMenu(moreBtn, project);
+            // With no main window the menu is not shown.
+            if (MainWindow.Instance is { } win)
+                Show(win, project, vm, popup => win.ShowPopup(popup, moreBtn));
         };
-
-        return card;
+        return moreBtn;
     }
 
-    private void ShowProjectMenu(Button anchor, ProjectViewModel project)
-    {
-        // With no main window or view model the menu is not shown.
-        var win = MainWindow.Instance;
-        if (win == null || _vm == null)
-        {
-            return;
-        }
-
-        ProjectMenuHelper.Show(win, project, _vm, popup => win.ShowPopup(popup, anchor));
-    }
-}
-
-/// <summary>Shared project context menu.</summary>
-internal static class ProjectMenuHelper
-{
     internal static void Show(MainWindow win, ProjectViewModel project, MainViewModel vm, Action<Border> showPopup)
     {
         // Assigned only after the handlers below are wired. They read it through a closure or

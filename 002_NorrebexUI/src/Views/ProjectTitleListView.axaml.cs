@@ -123,49 +123,16 @@ internal sealed partial class ProjectTitleListView : UserControl
         grid.Children.Add(nameText);
 
         // More button (visible on hover)
-        var moreBtn = new Button
-        {
-            Content = "⋮",
-            Background = AppTheme.Brush("ButtonBg"),
-            BorderBrush = AppTheme.Brush("ButtonBorder"),
-            BorderThickness = new Thickness(1),
-            CornerRadius = new CornerRadius(4),
-            Foreground = AppTheme.Brush("FgSecondary"),
-            Padding = new Thickness(6, 2),
-            FontSize = 14,
-            VerticalAlignment = VerticalAlignment.Center,
-            Opacity = 0
-        };
+        var moreBtn = ProjectMenuHelper.MoreButton(border, project, _vm!);
         Grid.SetColumn(moreBtn, 2);
         grid.Children.Add(moreBtn);
 
         border.Child = grid;
 
-        // The menu button only turns invisible through Opacity 0, so it still takes clicks when
-        // not hovered.
-        border.PointerEntered += (_, _) => moreBtn.Opacity = 1;
-        border.PointerExited += (_, _) => moreBtn.Opacity = 0;
         // If this changes SelectedProject, the handler above rebuilds every row, and this border
         // is replaced.
         border.PointerPressed += (_, _) => _vm?.SelectProjectCommand.Execute(project);
-        moreBtn.Click += (_, e) =>
-        {
-            // Mark the click handled so ancestors listening for Click do not also react to the
-            // menu button.
-            e.Handled = true;
-            ShowProjectMenu(moreBtn, project);
-        };
 
         return border;
-    }
-
-    private void ShowProjectMenu(Button anchor, ProjectViewModel project)
-    {
-        var win = MainWindow.Instance;
-        // With no main window or view model, the menu is not shown.
-        if (win == null || _vm == null) return;
-
-        ProjectMenuHelper.Show(win, project, _vm, popup =>
-            win.ShowPopup(popup, anchor, null));
     }
 }
