@@ -6,6 +6,9 @@ using Norrebex.UI;
 using Norrebex.UI.Views;
 
 [assembly: AvaloniaTestApplication(typeof(Norrebex.Tests.TestApp))]
+// One App for the run, as the program has one: a new App per test would open the same data
+// folder's databases again beside the earlier App's, whose background writers still run.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 // The program keeps its language, theme and services in statics; tests that change them (the
 // preferences) must not run beside tests that read them.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
