@@ -388,6 +388,24 @@ public sealed class TaskPageTests
     }
 
     [AvaloniaFact]
+    public async System.Threading.Tasks.Task ACtrlClickedTaskLink_OpensTheLinkedTask_InItsOwnProject()
+    {
+        int otherProject = 0, linked = 0;
+        var page = TaskPage.Open((p, id) =>
+        {
+            otherProject = p.CreateProject("📁", "Elsewhere");
+            linked = p.CreateTask(otherProject, "Linked");
+            return p.CreateTask(id, "Note");
+        });
+
+        await App.SharedEditor!.HandleMessageAsync($$"""{"type":"open-task","taskId":{{linked}},"projectId":{{otherProject}}}""");
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal((otherProject, (int?)linked, "notes"), page.Main.CurrentNavPosition);
+        page.Main.Close();
+    }
+
+    [AvaloniaFact]
     public void NoteButtonOnARow_OpensTheNotePopover()
     {
         var page = TaskPage.Open((p, id) =>
