@@ -151,6 +151,10 @@ public sealed class DatabaseService : IDisposable
             """;
         cmd.ExecuteNonQuery();
 
+        // Runs before the computed statuses and the episode backfill, because it can rewrite the
+        // statuses that both read.
+        MigrateDodStepsFormat(conn, tx);
+
         // A task's computed status is the status of its last non-zero child by display_order,
         // falling back to its own status. A project takes the same value from its last non-zero
         // top-level task, or 0 when there is none. The IS NOT guard rewrites only rows whose value
@@ -174,10 +178,6 @@ public sealed class DatabaseService : IDisposable
                 0);
             """;
         cmd.ExecuteNonQuery();
-
-        // Runs before the episode backfill, because it can rewrite statuses and the backfill
-        // selects tasks by status.
-        MigrateDodStepsFormat(conn, tx);
 
         // Backfill: every task in status 2 or 3 without an open episode gets one
         // starting at its last_update.
@@ -233,7 +233,9 @@ public sealed class DatabaseService : IDisposable
         EnsureColumn(conn, tx, "Projects", "md_repo_path", "TEXT");
         EnsureColumn(conn, tx, "Projects", "uid", "TEXT");
         EnsureColumn(conn, tx, "Tasks", "computed_status", "INTEGER DEFAULT 0");
-        EnsureColumn(conn, tx, "Tasks", "display_order", "INTEGER NOT NULL DEFAULT 0");
+        // Added without a default, so the rows it is added to hold NULL and RunMigrations seeds
+        // their order.
+        EnsureColumn(conn, tx, "Tasks", "display_order", "INTEGER");
         EnsureColumn(conn, tx, "Tasks", "is_collapsed", "INTEGER NOT NULL DEFAULT 0");
         EnsureColumn(conn, tx, "Tasks", "task_type", "TEXT NOT NULL DEFAULT 'simple'");
         EnsureColumn(conn, tx, "Tasks", "task_subtype", "TEXT");

@@ -71,7 +71,7 @@ public sealed class NoteHistoryDatabase : IDisposable
         {
             // Failure is logged and swallowed so startup goes on. A failed log write is ignored as
             // well.
-            try { File.AppendAllText(crashLog, $"\n=== NoteHistory SQLite migration failed {DateTime.Now:u} ===\n{e}\n"); }
+            try { File.AppendAllText(crashLog, $"\n=== NoteHistory SQLite migration failed {DateTime.UtcNow:u} ===\n{e}\n"); }
             catch { }
         }
     }
@@ -116,6 +116,17 @@ public sealed class NoteHistoryDatabase : IDisposable
                 // time and flags are not compared.
                 if (IsSameSnapshot(existing, snapshot))
                     continue;
+
+                // A clashing row that the interrupted run stored under a new id keeps that id, so
+                // the rerun neither adds it twice nor loses the rows pointing at it.
+                var imported = snapshotCollection
+                    .Find(s => s.ParentType == snapshot.ParentType && s.ParentId == snapshot.ParentId)
+                    .FirstOrDefault(s => IsSameSnapshot(s, snapshot));
+                if (imported != null)
+                {
+                    remappedPrevious[snapshot.Id] = imported.Id;
+                    continue;
+                }
 
                 // A clashing id moves past nextId, and the old-to-new pair is recorded so later
                 // rows pointing at the old id follow it. This only reaches rows read afterwards,
