@@ -74,10 +74,12 @@ public sealed class PackageContent
             ? reader.ReadJson<List<PackageKanbanProfile>>("profiles/kanban.json")
             : new List<PackageKanbanProfile>();
         var histories = new Dictionary<string, IReadOnlyList<PackageSnapshot>>(StringComparer.Ordinal);
-        foreach (var part in reader.Manifest.Parts.Where(p => p.Path.StartsWith("history/", StringComparison.Ordinal)))
+        // Only .jsonl parts are histories; another part under history/ that isn't required is
+        // passed over, as any unknown part that isn't required is.
+        foreach (var part in reader.Manifest.Parts.Where(p => p.Path.StartsWith("history/", StringComparison.Ordinal)
+                     && p.Path.EndsWith(".jsonl", StringComparison.Ordinal)))
         {
             // Strips the prefix and the suffix, so "history/abc.jsonl" gives the task id "abc".
-            // This assumes the suffix is there.
             var taskId = part.Path["history/".Length..^".jsonl".Length];
             // Tasks must be read first so that a history with no matching task can be rejected.
             if (!tasks.ContainsKey(taskId))
