@@ -344,7 +344,7 @@ internal static class AppPaths
         {
             Directory.CreateDirectory(DataDirectory);
             // The log is append-only; each entry starts on a new line under its own header.
-            File.AppendAllText(CrashLogPath, $"\n=== {title} {DateTime.Now:u} ===\n{details}\n");
+            File.AppendAllText(CrashLogPath, $"\n=== {title} {DateTime.UtcNow:u} ===\n{details}\n");
         }
         catch
         {

@@ -62,6 +62,14 @@ namespace Norrebex.UI
             {
                 var path = ctx.Request.Url?.AbsolutePath?.TrimEnd('/') ?? "";
                 var method = ctx.Request.HttpMethod;
+                // A browser names the page behind every cross-site request in Origin; the agents'
+                // tools send none, so a request a web page makes is refused.
+                if (!string.IsNullOrEmpty(ctx.Request.Headers["Origin"]))
+                {
+                    resp.StatusCode = 403;
+                    Json(resp, new { error = "requests from web pages are refused" });
+                    return;
+                }
 
                 static string GetWorkspaceDir()
                 {
@@ -430,7 +438,7 @@ namespace Norrebex.UI
                                 {
                                     try
                                     {
-                                        var sessionInfo = App.Projects.SelectMany(p => p.Agents).FirstOrDefault(a => a.SessionId == sessionId || a.ProjectPath == projectPath);
+                                        var sessionInfo = await Dispatcher.UIThread.InvokeAsync(() => App.Projects.SelectMany(p => p.Agents).FirstOrDefault(a => a.SessionId == sessionId || a.ProjectPath == projectPath));
                                         if (sessionInfo != null && !string.IsNullOrWhiteSpace(sessionInfo.SessionName))
                                         {
                                             resumePrompt = $"/sessions {sessionInfo.SessionName}";
@@ -971,7 +979,7 @@ namespace Norrebex.UI
                                     {
                                         var cmdToRun = commandText.StartsWith("/") ? commandText : "/" + commandText;
 
-                                        if (commandText == "/camera")
+                                        if (cmdToRun == "/camera")
                                         {
                                             // Snap blank screenshot to agent work folder, copy path to clipboard, fire URI handler
                                             var repoFolder = p.ProjectPath;
@@ -982,7 +990,7 @@ namespace Norrebex.UI
                                             Clipboard.SetText(filepath);
                                             try { Process.Start(new ProcessStartInfo { FileName = "norrebex://blank", UseShellExecute = true }); } catch (Exception ex) { Debug.WriteLine($"Norrebex.UI /camera URI handler error: {ex.Message}"); }
                                         }
-                                        else if (commandText == "/caftaray")
+                                        else if (cmdToRun == "/caftaray")
                                         {
                                             // Claude Code fires its own URI now - forward to CAFTARAY
                                             var ts = DateTime.Now.ToString("yyyy-MM-dd_HHmmss");
@@ -1041,6 +1049,7 @@ namespace Norrebex.UI
                     });
 
                     // Directly broadcast to local agent windows on this machine to decouple test environment from cxdb polling requirements
+                    var successful = 1;
                     try
                     {
                         Norrebex.Core.BroadcastToAgentsByProjectPath(new[] { projectPath }, cmdToRun);
@@ -1048,9 +1057,9 @@ namespace Norrebex.UI
                     catch (Exception ex)
                     {
                         Debug.WriteLine($"[Norrebex fan-out] Broadcast failed: {ex.Message}");
+                        successful = 0;
                     }
-                    var successful = 1;
-                    Json(resp, new { ok = true, successfulSleeves = successful });
+                    Json(resp, new { ok = successful > 0, successfulSleeves = successful });
                     return;
                 }
 

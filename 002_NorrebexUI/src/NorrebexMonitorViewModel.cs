@@ -206,9 +206,10 @@ namespace Norrebex.UI
                 if (sb.ToString().Contains(" - Norrebex"))
                 {
                     uint procId; GetWindowThreadProcessId(h, out procId);
-                    using var proc = System.Diagnostics.Process.GetProcessById((int)procId);
                     try
                     {
+                        // A process that has exited since its window was listed throws here.
+                        using var proc = System.Diagnostics.Process.GetProcessById((int)procId);
                         var candidate = proc.MainModule?.FileName;
                         if (candidate != null && candidate.StartsWith(projectPath, StringComparison.OrdinalIgnoreCase))
                         {

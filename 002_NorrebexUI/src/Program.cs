@@ -114,7 +114,7 @@ static class Program
 
         // Primary instance
         BackupService.WriteStartupFailedFlag(dataDir,
-            $"Startup was interrupted on {DateTime.Now:u}. The app did not shut down cleanly.");
+            $"Startup was interrupted on {DateTime.UtcNow:u}. The app did not shut down cleanly.");
 
         var logPath = AppPaths.CrashLogPath;
         var tempLogPath = Path.Combine(Path.GetTempPath(), "Norrebex_crash.log");
@@ -149,7 +149,7 @@ static class Program
         }
         catch (Exception ex)
         {
-            WriteLog($"\n=== TopLevel Exception {DateTime.Now:u} ===\n{ex}\n");
+            WriteLog($"\n=== TopLevel Exception {DateTime.UtcNow:u} ===\n{ex}\n");
             // The rethrow lets Main also write Norrebex_fatal.txt.
             throw;
         }
@@ -244,11 +244,11 @@ static class Program
             // An exception whose text mentions either marker is dropped, including any unrelated
             // one that happens to contain it.
             if (msg.Contains("MoveFocus") || msg.Contains("ICoreWebView2Controller")) return;
-            writeLog($"\n=== UnhandledException {DateTime.Now:u} ===\n{msg}\n");
+            writeLog($"\n=== UnhandledException {DateTime.UtcNow:u} ===\n{msg}\n");
         };
         System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (_, e) =>
         {
-            writeLog($"\n=== UnobservedTaskException {DateTime.Now:u} ===\n{e.Exception}\n");
+            writeLog($"\n=== UnobservedTaskException {DateTime.UtcNow:u} ===\n{e.Exception}\n");
             // Marking it observed means the exception has been handled here, after it has been
             // logged.
             e.SetObserved();

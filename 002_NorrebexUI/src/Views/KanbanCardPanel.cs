@@ -1013,6 +1013,7 @@ internal sealed partial class KanbanCardPanel : UserControl
         r.LabelBlock.Text = step.Label;
         r.LabelBlock.Foreground = AppTheme.Brush(KanbanCardPanelLogic.GetStepLabelForegroundKey(step));
         r.StageBlock.Text = step.Stage;
+        r.StageBlock.Foreground = AppTheme.Brush("FgMuted");
     }
 
     private static void UpdateBlockerDetail(StepRowControls r, DodStep step)
@@ -1022,6 +1023,8 @@ internal sealed partial class KanbanCardPanel : UserControl
         // Hiding the detail keeps the stored reason and note; they are only shown again when the
         // step is blocked.
         r.BlockerDetail.IsVisible = step.IsBlocked;
+        // Rows are reused across theme changes, so the blocker colours are taken again here.
+        r.BlockerDetail.Background = r.ReasonBox.Background = r.NoteBox.Background = AppTheme.Brush("NorrebexOrangeBg");
         if (step.IsBlocked)
         {
             // Don't cut off typing while user is editing

@@ -54,8 +54,8 @@ internal static class KanbanDodAdvanceLogic
         if (position < 0 || position >= pendingIndices.Count)
             return new DodAdvanceOptionState(false, false, false, false, false);
 
-        // Once a later pending step is already done, this step can no longer be left pending; only
-        // the first and third choices stay open.
+        // Once a later pending step is already done, this step can no longer be left pending, so
+        // Done is the only state it may still take.
         var hasDoneAfter = pendingIndices.Skip(position + 1).Any(index => steps[index].IsDone);
         return new DodAdvanceOptionState(hasDoneAfter, !hasDoneAfter, true, !hasDoneAfter, !hasDoneAfter);
     }

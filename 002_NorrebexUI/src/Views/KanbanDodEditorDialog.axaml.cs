@@ -410,9 +410,10 @@ internal sealed partial class KanbanDodEditorDialog : UserControl
                 ShowTab(true);
                 return;
             case DodEditorCommitError.UnassignedSteps:
+                // The steps tab is shown first: rebuilding its rows hides the error block.
+                ShowTab(false);
                 ErrorBlock.Text = Language.KanbanValidationUnassigned;
                 ErrorBlock.IsVisible = true;
-                ShowTab(false);
                 return;
             default:
                 ErrorBlock.IsVisible = false;

@@ -86,10 +86,11 @@ internal static class KanbanDodEditorLogic {
             return new DodEditorCommit(DodEditorCommitError.UnassignedSteps, null);
 
         var stageNames = validStages.Select(s => s.Name).Where(s => !string.IsNullOrWhiteSpace(s)).ToList();
-        // ToDictionary throws on a repeated column name that carries a limit, for example two
-        // "Doing" columns each limited to 3.
+        // A column name repeated with a limit keeps the first column's limit, for example two
+        // "Doing" columns limited to 3 and 5 give Doing = 3.
         var wipDict = validStages
             .Where(s => s.WipLimit > 0 && !string.IsNullOrWhiteSpace(s.Name))
+            .DistinctBy(s => s.Name)
             .ToDictionary(s => s.Name, s => s.WipLimit!.Value);
         var dodSteps = allSteps
             .Where(s => !string.IsNullOrWhiteSpace(s.Label))

@@ -119,7 +119,7 @@ internal sealed partial class NoteHistoryView : UserControl
 
         infoStack.Children.Add(MakeSnapshotTimestamp(snapshot));
         infoStack.Children.Add(MakeSnapshotDescriptionRow(snapshot));
-        AddRestoreButtonIfNeeded(infoStack, snapshot, cardState.IsOldest);
+        AddRestoreButtonIfNeeded(infoStack, snapshot, cardState.IsCurrent);
 
         card.Child = infoStack;
 
@@ -177,9 +177,9 @@ internal sealed partial class NoteHistoryView : UserControl
         Foreground = AppTheme.Brush("FgMuted"),
     };
 
-    private void AddRestoreButtonIfNeeded(StackPanel infoStack, NoteSnapshot snapshot, bool isOldest)
+    private void AddRestoreButtonIfNeeded(StackPanel infoStack, NoteSnapshot snapshot, bool isCurrent)
     {
-        if (isOldest)
+        if (isCurrent)
             return;
 
         var restoreBtn = new Button
@@ -312,4 +312,4 @@ internal sealed partial class NoteHistoryView : UserControl
     }
 }
 
-internal readonly record struct NoteSnapshotCardState(bool IsOldest, bool IsClickable, string BackgroundKey);
+internal readonly record struct NoteSnapshotCardState(bool IsCurrent, bool IsClickable, string BackgroundKey);

@@ -12,17 +12,18 @@ namespace Norrebex.UI.Views
             NoteSnapshot snapshot,
             IReadOnlyList<NoteSnapshot> snapshots)
         {
-            // Only the last snapshot in the list counts as current; an empty list has no current
-            // card, and the current card cannot be clicked.
+            // The list is newest first, and only its first snapshot counts as current: it holds the
+            // note as it stands. An empty list has no current card, and the current card cannot be
+            // clicked or restored.
             var isActive = snapshots.Count > 0
-                && snapshots[^1].Id == snapshot.Id;
+                && snapshots[0].Id == snapshot.Id;
 
             var backgroundKey = isActive
                 ? "BgTertiary"
                 : snapshot.IsManualSave ? "ManualSaveBg" : "BgOverlay";
 
             return new NoteSnapshotCardState(
-                IsOldest: isActive,
+                IsCurrent: isActive,
                 IsClickable: !isActive,
                 BackgroundKey: backgroundKey);
         }

@@ -58,7 +58,7 @@ internal sealed partial class ProjectListView : UserControl
             return;
         }
 
-        foreach (var project in _vm.Projects)
+        foreach (var project in _vm.FilteredProjects)
         {
             ProjectStack.Children.Add(CreateProjectCard(project));
         }

@@ -51,7 +51,7 @@ internal sealed partial class ProjectTitleListView : UserControl
         TitleStack.Children.Clear();
         if (_vm == null) return;
 
-        foreach (var project in _vm.Projects)
+        foreach (var project in _vm.FilteredProjects)
         {
             TitleStack.Children.Add(CreateTitleRow(project));
         }

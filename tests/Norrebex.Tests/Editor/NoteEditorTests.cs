@@ -109,7 +109,7 @@ public sealed class NoteEditorTests
     }
 
     [AvaloniaFact]
-    public void Restoring_a_snapshot_from_the_history_gives_its_html()
+    public void Restoring_an_older_snapshot_from_the_history_gives_its_html()
     {
         using var data = new TestData();
         foreach (var text in new[] { "one", "two", "three" })
@@ -122,11 +122,12 @@ public sealed class NoteEditorTests
         string? restored = null;
         view.RestoreRequested += (_, content) => restored = NoteEditorView.ExtractHtml(content);
 
-        // Newest first; the oldest card has nothing to restore.
+        // Newest first; the newest card is the note as it stands, with nothing to restore.
         var buttons = view.GetLogicalDescendants().OfType<Button>().Where(b => b.Tag is NoteSnapshot).ToList();
         Assert.Equal(2, buttons.Count);
         buttons[1].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
+        Assert.Equal("<p>one</p>", restored);
+        buttons[0].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Assert.Equal("<p>two</p>", restored);
     }
 

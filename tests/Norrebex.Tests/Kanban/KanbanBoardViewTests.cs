@@ -5,6 +5,7 @@ using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Norrebex.Core.Models;
 using Norrebex.Core.Services;
+using Norrebex.UI;
 using Norrebex.UI.Views;
 using Task = Norrebex.Core.Models.Task;
 
@@ -140,6 +141,26 @@ public sealed class KanbanBoardViewTests
         var subtask = Assert.Single(board.Card("Login page").Children);
         Assert.Equal(("Password reset", TaskType.Card), (subtask.Name, subtask.TaskType));
         Assert.Single(panel.SubtasksStack.Children);
+    }
+
+    [AvaloniaFact]
+    public void The_dod_editor_shows_why_it_wont_save_an_unassigned_step_and_saves_a_repeated_column_once()
+    {
+        var dialog = new KanbanDodEditorDialog("Edit", ["Todo", "Doing"], new() { ["Doing"] = 3 }, [new DodStepTemplate("Spec", "Doing")]);
+        object? saved = null;
+        dialog.OnComplete = result => saved = result;
+        // Removing the step's column leaves the step unassigned.
+        dialog.StagesStack.GetLogicalDescendants().OfType<Button>().Where(b => Equals(b.Content, "✕")).Last()
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        dialog.SaveBtn.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Null(saved);
+        Assert.True(dialog.ErrorBlock.IsVisible);
+        Assert.Equal(Language.KanbanValidationUnassigned, dialog.ErrorBlock.Text);
+
+        dialog = new KanbanDodEditorDialog("Edit", ["Doing", "Doing"], new() { ["Doing"] = 3 }, [new DodStepTemplate("Spec", "Doing")]);
+        dialog.OnComplete = result => saved = result;
+        dialog.SaveBtn.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal(new Dictionary<string, int> { ["Doing"] = 3 }, Assert.IsType<DodEditorResult>(saved).WipLimits);
     }
 
     [AvaloniaFact]
