@@ -1023,8 +1023,11 @@ internal sealed partial class KanbanCardPanel : UserControl
         // Hiding the detail keeps the stored reason and note; they are only shown again when the
         // step is blocked.
         r.BlockerDetail.IsVisible = step.IsBlocked;
-        // Rows are reused across theme changes, so the blocker colours are taken again here.
+        // Rows are reused across theme changes, so their colours are taken again here.
         r.BlockerDetail.Background = r.ReasonBox.Background = r.NoteBox.Background = AppTheme.Brush("NorrebexOrangeBg");
+        r.MainRow.BorderBrush = r.BlockerDetail.BorderBrush = AppTheme.Brush("BorderDefault");
+        r.ReasonBox.Foreground = AppTheme.Brush("FgPrimary");
+        r.NoteBox.Foreground = AppTheme.Brush("FgSecondary");
         if (step.IsBlocked)
         {
             // Don't cut off typing while user is editing
