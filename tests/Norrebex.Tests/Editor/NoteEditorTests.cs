@@ -109,26 +109,29 @@ public sealed class NoteEditorTests
     }
 
     [AvaloniaFact]
-    public void Restoring_an_older_snapshot_from_the_history_gives_its_html()
+    public async Task Restoring_an_older_version_from_the_task_pages_history_saves_it_as_the_newest()
     {
-        using var data = new TestData();
+        int task = 0;
+        var page = Norrebex.Tests.TaskPage.TaskPage.Open((p, id) => task = p.CreateTask(id, "Versions"));
         foreach (var text in new[] { "one", "two", "three" })
         {
-            data.History.SaveSnapshot("task", 1, NoteEditorLogic.NoteJson($"<p>{text}</p>"), isManualSave: false);
+            App.NoteHistoryService!.SaveSnapshot("task", task, NoteEditorLogic.NoteJson($"<p>{text}</p>"), isManualSave: false);
             Thread.Sleep(20);
         }
-        var view = new NoteHistoryView();
-        view.Initialize("task", 1, data.History);
-        string? restored = null;
-        view.RestoreRequested += (_, content) => restored = NoteEditorView.ExtractHtml(content);
+        await App.SharedEditor!.HandleMessageAsync("""{"type":"toggle-history"}""");
+        var history = Assert.IsType<NoteHistoryView>(page.View.HistoryHost.Content);
+        List<Button> Restores() => history.GetLogicalDescendants().OfType<Button>().Where(b => b.Tag is NoteSnapshot).ToList();
 
         // Newest first; the newest card is the note as it stands, with nothing to restore.
-        var buttons = view.GetLogicalDescendants().OfType<Button>().Where(b => b.Tag is NoteSnapshot).ToList();
-        Assert.Equal(2, buttons.Count);
-        buttons[1].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Assert.Equal("<p>one</p>", restored);
-        buttons[0].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Assert.Equal("<p>two</p>", restored);
+        Assert.Equal(["<p>two</p>", "<p>one</p>"], Restores().Select(b => NoteEditorView.ExtractHtml(App.NoteHistoryService!.GetSnapshotContent(((NoteSnapshot)b.Tag!).Id))));
+        Norrebex.Tests.TaskPage.TaskPage.Click(Restores()[1]);
+        for (var until = DateTime.UtcNow.AddSeconds(20); Restores().Count < 3 && DateTime.UtcNow < until; Thread.Sleep(10))
+            Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal("<p>one</p>", App.ProjectService!.GetTaskNotes(task));
+        // The restore is the newest version now, so the one it replaced can be restored in turn.
+        Assert.Equal("<p>three</p>", NoteEditorView.ExtractHtml(App.NoteHistoryService!.GetSnapshotContent(((NoteSnapshot)Restores()[0].Tag!).Id)));
+        page.Main.Close();
     }
 
     [Fact]
