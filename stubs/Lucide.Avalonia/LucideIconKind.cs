@@ -1,4 +1,5 @@
-// Stand-in for the Lucide.Avalonia package, which is not served here.
+// Stand-in for the Lucide.Avalonia package: the served one (0.2.29) is made for Avalonia 11 and
+// has no LucideIconKind.Trash2 or LayoutKanban, which the code names.
 namespace Lucide.Avalonia;
 
 /// <summary>
