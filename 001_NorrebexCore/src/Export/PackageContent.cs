@@ -29,7 +29,7 @@ public sealed class PackageContent
     public static PackageMeta ReadMeta(PackageReader reader)
     {
         var meta = reader.ReadJson<PackageMeta>("meta.json");
-        if (meta.FormatVersion > 1)
+        if (meta.FormatVersion > ProjectPackage.FormatVersion)
             throw new PackageException(PackageProblem.NewerVersion,
                 $"Format version {meta.FormatVersion}: made by a newer Norrebex.");
         // Checked after the version number: an archive that claims version 1 but carries a

@@ -346,7 +346,7 @@ public sealed class ProjectImporter
 			.ToList();
 
 		// Images a snapshot refers to are read from the package's blobs when asked for.
-		var snapshot = NoteHistory.ImportSnapshots(
+		var imported = NoteHistory.ImportSnapshots(
 			TaskParentType,
 			incoming,
 			hash =>
@@ -359,7 +359,7 @@ public sealed class ProjectImporter
 		// Progress counts tasks that have history, not snapshots, and is reported once, as
 		// complete.
 		progress?.Report(new ImportProgress("history", content.Histories.Count, content.Histories.Count));
-		return snapshot.Added;
+		return imported.Added;
 	}
 
     #region Extensions

@@ -106,8 +106,8 @@ public sealed class BranchService
 
                 // Branch link: branched head → new project; a head with a parent is a subtask.
                 _links.Add(
-                    "branch",
-                    head.ParentTaskId is null ? "task" : "subtask",
+                    LinkKind.Branch,
+                    head.ParentTaskId is null ? LinkSourceType.Task : LinkSourceType.Subtask,
                     head.TaskId,
                     (fromProjectLabel ?? head.ProjectName) + LabelSeparator + head.TaskName,
                     newProjectId,
@@ -150,13 +150,11 @@ public sealed class BranchService
     {
         var statusOf = ProjectStatusOnce();
         return _links.GetBySourceProject(projectId)
-            .Where(l => l.Kind == "branch")
+            .Where(l => l.Kind == LinkKind.Branch)
             .GroupBy(l => l.SourceId)
             .ToDictionary(g => g.Key, g =>
             {
-                var links = new List<Link>();
-                links.AddRange(g);
-                IReadOnlyList<BranchInfo> shared = SharedWith(links, projectId, statusOf);
+                IReadOnlyList<BranchInfo> shared = SharedWith(g.ToList(), projectId, statusOf);
                 return shared;
             });
     }
@@ -201,7 +199,7 @@ public sealed class BranchService
 
     private List<BranchInfo> ResolveBranches(
         IReadOnlyList<Link> candidates, Func<int, NorrebexStatus> statusOf)
-        => candidates.Where(l => l.Kind == "branch")
+        => candidates.Where(l => l.Kind == LinkKind.Branch)
             .Select(l => ResolveBranchProject(l, statusOf))
             .OfType<BranchInfo>()
             .ToList();
@@ -254,7 +252,7 @@ public sealed class BranchService
     /// reported as an archived origin; otherwise the label frozen at branch time is kept.
     /// </summary>
     public OriginInfo GetOrigin(int projectId)
-        => _links.GetByTarget(projectId).Where(l => l.Kind == "branch").Select(ResolveOrigin).FirstOrDefault();
+        => _links.GetByTarget(projectId).Where(l => l.Kind == LinkKind.Branch).Select(ResolveOrigin).FirstOrDefault();
 
     /// <summary>
     /// The origins of SEVERAL branch projects (first branch link of each), with the
@@ -262,7 +260,7 @@ public sealed class BranchService
     /// </summary>
     public IReadOnlyDictionary<int, OriginInfo> GetOrigins(IReadOnlyCollection<int> projectIds)
         => _links.GetByTargets(projectIds)
-            .Where(l => l.Kind == "branch")
+            .Where(l => l.Kind == LinkKind.Branch)
             .GroupBy(l => l.TargetProjectId)
             .ToDictionary(g => g.Key, g => ResolveOrigin(g.First()));
 

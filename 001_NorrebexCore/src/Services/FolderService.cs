@@ -110,14 +110,14 @@ public sealed class FolderService
                 now = DbDate.UtcNowText(),
             },
             tx);
-        var id2 = _connection.ExecuteScalar<int>("SELECT last_insert_rowid()", transaction: tx);
+        var folderId = _connection.ExecuteScalar<int>("SELECT last_insert_rowid()", transaction: tx);
 
-        AppendToFolder(id2, taskIds, folderIds, scope, tx);
+        AppendToFolder(folderId, taskIds, folderIds, scope, tx);
         // Enforce runs inside the same transaction before commit, so a change is only kept
         // together with whatever it enforces.
         FolderInvariants.Enforce(_connection, tx);
         tx.Commit();
-        return id2;
+        return folderId;
     }
 
     /// <summary>Single-tasking move of tasks into a folder.</summary>
@@ -257,8 +257,7 @@ public sealed class FolderService
             return false;
         }
         // Every task dragged must already sit in this list.
-        var taskIds = new List<int>();
-        taskIds.AddRange(order.Where(e => !e.IsFolder).Select(e => e.Id));
+        var taskIds = order.Where(e => !e.IsFolder).Select(e => e.Id).ToList();
         if (!AreTasksInScope(taskIds, scope, tx))
         {
             return false;
@@ -609,7 +608,7 @@ public sealed class FolderService
     private int NextOrder(FolderScope scope, int? folderId, SqliteTransaction tx)
     {
         var p = new { folderId, projectId = scope.ProjectId, taskId = scope.TaskId, parentTaskId = scope.TaskId };
-        int? taskMax = folderId is { } folder
+        int? taskMax = folderId is not null
             ? _connection.ExecuteScalar<int?>(
                 "SELECT MAX(display_order) FROM FolderItems WHERE folder_id=@folderId", p, tx)
             : _connection.ExecuteScalar<int?>($"SELECT MAX(display_order) FROM ({ListTasks(scope)})", p, tx);

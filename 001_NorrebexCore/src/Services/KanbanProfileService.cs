@@ -5,7 +5,7 @@ using Microsoft.Data.Sqlite;
 
 namespace Norrebex.Core.Services;
 
-/// <summary>The kanban profile catalog in <c>project_profiles.db</c> (PRP-038): named, reusable board
+/// <summary>The kanban profile catalog in <c>project_profiles.db</c>: named, reusable board
 /// shapes — stage columns plus optionally typed DoD steps. Raw SQL mirrors <see cref="ProfileService"/>.</summary>
 public sealed class KanbanProfileService
 {

@@ -4,7 +4,7 @@ namespace Norrebex.Core.Services;
 
 /// <summary>
 /// Pure derivation rules shared by materialization, note edits and the
-/// retro-derive action (PRP-038): a task's kanban stage and a DoD step's
+/// retro-derive action: a task's kanban stage and a DoD step's
 /// Green/Orange/White light, computed from the step rows.
 /// </summary>
 public static class KanbanStageDeriver

@@ -14,7 +14,7 @@ public sealed class LinkRepository : ILinkRepository
     /// </summary>
     private const string AnySourceType = "source_type IN ('task', 'subtask')";
 
-    // PRP-029: links cross the project boundary, and a move after PRP-024 put the destination
+    // Links cross the project boundary, and a move put the destination
     // project's id onto the source. The stored target id has no cleanup path, so it goes stale;
     // what counts as a link, and what shows as one, is the derived fact.
     private static readonly string TargetStillHoldsSource =
@@ -39,9 +39,9 @@ public sealed class LinkRepository : ILinkRepository
         return _cx.ExecuteScalar<int>("SELECT last_insert_rowid()", transaction: transaction);
     }
 
-    /// <summary>Links that still hold, for a task. The raw table can carry more: a move after
-    /// PRP-024 re-homed the source, and the stored destination is never cleaned up, so listing the
-    /// table alone showed a link to a project the task no longer used (PRP-029).</summary>
+    /// <summary>Links that still hold, for a task. The raw table can carry more: a move
+    /// re-homed the source, and the stored destination is never cleaned up, so listing the
+    /// table alone showed a link to a project the task no longer used.</summary>
     public IReadOnlyList<Link> GetBySource(int sourceId)
     {
         return Load($"SELECT * FROM Links l WHERE l.{AnySourceType} AND l.source_id = @sourceId AND {TargetStillHoldsSource} ORDER BY l.id",

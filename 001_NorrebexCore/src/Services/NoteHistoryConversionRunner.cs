@@ -4,7 +4,7 @@ namespace Norrebex.Core.Services;
 
 /// <summary>Converts legacy image-bearing snapshots on a named background thread after startup
 /// has had a chance to paint. The work needs no git index, work tree or lock, so unlike the
-/// PRP-033 startup action it can run even while History is Off for native-store design.</summary>
+/// startup action it can run even while History is Off for native-store design.</summary>
 public sealed class NoteHistoryConversionRunner
 {
     private readonly NoteHistoryService _history;

@@ -15,7 +15,7 @@ public static class TextMatch
         // FormD splits "é" into "e" plus a combining mark, which the loop then drops. "Café" folds
         // to "CAFE".
         var decomposed = text.Normalize(NormalizationForm.FormD);
-        var sb = new System.Text.StringBuilder(decomposed.Length);
+        var sb = new StringBuilder(decomposed.Length);
         foreach (var c in decomposed)
             if (CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark) sb.Append(c);
         // Recomposing and upper-casing with the invariant culture gives the same result on every
