@@ -260,7 +260,7 @@ public sealed class DatabaseService : IDisposable
         {
             cmd.ExecuteNonQuery();
         }
-        catch (SqliteException ex) when (ex.SqliteErrorCode == 1 &&
+        catch (SqliteException ex) when (ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_ERROR &&
             ex.Message.Contains("duplicate column name", StringComparison.OrdinalIgnoreCase))
         {
         }

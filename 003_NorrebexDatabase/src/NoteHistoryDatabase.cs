@@ -82,9 +82,9 @@ public sealed class NoteHistoryDatabase : IDisposable
         conn.Open();
         var snapshots = ReadSnapshotRows(conn);
         if (snapshots.Count == 0) return 0;
-        var upsertCount = UpsertSnapshots(db, [.. snapshots.Select(MapSnapshotRow)]);
+        var maxId = UpsertSnapshots(db, [.. snapshots.Select(MapSnapshotRow)]);
         // Moves the sequence past every reassigned id so later automatic ids don't reuse them.
-        UpdateSnapshotSequence(db, upsertCount);
+        UpdateSnapshotSequence(db, maxId);
         // Counts every row read, including those skipped as already present.
         return snapshots.Count;
     }
