@@ -20,7 +20,6 @@ static class Program
     [STAThread]
     public static void Main(string[] args)
     {
-        // 1 ────────────────────────────────────────────────────────────────────────
         // Velopack MUST run first and quit immediately if a lifecycle event is happening
         var builder = VelopackApp.Build();
         if (OperatingSystem.IsWindows())
@@ -34,7 +33,6 @@ static class Program
         // before normal startup.
         builder.Run(); // <-- FIRST line, or it won't launch.
 
-        // 2 ────────────────────────────────────────────────────────────────────────
         // Now the actual startup logic — in a method so we can wrap it in try/catch
         try
         {
@@ -62,17 +60,17 @@ static class Program
         if (exePath == null) return;
         try
         {
-            var fa = new FileAssociation(@"Software\Classes");
+            var association = new FileAssociation(@"Software\Classes");
             if (register)
-                fa.Register(exePath, FileAssociation.IconPathNextTo(exePath));
+                association.Register(exePath, FileAssociation.IconPathNextTo(exePath));
             else
-                fa.Unregister();
+                association.Unregister();
         }
         catch (Exception ex) { AppPaths.Log(register ? "Could not associate .and files" : "Could not remove the .and file association", ex); }
     }
 
     private static void MainImpl(string[] args)
-        {
+    {
         var dataDir = AppPaths.DataDirectory;
         // The mutex is requested as owned; only the first process gets ownership, and that
         // ownership stays with this thread until ReleaseMutex. A later launch sees firstInstance
@@ -163,7 +161,7 @@ static class Program
             mutex.ReleaseMutex();
             mutex.Dispose();
         }
-        }
+    }
 
     /// <summary>Starts the program again with the same arguments; under the dotnet host the
     /// program's own assembly goes first.</summary>
@@ -352,10 +350,10 @@ sealed class RecoveryApp : Avalonia.Application
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             // Extract error from args passed by main-process spawn
-            var errorMsg = desktop.Args?.FirstOrDefault(a => a.StartsWith("--recovery-error="));
+            var errorArg = desktop.Args?.FirstOrDefault(a => a.StartsWith("--recovery-error="));
             // If the argument is absent, the fallback message is used.
-            var corruptionReason = errorMsg?[("--recovery-error=".Length)..] ?? "Unknown startup error.";
-            desktop.MainWindow = new RecoveryWindow(AppPaths.DataDirectory, corruptionReason);
+            var errorMessage = errorArg?["--recovery-error=".Length..] ?? "Unknown startup error.";
+            desktop.MainWindow = new RecoveryWindow(AppPaths.DataDirectory, errorMessage);
         }
         base.OnFrameworkInitializationCompleted();
     }

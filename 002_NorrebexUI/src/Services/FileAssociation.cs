@@ -31,10 +31,10 @@ internal sealed class FileAssociation(string classesKeyPath = FileAssociation.Us
         {
             ext.SetValue("", ProgId);
             ext.SetValue("Content Type", "application/vnd.norrebex.project+zip");
-            using var owp = ext.CreateSubKey("OpenWithProgids")!;
+            using var openWith = ext.CreateSubKey("OpenWithProgids")!;
             // An empty value of kind None is enough: the shell reads only the value name under
             // OpenWithProgids.
-            owp.SetValue(ProgId, Array.Empty<byte>(), RegistryValueKind.None);
+            openWith.SetValue(ProgId, Array.Empty<byte>(), RegistryValueKind.None);
         }
         using (var prog = root.CreateSubKey(ProgId)!)
         {
@@ -59,7 +59,7 @@ internal sealed class FileAssociation(string classesKeyPath = FileAssociation.Us
         using var ext = root.OpenSubKey(".and", writable: true);
         if (ext is not null)
         {
-            using (var owp = ext.OpenSubKey("OpenWithProgids", writable: true)) owp?.DeleteValue(ProgId, throwOnMissingValue: false);
+            using (var openWith = ext.OpenSubKey("OpenWithProgids", writable: true)) openWith?.DeleteValue(ProgId, throwOnMissingValue: false);
             // The extension key is dropped only while its default still points at our ProgId, so a
             // type taken over by another program keeps its association.
             if (ext.GetValue("") as string == ProgId) root.DeleteSubKeyTree(".and");

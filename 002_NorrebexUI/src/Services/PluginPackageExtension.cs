@@ -3,7 +3,7 @@ using Norrebex.Plugins;
 
 namespace Norrebex.UI.Services;
 
-// One plugin's data section in the .adb bundle, for a plugin that imports/exports
+// One plugin's data section in the .and package, for a plugin that imports/exports
 // projects. tasks on export map a platform taskId to its key; on import they map
 // a key back to the task this install holds. The plugin reads/writes through the
 // Core's writer/reader and never sees a file.
