@@ -114,12 +114,12 @@ internal sealed class AvaloniaWebViewHost : IDisposable
 
         // A custom-scheme open-link request reaches the host only through this message
         // channel. The ExternalLinks broker still decides what may open.
-        var opened = ExternalLinks.TryParseOpenLinkMessage(message);
+        var linkToOpen = ExternalLinks.TryParseOpenLinkMessage(message);
         // Open-link messages are honoured from any page, trusted or not, since the broker alone
         // decides what opens.
-        if (opened is not null)
+        if (linkToOpen is not null)
         {
-            OpenExternally(opened);
+            OpenExternally(linkToOpen);
             return;
         }
 

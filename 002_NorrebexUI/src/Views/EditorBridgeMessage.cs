@@ -86,9 +86,9 @@ sealed record EditorBridgeMessage(
         ["files-dropped"] = node =>
         {
             // If ParseFiles returns null, the whole message is rejected. NoteId stays optional.
-            var ok = TaskFileDrop.ParseFiles(node);
-            return ok is null ? null
-                : new EditorBridgeMessage(EditorBridgeMessageKind.FilesDropped, NoteId: node["noteId"]?.GetValue<int?>(), Files: ok);
+            var files = TaskFileDrop.ParseFiles(node);
+            return files is null ? null
+                : new EditorBridgeMessage(EditorBridgeMessageKind.FilesDropped, NoteId: node["noteId"]?.GetValue<int?>(), Files: files);
         },
     };
 

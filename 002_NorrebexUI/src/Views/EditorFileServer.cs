@@ -122,7 +122,7 @@ sealed class EditorFileServer : IDisposable
     }
 
     // Resolves a request URL path to a file beneath root, or null when the (percent-decoded)
-    // path escapes it. SWE-015: an unchecked Path.Combine(root, url) let "../" climb
+    // path escapes it. An unchecked Path.Combine(root, url) would let "../" climb
     // out of the served folder — HttpListener doesn't canonicalize that for us.
     internal static string? ResolveServedPath(string folderPath, string urlAbsolutePath)
     {

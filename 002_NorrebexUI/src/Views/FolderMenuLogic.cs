@@ -88,7 +88,7 @@ internal static class FolderMenuLogic
                 ? new MoveToFolderResult(null, name, createInFolderId)
                 : null
             : existingFolderId is { } existing
-                ? new MoveToFolderResult(existing, null, default)
+                ? new MoveToFolderResult(existing, null, null)
                 : null;
 
     /// <summary>

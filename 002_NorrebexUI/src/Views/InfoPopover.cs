@@ -236,7 +236,7 @@ internal sealed class InfoPopover
             Background = Brushes.Transparent,
             HorizontalAlignment = HorizontalAlignment.Left,
             VerticalAlignment = VerticalAlignment.Center,
-            Cursor = new global::Avalonia.Input.Cursor(StandardCursorType.Hand),
+            Cursor = new Cursor(StandardCursorType.Hand),
         };
         if (tooltip is not null)
             ToolTip.SetTip(button, tooltip);

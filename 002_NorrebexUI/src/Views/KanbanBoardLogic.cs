@@ -31,7 +31,7 @@ namespace Norrebex.UI.Views
                     // Only the first and last stage are excluded, so a card whose derived stage
                     // matches neither, including a stage name not in the list, still counts as
                     // mid-flight.
-                    return stage != (string?)firstStage && stage != (string?)lastStage;
+                    return stage != firstStage && stage != lastStage;
                 });
 
             // Ages are clamped at 0 so a card whose CreatedDate is later than utcNow cannot pull
@@ -73,8 +73,8 @@ namespace Norrebex.UI.Views
             var activeCount = steps.Count(s => s.IsActive);
             // The cast truncates toward zero before the clamp, so 2.9 days shows as 2 and any
             // future createdDate shows as 0.
-            var daysInStage = Math.Max(0, (int)(utcNow - createdDate).TotalDays);
-            return new KanbanProgressMeta(doneCount, activeCount, daysInStage);
+            var ageDays = Math.Max(0, (int)(utcNow - createdDate).TotalDays);
+            return new KanbanProgressMeta(doneCount, activeCount, ageDays);
         }
 
         // Pairs the step's state with whether the step is the frontier.

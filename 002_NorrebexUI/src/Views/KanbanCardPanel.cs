@@ -152,8 +152,8 @@ internal sealed partial class KanbanCardPanel : UserControl
 
     private void UpdateDodCounter()
     {
-        var segment = KanbanCardPanelLogic.CalculateDodCounter(_steps);
-        DodCounter.Text = segment.Text;
+        var counter = KanbanCardPanelLogic.CalculateDodCounter(_steps);
+        DodCounter.Text = counter.Text;
     }
 
     /// <summary>
@@ -182,13 +182,13 @@ internal sealed partial class KanbanCardPanel : UserControl
         try
         {
             if (_profile == null || _profileService == null) return;
-            var tcs = MainWindow.Instance;
-            if (tcs == null) return;
+            var window = MainWindow.Instance;
+            if (window == null) return;
             var dialog = new KanbanDodEditorDialog(
                 Language.KanbanEditProfileTitle(_profile.Name),
                 _profile.Stages, _profile.WipLimits, _profile.DodSteps);
             // Closing the dialog without a DodEditorResult yields null, and nothing is updated.
-            var result = await tcs.ShowOverlayPanel<object?>(dialog, c => dialog.OnComplete = c) as DodEditorResult;
+            var result = await window.ShowOverlayPanel<object?>(dialog, c => dialog.OnComplete = c) as DodEditorResult;
             if (result == null) return;
             _profileService.Update(_profile.Id, _profile.Name, _profile.Description,
                 result.Stages, result.Steps, result.WipLimits);
@@ -214,15 +214,15 @@ internal sealed partial class KanbanCardPanel : UserControl
         try
         {
             if (_card == null) return;
-            var tcs = MainWindow.Instance;
-            if (tcs == null) return;
+            var window = MainWindow.Instance;
+            if (window == null) return;
 
             var confirm = new ConfirmDialog(
                 Language.KanbanDeleteCardTitle,
                 Language.KanbanDeleteCardConfirm(_card.Name),
                 Language.BtnDelete);
             // A dismissed dialog yields null, and that counts as not confirmed.
-            var confirmed = await tcs.ShowOverlayPanel<bool?>(confirm, c => confirm.OnComplete = c) as bool? ?? false;
+            var confirmed = await window.ShowOverlayPanel<bool?>(confirm, c => confirm.OnComplete = c) ?? false;
             if (!confirmed) return;
 
             // The panel does not delete the card itself; the owner handles the event.
@@ -239,13 +239,13 @@ internal sealed partial class KanbanCardPanel : UserControl
         try
         {
             if (_profile == null || _card == null || _onChanged == null) return;
-            var tcs = MainWindow.Instance;
-            if (tcs == null) return;
+            var window = MainWindow.Instance;
+            if (window == null) return;
             var confirm = new ConfirmDialog(
                 Language.KanbanReapplyTemplateTitle,
                 Language.KanbanReapplyTemplateConfirm(_profile.Name),
                 Language.KanbanReapplyBtn);
-            var confirmed = await tcs.ShowOverlayPanel<bool?>(confirm, c => confirm.OnComplete = c) as bool? ?? false;
+            var confirmed = await window.ShowOverlayPanel<bool?>(confirm, c => confirm.OnComplete = c) ?? false;
             if (!confirmed) return;
             // This replaces the card's whole checklist with fresh undone copies of the profile's
             // steps. Existing states, blocker reasons and notes are dropped.
@@ -406,10 +406,10 @@ internal sealed partial class KanbanCardPanel : UserControl
         // The list is rebuilt however the dialog closes, so any edits made in it are shown.
         row.PointerPressed += async (_, _) =>
         {
-            var tcs = MainWindow.Instance;
-            if (tcs == null) return;
+            var window = MainWindow.Instance;
+            if (window == null) return;
             var dialog = new KanbanSubtaskDialog(child, _projectService);
-            await tcs.ShowOverlayPanel<object?>(dialog, c => dialog.OnComplete = c);
+            await window.ShowOverlayPanel<object?>(dialog, c => dialog.OnComplete = c);
             RebuildSubtasks();
         };
 
@@ -836,11 +836,10 @@ internal sealed partial class KanbanCardPanel : UserControl
 
     private void WireRowHandlers(StepRowControls r)
     {
-        var row = r;
         // The position is looked up when the event fires, not captured when the handler is wired.
         // Rows are reused and never removed, so row i always shows step i, even after the step
         // list is replaced.
-        int GetIdx() => _rows.IndexOf(row);
+        int GetIdx() => _rows.IndexOf(r);
         WireStatePillHandlers(r, GetIdx);
         WireBlockerHandlers(r, GetIdx);
         WireRowFocusHandlers(r);
@@ -906,10 +905,9 @@ internal sealed partial class KanbanCardPanel : UserControl
         };
         r.MainRow.PointerPressed += (_, e) =>
         {
-            var source = e.Source;
             // Text boxes and the state pill handle their own presses. Other presses on the row
             // only drop focus.
-            if (source is TextBox or Button) return;
+            if (e.Source is TextBox or Button) return;
             DismissFocus();
         };
     }
@@ -1164,8 +1162,7 @@ internal sealed partial class KanbanCardPanel : UserControl
                 Spacing = 0,
                 Children = { MainRow, blockerBorder },
             };
-            var wrapper = new Border { Child = all };
-            Wrapper = wrapper;
+            Wrapper = new Border { Child = all };
         }
     }
 }

@@ -218,7 +218,7 @@ internal sealed partial class KanbanDodAdvanceDialog : UserControl
             Padding = new Thickness(4, 4),
             Margin = new Thickness(0, 0, 0, 4),
             FontSize = 12,
-            FontWeight = global::Avalonia.Media.FontWeight.SemiBold,
+            FontWeight = FontWeight.SemiBold,
             Text = step.BlockerReason ?? ""
         };
     }

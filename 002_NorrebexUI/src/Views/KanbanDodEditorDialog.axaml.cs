@@ -98,9 +98,6 @@ internal sealed partial class KanbanDodEditorDialog : UserControl
         StagesScrollView.IsVisible  = stages;
         StepsScrollView.IsVisible   = !stages;
         StageHeaders.IsVisible      = stages;
-        if (!stages)
-            StageHeaders.IsVisible  = false;
-        else StageHeaders.IsVisible = true;
 
         // Step rows are rebuilt on every switch because each combo copies the stage names when it
         // is created. This picks up stages renamed, added or removed on the other tab.

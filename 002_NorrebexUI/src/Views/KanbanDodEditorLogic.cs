@@ -72,12 +72,12 @@ internal static class KanbanDodEditorLogic {
     internal static DodEditorCommit BuildCommitResult(
         IEnumerable<(string Name, int? WipLimit)> stages,
         IEnumerable<(string Label, string Stage)> steps) {
-        var validStages = stages.ToList();
+        var allStages = stages.ToList();
         var allSteps = steps.ToList();
 
         // Only columns with a non-blank name count, so a list holding only blank or whitespace
         // names fails with NoStages.
-        if (validStages.Where(s => !string.IsNullOrWhiteSpace(s.Name)).ToList().Count == 0)
+        if (allStages.Where(s => !string.IsNullOrWhiteSpace(s.Name)).ToList().Count == 0)
             return new DodEditorCommit(DodEditorCommitError.NoStages, null);
 
         // Any step with an empty stage blocks the save, even one whose label is blank and would be
@@ -85,10 +85,10 @@ internal static class KanbanDodEditorLogic {
         if (allSteps.Any(s => string.IsNullOrEmpty(s.Stage)))
             return new DodEditorCommit(DodEditorCommitError.UnassignedSteps, null);
 
-        var stageNames = validStages.Select(s => s.Name).Where(s => !string.IsNullOrWhiteSpace(s)).ToList();
+        var stageNames = allStages.Select(s => s.Name).Where(s => !string.IsNullOrWhiteSpace(s)).ToList();
         // A column name repeated with a limit keeps the first column's limit, for example two
         // "Doing" columns limited to 3 and 5 give Doing = 3.
-        var wipDict = validStages
+        var wipDict = allStages
             .Where(s => s.WipLimit > 0 && !string.IsNullOrWhiteSpace(s.Name))
             .DistinctBy(s => s.Name)
             .ToDictionary(s => s.Name, s => s.WipLimit!.Value);

@@ -208,9 +208,8 @@ internal sealed partial class KanbanProfileDialog : UserControl
         var wrap = new WrapPanel { Orientation = Orientation.Horizontal };
         foreach (var cat in BuildCategories())
         {
-            var captured = cat;
             var chip = MakeCategoryChip(cat);
-            chip.Click += async (_, _) => await CreateFromCategory(captured);
+            chip.Click += async (_, _) => await CreateFromCategory(cat);
             wrap.Children.Add(chip);
         }
 
@@ -621,8 +620,8 @@ internal sealed partial class KanbanProfileDialog : UserControl
             Language.KanbanDeleteProfileConfirm(p.Name),
             Language.BtnDelete);
         // Only an explicit true deletes; false or null (dismissed) leaves the profile.
-        if (!(await MainWindow.Instance.ShowOverlayPanel<bool?>(confirm,
-                onCreated: complete => confirm.OnComplete = complete) == true))
+        if (await MainWindow.Instance.ShowOverlayPanel<bool?>(confirm,
+                onCreated: complete => confirm.OnComplete = complete) != true)
             return;
         _service.Delete(p.Id);
         // The deleted card was the expanded one, so nothing stays expanded.

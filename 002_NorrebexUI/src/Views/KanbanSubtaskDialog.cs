@@ -217,9 +217,9 @@ namespace Norrebex.UI.Views
             if (_projectService is null) return;
             // _subtask is non-null here because _projectService is set only by the constructor
             // that also sets _subtask.
-            var u = KanbanSubtaskLogic.GetNameUpdate(SubtaskNameBox.Text, _subtask!.Name);
-            if (u.ShouldUpdate)
-                _projectService.RenameTask(_subtask.Id, u.Name, _subtask.Description);
+            var nameUpdate = KanbanSubtaskLogic.GetNameUpdate(SubtaskNameBox.Text, _subtask!.Name);
+            if (nameUpdate.ShouldUpdate)
+                _projectService.RenameTask(_subtask.Id, nameUpdate.Name, _subtask.Description);
         }
 
         private void Save()

@@ -22,7 +22,7 @@ internal sealed partial class MainWindow : Window
         public Control popup;
         public System.EventHandler handler;
         public MainWindow owner;
-        public global::Avalonia.Point bottomRight;
+        public Point bottomRight;
         public System.Action<double, double> positioned;
         public Control anchor;
 
@@ -123,14 +123,14 @@ internal sealed partial class MainWindow : Window
             Dispatcher.UIThread.Post(RevealWindow);
         }
 
-        internal void SetEditorReady(bool v)
+        internal void SetEditorReady(bool ready)
         {
-            editorReady = v;
+            editorReady = ready;
         }
 
-        internal void SetServicesReady(bool v)
+        internal void SetServicesReady(bool ready)
         {
-            servicesReady = v;
+            servicesReady = ready;
         }
 
         /// <summary>
@@ -308,54 +308,40 @@ internal static class MainWindowLogic
     internal static string GetToolbarTintBrushKey(
         NorrebexStatus status)
     {
-        string result;
         switch (status)
         {
         case NorrebexStatus.Green:
-            result = "NorrebexGreenToolbar";
-            break;
+            return "NorrebexGreenToolbar";
 
         case NorrebexStatus.Orange:
-            result = "NorrebexOrangeToolbar";
-            break;
+            return "NorrebexOrangeToolbar";
 
         case NorrebexStatus.Red:
-            result = "NorrebexRedToolbar";
-            break;
+            return "NorrebexRedToolbar";
 
         // Grey and any other status use the neutral brush.
         default:
-            result = "BgTertiary";
-            break;
+            return "BgTertiary";
         }
-
-        return result;
     }
 
     internal static string GetToolbarBorderBrushKey(
         NorrebexStatus status)
     {
-        string result;
         switch (status)
         {
         case NorrebexStatus.Green:
-            result = "NorrebexGreenToolbarBorder";
-            break;
+            return "NorrebexGreenToolbarBorder";
 
         case NorrebexStatus.Orange:
-            result = "NorrebexOrangeToolbarBorder";
-            break;
+            return "NorrebexOrangeToolbarBorder";
 
         case NorrebexStatus.Red:
-            result = "NorrebexRedToolbarBorder";
-            break;
+            return "NorrebexRedToolbarBorder";
 
         default:
-            result = "BorderDefault";
-            break;
+            return "BorderDefault";
         }
-
-        return result;
     }
 
     internal static string FormatServicesInitFailure(

@@ -67,10 +67,10 @@ sealed partial class MoveToFolderDialog : UserControl
         var idx = FolderCombo.SelectedIndex;
         // A negative index means nothing is selected; no destination id is passed.
         int? destId = (NewFolderChosen || idx < 0) ? null : _folders[idx].FolderId;
-        var ci = CreateInCombo.SelectedIndex;
-        int? createInId = ci < 0 ? null : _createIn[ci].FolderId;
-        var r = FolderMenuLogic.ResolveDialogResult(NewFolderChosen, destId, NameBox.Text, createInId);
+        var createInIndex = CreateInCombo.SelectedIndex;
+        int? createInId = createInIndex < 0 ? null : _createIn[createInIndex].FolderId;
+        var result = FolderMenuLogic.ResolveDialogResult(NewFolderChosen, destId, NameBox.Text, createInId);
         // A null result keeps the dialog open.
-        if (r is not null) OnComplete?.Invoke(r);
+        if (result is not null) OnComplete?.Invoke(result);
     }
 }

@@ -43,14 +43,13 @@ internal static class NoteEditorLogic
     /// </summary>
     internal static Dictionary<string, string> PageStrings()
     {
-        var strings = new Dictionary<string, string>(Language.EditorStrings())
+        return new Dictionary<string, string>(Language.EditorStrings())
         {
             [nameof(Language.NoteHistory)] = Language.NoteHistory,
             [nameof(Language.ExportMarkdownTitle)] = Language.ExportMarkdownTitle,
             [nameof(Language.ImportMarkdownTitle)] = Language.ImportMarkdownTitle,
             [nameof(Language.PrefSpellCheckLabel)] = Language.PrefSpellCheckLabel,
         };
-        return strings;
     }
 
     /// <summary>

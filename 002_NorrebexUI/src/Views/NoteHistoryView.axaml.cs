@@ -103,11 +103,11 @@ internal sealed partial class NoteHistoryView : UserControl
             Background = AppTheme.Brush(cardState.BackgroundKey),
             BorderBrush = AppTheme.Brush("BorderDefault"),
             BorderThickness = new Thickness(1),
-            CornerRadius = new global::Avalonia.CornerRadius(4),
+            CornerRadius = new CornerRadius(4),
             Padding = new Thickness(8, 6),
-            Cursor = new global::Avalonia.Input.Cursor(cardState.IsClickable
-                ? global::Avalonia.Input.StandardCursorType.Hand
-                : global::Avalonia.Input.StandardCursorType.Arrow),
+            Cursor = new Cursor(cardState.IsClickable
+                ? StandardCursorType.Hand
+                : StandardCursorType.Arrow),
             Tag = snapshot
         };
 
@@ -251,23 +251,23 @@ internal sealed partial class NoteHistoryView : UserControl
 
         // Content is read off the UI thread. The second value comes from the previous snapshot, or
         // is null when GetPreviousSnapshotId finds none.
-        var (beforeCompressed, afterCompressed) = await System.Threading.Tasks.Task.Run(() =>
+        var (newCompressed, oldCompressed) = await System.Threading.Tasks.Task.Run(() =>
         {
-            var before = historyService.GetSnapshotContent(snapshot.Id);
-            var after = previousId.HasValue ? historyService.GetSnapshotContent(previousId.Value) : null;
-            return (before, after);
+            var newContent = historyService.GetSnapshotContent(snapshot.Id);
+            var oldContent = previousId.HasValue ? historyService.GetSnapshotContent(previousId.Value) : null;
+            return (newContent, oldContent);
         });
 
         // A newer click or a deselect changed the token while this fetch ran; dropping the stale
         // result keeps an older diff from replacing the current one.
         if (token != _diffFetchToken)
             return;
-        if (beforeCompressed == null)
+        if (newCompressed == null)
             return;
 
-        var beforeHtml = NoteEditorView.ExtractHtml(beforeCompressed);
-        var afterHtml = afterCompressed != null ? NoteEditorView.ExtractHtml(afterCompressed) : null;
-        DiffRequested?.Invoke(this, new DiffRequestedEventArgs(snapshot, beforeHtml, afterHtml));
+        var newHtml = NoteEditorView.ExtractHtml(newCompressed);
+        var oldHtml = oldCompressed != null ? NoteEditorView.ExtractHtml(oldCompressed) : null;
+        DiffRequested?.Invoke(this, new DiffRequestedEventArgs(snapshot, newHtml, oldHtml));
     }
 
     private void UpdateCardHighlight(int selectedId)

@@ -15,16 +15,16 @@ namespace Norrebex.UI.Views
             // The list is newest first, and only its first snapshot counts as current: it holds the
             // note as it stands. An empty list has no current card, and the current card cannot be
             // clicked or restored.
-            var isActive = snapshots.Count > 0
+            var isCurrent = snapshots.Count > 0
                 && snapshots[0].Id == snapshot.Id;
 
-            var backgroundKey = isActive
+            var backgroundKey = isCurrent
                 ? "BgTertiary"
                 : snapshot.IsManualSave ? "ManualSaveBg" : "BgOverlay";
 
             return new NoteSnapshotCardState(
-                IsCurrent: isActive,
-                IsClickable: !isActive,
+                IsCurrent: isCurrent,
+                IsClickable: !isCurrent,
                 BackgroundKey: backgroundKey);
         }
 

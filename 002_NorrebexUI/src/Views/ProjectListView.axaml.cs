@@ -280,7 +280,7 @@ internal static class ProjectMenuHelper
 
         var dialog = new EditProjectDialog(project);
         // Any result other than EditProjectArgs, such as a cancel, saves nothing.
-        if (await win.ShowOverlayPanel<object>(dialog, tcs => dialog.OnComplete = tcs) is EditProjectArgs args)
+        if (await win.ShowOverlayPanel<object>(dialog, c => dialog.OnComplete = c) is EditProjectArgs args)
         {
             project.SaveEditCommand.Execute(args);
             vm.LoadProjects();
@@ -296,7 +296,7 @@ internal static class ProjectMenuHelper
         }
 
         var confirmPanel = new ConfirmDialog(Language.Archive, $"{Language.ConfirmArchive} \"{project.Name}\"?", Language.Archive);
-        var result = await win.ShowOverlayPanel<bool?>(confirmPanel, tcs => confirmPanel.OnComplete = tcs);
+        var result = await win.ShowOverlayPanel<bool?>(confirmPanel, c => confirmPanel.OnComplete = c);
         // Both false and null, a dismissed prompt, count as cancel.
         if (result != true)
         {
@@ -325,7 +325,7 @@ internal static class ProjectMenuHelper
             $"{Language.ConfirmDelete} \"{project.Name}\"?",
             Language.BtnDelete
         );
-        var result = await win.ShowOverlayPanel<bool?>(confirmPanel, tcs => confirmPanel.OnComplete = tcs);
+        var result = await win.ShowOverlayPanel<bool?>(confirmPanel, c => confirmPanel.OnComplete = c);
         if (result != true)
         {
             return;
@@ -350,7 +350,7 @@ internal static class ProjectMenuHelper
 
         // Info only. Its result is ignored and the action is always refused.
         var info = new ConfirmDialog(title, Language.ProjectBusySyncing, "OK");
-        await win.ShowOverlayPanel<bool?>(info, tcs => info.OnComplete = tcs);
+        await win.ShowOverlayPanel<bool?>(info, c => info.OnComplete = c);
         return true;
     }
 

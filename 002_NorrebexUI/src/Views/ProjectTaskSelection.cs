@@ -1,3 +1,4 @@
+using Norrebex.Core.Models;
 using Norrebex.UI.ViewModels;
 
 namespace Norrebex.UI.Views;
@@ -17,7 +18,7 @@ internal static class ProjectTaskSelection
 
         return FindById(tasks, preferredTaskId)
             ?? FindById(tasks, currentTaskId)
-            ?? tasks.FirstOrDefault(t => t.RollupStatus != 0)
+            ?? tasks.FirstOrDefault(t => t.RollupStatus != NorrebexStatus.White)
             ?? tasks[0];
     }
 

@@ -179,17 +179,16 @@ internal sealed partial class TaskCompareView : UserControl
 
         // The left and right padding depend on where the column sits in the row.
         var padding = TaskCompareLogic.ComputeColumnPadding(index, count, ColumnPadding);
-        var borderContainer = new Border
+        return new Border
         {
-            MinWidth = 380,
-            MinHeight = 320,
+            MinWidth = TaskCompareLogic.MinColumnWidth,
+            MinHeight = TaskCompareLogic.MinColumnHeight,
             Background = AppTheme.Brush("BgCard"),
             BorderBrush = AppTheme.Brush("BorderSubtle"),
             BorderThickness = new Thickness(0, 0, 1, 0),
             Padding = new Thickness(padding.Left, ColumnPadding, padding.Right, ColumnPadding),
             Child = grid,
         };
-        return borderContainer;
     }
 
     private Control BuildHeader(TaskCompareColumnViewModel column)
@@ -222,7 +221,7 @@ internal sealed partial class TaskCompareView : UserControl
         grid.Children.Add(nameRow);
 
         // Column 3: last-modified date.
-        var infoStack = new TextBlock
+        var lastModified = new TextBlock
         {
             Text = TaskCompareLogic.FormatDate(column.LastUpdate),
             FontSize = 11,
@@ -233,8 +232,8 @@ internal sealed partial class TaskCompareView : UserControl
         };
         // It is added to the grid after the paperclip, so its child order differs from its column
         // order.
-        ToolTip.SetTip(infoStack, Language.LabelLastModified);
-        Grid.SetColumn(infoStack, 3);
+        ToolTip.SetTip(lastModified, Language.LabelLastModified);
+        Grid.SetColumn(lastModified, 3);
 
         // Column 2: attachments button.
         var paperclip = AttachmentsPopover.CreateButton();
@@ -245,7 +244,7 @@ internal sealed partial class TaskCompareView : UserControl
                 () => FilesTabRequested?.Invoke(column.TaskId)));
         Grid.SetColumn(paperclip, 2);
         grid.Children.Add(paperclip);
-        grid.Children.Add(infoStack);
+        grid.Children.Add(lastModified);
         return grid;
     }
 

@@ -277,9 +277,9 @@ internal sealed partial class TaskDetailView : UserControl
         // The plain sibling order is used only when the drop is not inside a folder, no folder is
         // moved, and the scope has no folders at all; adding one folder anywhere sends the scope
         // through ArrangeContainer.
-        bool dedicatedStores = target.FolderId is null && !movesAFolder
+        bool usesSiblingOrder = target.FolderId is null && !movesAFolder
             && !_folders.Folders.Any(x => x.Scope == target.Scope);
-        if (dedicatedStores)
+        if (usesSiblingOrder)
         {
             PersistSiblingOrder(target.Scope.TaskId,
                 order.Select(e => e.Id).ToList());

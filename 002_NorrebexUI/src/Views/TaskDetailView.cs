@@ -218,17 +218,17 @@ internal sealed partial class TaskDetailView : UserControl
         // "Move out" only appears for nested folders; a root folder has nowhere to move out to.
         var moveOut = new MenuItem { Header = Language.MenuMoveOutOfFolder, IsVisible = folder.ParentFolderId is not null };
         var ungroup = new MenuItem { Header = Language.MenuUngroupFolder };
-        var wire = new FolderRowMenu(rename, moveToFolder, moveOut, ungroup);
-        wire.Rename.Click += (_, _) => RenameFolderAsync(folder);
-        wire.MoveToFolder.Click += (_, _) => MoveFolderToFolderAsync(folder);
-        wire.MoveOut.Click += (_, _) => MoveFolderOut(folder);
-        wire.Ungroup.Click += (_, _) => UngroupFolder(folder);
+        var rowMenu = new FolderRowMenu(rename, moveToFolder, moveOut, ungroup);
+        rowMenu.Rename.Click += (_, _) => RenameFolderAsync(folder);
+        rowMenu.MoveToFolder.Click += (_, _) => MoveFolderToFolderAsync(folder);
+        rowMenu.MoveOut.Click += (_, _) => MoveFolderOut(folder);
+        rowMenu.Ungroup.Click += (_, _) => UngroupFolder(folder);
 
         var menu = new ContextMenu();
-        menu.Items.Add(wire.Rename);
-        menu.Items.Add(wire.MoveToFolder);
-        menu.Items.Add(wire.MoveOut);
-        menu.Items.Add(wire.Ungroup);
+        menu.Items.Add(rowMenu.Rename);
+        menu.Items.Add(rowMenu.MoveToFolder);
+        menu.Items.Add(rowMenu.MoveOut);
+        menu.Items.Add(rowMenu.Ungroup);
         return menu;
     }
 
